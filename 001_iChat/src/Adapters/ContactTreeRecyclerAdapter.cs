@@ -1,0 +1,295 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Support.V7.Widget;
+using Android.Views;
+using Android.Widget;
+using iChat.Specifics.Adapters;
+using iChat.Specifics.ViewHolders;
+using iChat.ViewHolders;
+using iChat.ViewModels;
+using Phoera.Binding.Collections;
+using Phoera.Binding.Object;
+using ActionCall = System.Action;
+
+namespace iChat.Adapters
+{
+    /// <summary>
+    /// Shows either the group tree (fullList: each group followed by its contacts when expanded)
+    /// or, while a filter is set, a flat list of matching contacts.
+    /// </summary>
+    public class ContactTreeRecyclerAdapter : AutoBindableAdapter<BindableObject>
+    {
+        private SortedEventableList<ContactGroup> list;
+        private EventableList<EventableCollectionEventsSubscription<Contact>> contactSubsHolders;
+        internal EventableList<BindableObject> fullList;
+        private SortedEventableList<Contact> filtered;
+
+        private EventableCollectionEventsSubscription<BindableObject> sub;
+        private EventableCollectionEventsSubscription<Contact> subF;
+
+        private string _filter = null;
+
+        private void List_ElementRangeRemoved(EventableCollection<ContactGroup> sender, int index, List<ContactGroup> items)
+        {
+            // Only when every group is gone are the per-group subscriptions and both flat lists
+            // dropped together.
+            if (list.Count == 0)
+            {
+                foreach (var s in contactSubsHolders)
+                {
+                    s.Dispose();
+                }
+                contactSubsHolders.Clear();
+                fullList.Clear();
+                filtered.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Shifts a moved group and, if expanded, its contact rows as one block, moving one row per
+        /// pass so the block keeps its order.
+        /// </summary>
+        private void List_ElementMoved(EventableCollection<ContactGroup> sender, int index, int newPosition)
+        {
+            ContactGroup group = list[newPosition];
+            int count = 1;
+            if (group.IsExpanded)
+            {
+                count += group.Count;
+            }
+
+            int oldPos = fullList.IndexOf(group);
+            int newPos = fullList.IndexOf(list[index]);
+            for (int j = 0; j < count; j++)
+            {
+                if (oldPos > newPos)
+                {
+                    fullList.Move(oldPos + count - 1, newPos);
+                }
+                else
+                {
+                    fullList.Move(oldPos, newPos);
+                }
+            }
+        }
+
+        public void PerformFilter(string filter)
+        {
+            // Three cases: clearing the filter returns to the tree, the first filter builds the
+            // match list from all contacts, and a changed filter updates that list in place.
+            if (this._filter == filter)
+            {
+                return;
+            }
+            if (filter == null)
+            {
+                // Data set change is signalled first because GetItem and ItemCount switch source
+                // as soon as _filter changes.
+                NotifyDataSetChanged();
+                subF.Dispose();
+                filtered.Clear();
+                sub = fullList.CreateSubscription(true, (s, p) => NotifyItemInserted(p),
+                  (s, p, c) => NotifyItemRangeInserted(p, c),
+                  (s, p, t) => NotifyItemMoved(p, t),
+                  (s, p, i) => NotifyItemRemoved(p),
+                  (s, p, c) => NotifyItemRangeRemoved(p, c.Count));
+            }
+            else if (this._filter == null)
+            {
+                NotifyDataSetChanged();
+                sub.Dispose();
+                foreach (Contact c in ChatApplication.Contacts.Values)
+                {
+                    if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                    {
+                        filtered.Add(c);
+                    }
+                }
+                subF = filtered.CreateSubscription(true, (s, p) => NotifyItemInserted(p),
+                   (s, p, c) => NotifyItemRangeInserted(p, c),
+                   (s, p, t) => NotifyItemMoved(p, t),
+                   (s, p, i) => NotifyItemRemoved(p),
+                   (s, p, c) => NotifyItemRangeRemoved(p, c.Count));
+            }
+            else
+            {
+                // Doubles as the set of contacts to add when the filter got shorter.
+                HashSet<Contact> toRemove = new HashSet<Contact>();
+                // A shorter filter can only add matches, so only contacts not yet in the list are
+                // checked; a longer or equal-length one can only drop matches. Example: "an" to
+                // "a" adds, "a" to "an" removes.
+                if (filter.Length < _filter?.Length)
+                {
+                    foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered))
+                    {
+                        if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                        {
+                            toRemove.Add(c);
+                        }
+                    }
+                    foreach (Contact c in toRemove)
+                    {
+                        filtered.Add(c);
+                    }
+                }
+                else
+                {
+                    foreach (Contact c in filtered)
+                    {
+                        if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) < 0)
+                        {
+                            toRemove.Add(c);
+                        }
+                    }
+                    foreach (Contact c in toRemove)
+                    {
+                        filtered.Remove(c);
+                    }
+                }
+            }
+            _filter = filter;
+        }
+
+        private void List_ElementRemoved(EventableCollection<ContactGroup> sender, int index, ContactGroup item)
+        {
+            // Subscriptions are kept at the same index as their group in list, so removal by index
+            // stays aligned.
+            contactSubsHolders[index].Dispose();
+            contactSubsHolders.RemoveAt(index);
+        }
+
+        /// <summary>
+        /// Mirrors changes to one group's contacts into fullList while that group is expanded; a
+        /// contact at position p in the group sits at group row + 1 + p.
+        /// </summary>
+        private void CreateSub(int pos)
+        {
+            ContactGroup model = list[pos];
+            var subHolder = model.Contacts.CreateSubscription(true, (s, p) =>
+            {
+                if (model.IsExpanded)
+                {
+                    fullList.Insert(fullList.IndexOf(model) + 1 + p, model.Contacts[p]);
+                }
+            },
+            null,
+            (s, o, n) =>
+            {
+                if (model.IsExpanded)
+                {
+                    int groupPos = fullList.IndexOf(model);
+                    fullList.Move(groupPos + 1 + o, groupPos + 1 + n);
+                }
+            },
+            (s, p, i) =>
+            {
+                if (model.IsExpanded)
+                {
+                    fullList.RemoveAt(fullList.IndexOf(model) + 1 + p);
+                }
+            },
+            (s, p, c) =>
+            {
+                if (model.IsExpanded)
+                {
+                    fullList.RemoveRange(fullList.IndexOf(model) + 1 + p, c.Count);
+                }
+            });
+            contactSubsHolders.Insert(pos, subHolder);
+        }
+
+        /// <summary>
+        /// Must run while IsExpanded is still false; ExpandCollapse flips the flag afterwards.
+        /// </summary>
+        private void Expand(ContactGroup group)
+        {
+            int index = fullList.IndexOf(group);
+            fullList.InsertRange(index + 1, group.Contacts);
+        }
+
+        public void ExpandCollapse(ContactGroup group)
+        {
+            if (!group.IsExpanded)
+            {
+                Expand(group);
+            }
+            else
+            {
+                Collapse(group);
+            }
+            group.IsExpanded = !group.IsExpanded;
+        }
+
+        private void Collapse(ContactGroup group)
+        {
+            int index = fullList.IndexOf(group);
+            // Removes exactly the rows Expand inserted, relying on the group's contacts all being
+            // shown directly after it.
+            fullList.RemoveRange(index + 1, group.Contacts.Count);
+        }
+
+        private void List_ElementAdded(EventableCollection<ContactGroup> sender, int index)
+        {
+            ContactGroup group = list[index];
+            CreateSub(index);
+            // Appending covers the last group and an empty tree; otherwise the group goes before
+            // the existing group that now holds the following index, found by counting group rows.
+            if (index == list.Count - 1 || fullList.Count == 0)
+            {
+                fullList.Add(group);
+            }
+            else if (index == 0)
+            {
+                fullList.Insert(0, group);
+            }
+            else
+            {
+                for (int j = 0; j < fullList.Count; j++)
+                {
+                    if (fullList[j] is ContactGroup)
+                    {
+                        index--;
+                        if (index < 0)
+                        {
+                            fullList.Insert(j, group);
+                            break;
+                        }
+                    }
+                }
+
+            }
+            if (group.IsExpanded)
+            {
+                Expand(group);
+            }
+        }
+
+        protected override BindableObject GetItem(int position)
+        {
+            // Positions refer to whichever list is showing, matching ItemCount.
+            return _filter == null ? fullList[position] : filtered[position];
+        }
+
+        public override void OnPause()
+        {
+            list.ElementAdded -= List_ElementAdded;
+            list.ElementRemoved -= List_ElementRemoved;
+            list.ElementMoved -= List_ElementMoved;
+            sub?.Dispose();
+            subF?.Dispose();
+        }
+
+        public override void OnResume()
+        {
+        }
+
+        public override int ItemCount
+        {
+            get
+            {
+                return _filter == null ? fullList.Count : filtered.Count;
+            }
+        }
+    }
+}
