@@ -16,7 +16,6 @@ using iChat.ViewModels;
 using iChat.ViewHolders;
 using Android.Support.V7.Widget.Helper;
 using iChat.Adapters;
-using iChat.Custom;
 
 
 namespace iChat.Fragments

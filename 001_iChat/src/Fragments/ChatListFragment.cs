@@ -5,7 +5,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using iChat._UI.Main.Search;
 using iChat.Adapters;
-using iChat.Custom;
 using iChat.ViewModels;
 using Phoera.Binding.Object;
 

@@ -7,7 +7,6 @@ using Android.Widget;
 using Java.Lang;
 using Phoera.Binding.Object;
 using static Android.App.ActionBar;
-using Tabs;
 using SearchView = Android.Support.V7.Widget.SearchView;
 using Android.Support.V7.Widget;
 using iChat.Specifics.ViewHolders;
