@@ -571,6 +571,8 @@ namespace iChat
 			{
 				return await Task.Run(()=>Client<object>.FromStream(SslWrapper.GetSocket(s,p)));
 			});
+			ChatClient.Host = GetString(Resource.String.server_host);
+			ChatClient.Port = int.Parse(GetString(Resource.String.server_port));
 			ChatClient.Type = ClientType.Android;
 			ChatClient.MessageDelivered += ChatClient_MessageDelivered;
 			ChatClient.OnPushTokenRequested += ChatClient_OnPushTokenRequested;

@@ -30,6 +30,34 @@ namespace iChat.Adapters
 
         private string _filter = null;
 
+        public ContactTreeRecyclerAdapter(Action<BindableObject> onClick) : base(null,
+            VHF.ById<ContactGroup>((v, a) =>
+            {
+                var holder = new GroupViewHolder(v);
+                v.Click += (s, e) => (a as ContactTreeRecyclerAdapter).ExpandCollapse(holder.CurrentModel);
+                return holder;
+            }, Resource.Layout.contact_group),
+            VHF.ById<Contact>((v, a) => new ContactViewHolder(v, onClick), Resource.Layout.contact_big))
+        {
+            list = ChatApplication.ContactList;
+            contactSubsHolders = new EventableList<EventableCollectionEventsSubscription<Contact>>();
+            fullList = new EventableList<BindableObject>();
+            filtered = SortedEventableListBuilder.Create<Contact>().OrderBy(x => x.Name).Build(true);
+            for (int i = 0; i < list.Count; i++)
+            {
+                List_ElementAdded(list, i);
+            }
+            list.ElementAdded += List_ElementAdded;
+            list.ElementRemoved += List_ElementRemoved;
+            list.ElementMoved += List_ElementMoved;
+            list.ElementRangeRemoved += List_ElementRangeRemoved;
+            sub = fullList.CreateSubscription(true, (s, p) => NotifyItemInserted(p),
+              (s, p, c) => NotifyItemRangeInserted(p, c),
+              (s, p, t) => NotifyItemMoved(p, t),
+              (s, p, i) => NotifyItemRemoved(p),
+              (s, p, c) => NotifyItemRangeRemoved(p, c.Count));
+        }
+
         private void List_ElementRangeRemoved(EventableCollection<ContactGroup> sender, int index, List<ContactGroup> items)
         {
             // Only when every group is gone are the per-group subscriptions and both flat lists

@@ -18,6 +18,7 @@ using System.Threading.Tasks;
 
 namespace iChat.Adapters
 {
+	using Message = iChat.ViewModels.Message;
 	/// <summary>
 	/// Adapter rows are offset by one while canLoad is true: row 0 is a loading placeholder and
 	/// message i sits at row i + 1.

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 
 namespace iChat.ViewHolders
 {
+    using Message = iChat.ViewModels.Message;
     /// <summary>
     /// Base row for chat messages. It handles click and long-click, shares selection through the
     /// adapter, and binds the background and the forwarded mark. MAdapter must be set before the

@@ -13,6 +13,7 @@ using iChat._UI.Chat;
 
 namespace iChat.ViewHolders
 {
+    using Message = iChat.ViewModels.Message;
     /// <summary>
     /// Base row for sent and received messages. It picks side, bubble shape, sender badge and
     /// delivery icon from the current model and its neighbour in the adapter.

@@ -1,3 +1,4 @@
+using Android.Content;
 using Android.Content.PM;
 using Android.Graphics.Drawables;
 using Android.Runtime;

@@ -8,6 +8,7 @@ using Object = Java.Lang.Object;
 
 namespace iChat.ViewHolders
 {
+	using Message = iChat.ViewModels.Message;
 	/// <summary>
 	/// Adds the day header shown above the first message of each local calendar day, worded as
 	/// today, yesterday or a full date.

@@ -4,6 +4,7 @@ using iChat.ViewModels;
 
 namespace iChat.ViewHolders
 {
+	using Message = iChat.ViewModels.Message;
 	/// <summary>
 	/// Row noting a missed call, with the same day header logic as messages.
 	/// </summary>

@@ -15,6 +15,7 @@ using iChat.Utils;
 
 namespace iChat.ViewHolders
 {
+    using Message = iChat.ViewModels.Message;
     /// <summary>
     /// Text message row with an optional quoted reply above the text.
     /// </summary>

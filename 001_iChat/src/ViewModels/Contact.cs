@@ -22,10 +22,7 @@ namespace iChat.ViewModels
             set => name.Value = value;
         }
         public int Count => count.Value;
-        /// <summary>
-        /// Always reports expanded; assignments are discarded.
-        /// </summary>
-        public bool IsExpanded { get => true; set { } }
+        public bool IsExpanded { get => isExpanded.Value; set => isExpanded.Value = value; }
         public SortedEventableList<Contact> Contacts { get; }
         public long Id { get; set; }
 

@@ -20,6 +20,7 @@ using Path = System.IO.Path;
 
 namespace iChat._UI.Chat.ViewHolders
 {
+	using Message = iChat.ViewModels.Message;
 	/// <summary>
 	/// View holder for photo messages: shows a preview bitmap that is blurred until the full file
 	/// is on disk, and drives the download/upload state shown by the progress ring and icon.

@@ -1,0 +1,36 @@
+// Stand-in for Mono.Android's Android.Animation (an animator ends as soon as it starts) and Android.Text.
+using System;
+
+namespace Android.Animation
+{
+    public class Animator : Java.Lang.Object
+    {
+        public long Duration { get; private set; }
+
+        public event EventHandler AnimationEnd;
+
+        public Animator SetDuration(long duration)
+        {
+            Duration = duration;
+            return this;
+        }
+
+        public void Start()
+        {
+            AnimationEnd?.Invoke(this, EventArgs.Empty);
+        }
+    }
+}
+
+namespace Android.Text
+{
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(string text)
+        {
+            Text = text;
+        }
+
+        public string Text { get; }
+    }
+}

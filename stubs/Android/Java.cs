@@ -1,0 +1,191 @@
+// Stand-in for Mono.Android's Java.Lang, Java.IO, Java.Util, Java.Util.Concurrent, Java.Text, Java.Interop and Javax.Crypto.
+using System;
+using System.Collections.Generic;
+
+namespace Java.Interop
+{
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class ExportAttribute : Attribute
+    {
+    }
+}
+
+namespace Java.Lang
+{
+    public interface IJavaObject : IDisposable
+    {
+        IntPtr Handle { get; }
+    }
+
+    public class Object : IJavaObject
+    {
+        public Object()
+        {
+        }
+
+        public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
+        {
+            Handle = handle;
+        }
+
+        public IntPtr Handle { get; }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public static implicit operator Object(string value)
+        {
+            return value == null ? null : new String(value);
+        }
+    }
+
+    public interface ICharSequence : IJavaObject
+    {
+    }
+
+    public sealed class String : Object, ICharSequence
+    {
+        readonly string value;
+
+        public String(string value)
+        {
+            this.value = value;
+        }
+
+        public override string ToString()
+        {
+            return value;
+        }
+    }
+
+    public interface IRunnable : IJavaObject
+    {
+        void Run();
+    }
+
+    public class Runnable : Object, IRunnable
+    {
+        readonly Action action;
+
+        public Runnable(Action action)
+        {
+            this.action = action;
+        }
+
+        public virtual void Run()
+        {
+            action();
+        }
+    }
+
+    public sealed class Class : Object
+    {
+        Class(Type type)
+        {
+            Type = type;
+        }
+
+        public Type Type { get; }
+
+        public static Class FromType(Type type) => new Class(type);
+    }
+
+    public static class Math
+    {
+        public static double Hypot(double x, double y) => System.Math.Sqrt(x * x + y * y);
+    }
+
+    public static class JavaSystem
+    {
+        public static void LoadLibrary(string libName)
+        {
+        }
+    }
+}
+
+namespace Java.IO
+{
+    public class File : Java.Lang.Object
+    {
+        public File(string path)
+        {
+            AbsolutePath = System.IO.Path.GetFullPath(path);
+        }
+
+        public string AbsolutePath { get; }
+        public string Path => AbsolutePath;
+        public string Name => System.IO.Path.GetFileName(AbsolutePath);
+    }
+
+    public sealed class FileDescriptor : Java.Lang.Object
+    {
+    }
+}
+
+namespace Java.Util
+{
+    public sealed class Locale : Java.Lang.Object
+    {
+        public static Locale Default { get; } = new Locale();
+    }
+}
+
+namespace Java.Util.Concurrent
+{
+    public enum TimeUnit
+    {
+        Milliseconds,
+        Seconds,
+        Minutes
+    }
+}
+
+namespace Java.Text
+{
+    public class SimpleDateFormat : Java.Lang.Object
+    {
+    }
+}
+
+namespace Javax.Crypto
+{
+    public enum CipherMode
+    {
+        EncryptMode = 1,
+        DecryptMode = 2
+    }
+
+    public class Cipher : Java.Lang.Object
+    {
+        Cipher()
+        {
+        }
+
+        public static Cipher GetInstance(string transformation)
+        {
+            throw new NotSupportedException(transformation);
+        }
+
+        public void Init(CipherMode opmode, Java.Security.IKey key)
+        {
+        }
+
+        public byte[] DoFinal(byte[] input)
+        {
+            throw new NotSupportedException();
+        }
+    }
+}
+
+namespace Javax.Crypto.Spec
+{
+    public class SecretKeySpec : Java.Lang.Object
+    {
+    }
+}
