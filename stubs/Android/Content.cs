@@ -338,7 +338,7 @@ namespace Android.Content.PM
 
     public class PackageManager : Java.Lang.Object
     {
-        public static PackageInfo Manifest { get; set; } = new PackageInfo { PackageName = "iChat.iChat", VersionCode = 1, VersionName = "1.0" };
+        public static PackageInfo Manifest { get; set; }
 
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {

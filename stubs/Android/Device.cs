@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -57,7 +58,16 @@ namespace Android
             Directory.CreateDirectory(DataDir);
             // Environment.SpecialFolder.Personal is the app's data folder, as on Android.
             System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DataDir);
-            ResourceTable.Load(app, Path.Combine(Path.GetDirectoryName(app.Location), "Resources"));
+            var appDir = Path.GetDirectoryName(app.Location);
+            ResourceTable.Load(app, Path.Combine(appDir, "Resources"));
+            var manifest = XDocument.Load(Path.Combine(appDir, "Properties", "AndroidManifest.xml")).Root;
+            XNamespace android = "http://schemas.android.com/apk/res/android";
+            PackageManager.Manifest = new PackageInfo
+            {
+                PackageName = (string)manifest.Attribute("package"),
+                VersionCode = (int)manifest.Attribute(android + "versionCode"),
+                VersionName = (string)manifest.Attribute(android + "versionName")
+            };
             foreach (var setting in Settings)
                 ResourceTable.Overlay[setting.Key] = setting.Value;
             main = new Thread(Loop) { IsBackground = true, Name = "main" };
