@@ -84,8 +84,19 @@ namespace Android
             });
         }
 
+        /// <summary>
+        /// Continuations after await in the app's code come back to the main thread, as on Android.
+        /// </summary>
+        sealed class MainContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => new Handler(Looper.MainLooper).Post(() => d(state));
+
+            public override void Send(SendOrPostCallback d, object state) => Device.Current.Run(() => d(state));
+        }
+
         void Loop()
         {
+            SynchronizationContext.SetSynchronizationContext(new MainContext());
             while (!quit)
             {
                 var action = Looper.MainLooper.WaitDue(100);
@@ -155,6 +166,7 @@ namespace Android
                 External.Add(intent);
                 return;
             }
+            ActivityManager.CurrentImportance = Importance.Foreground;
             var mode = type.GetCustomAttribute<ActivityAttribute>()?.LaunchMode ?? LaunchMode.Multiple;
             var flags = intent.Flags;
             var previous = Top;
@@ -248,20 +260,79 @@ namespace Android
                     Show(Top);
                 stack.Add(activity);
                 Remove(activity);
+                if (stack.Count == 0)
+                {
+                    // Nothing of the app is visible any more: it is in the background.
+                    ActivityManager.CurrentImportance = Importance.Background;
+                    Application.OnTrimMemory(TrimMemory.UiHidden);
+                }
             });
         }
 
         public void StartService(Intent intent)
         {
-            Post(() =>
+            Post(() => ServiceOf(intent.Component).OnStartCommand(intent, 0, ++startId));
+        }
+
+        Service ServiceOf(Type type)
+        {
+            if (!services.TryGetValue(type, out var service))
             {
-                var type = intent.Component;
-                if (!services.TryGetValue(type, out var service))
+                services[type] = service = (Service)Activator.CreateInstance(type);
+                service.OnCreate();
+            }
+            return service;
+        }
+
+        /// <summary>
+        /// Calls the app's service that derives from the given class, created like any service, on the main thread.
+        /// </summary>
+        public void RunService(Type baseType, Action<Service> action)
+        {
+            var type = app.GetTypes().First(t => baseType.IsAssignableFrom(t) && !t.IsAbstract);
+            Post(() => action(ServiceOf(type)));
+        }
+
+        /// <summary>
+        /// A Firebase push: a RemoteMessage with the data to the app's FirebaseMessagingService.
+        /// </summary>
+        public void Push(IDictionary<string, string> data)
+        {
+            RunService(typeof(Firebase.Messaging.FirebaseMessagingService), s => ((Firebase.Messaging.FirebaseMessagingService)s).OnMessageReceived(new Firebase.Messaging.RemoteMessage(data)));
+        }
+
+        /// <summary>
+        /// Runs every job the app gave the JobScheduler now.
+        /// </summary>
+        public void RunJobs()
+        {
+            var scheduler = (Android.App.Job.JobScheduler)Application.GetSystemService(Context.JobSchedulerService);
+            lock (scheduler.Jobs)
+            {
+                foreach (var job in scheduler.Jobs.Values)
+                    Post(() => ((Android.App.Job.JobService)ServiceOf(job.Service)).OnStartJob(new Android.App.Job.JobParameters(job.Id)));
+            }
+        }
+
+        /// <summary>
+        /// Taps a notification, by id or by the name of the service showing it: it goes if auto-cancel, and its intents start.
+        /// </summary>
+        public void TapNotification(string name)
+        {
+            Run(() =>
+            {
+                var manager = (NotificationManager)Application.GetSystemService(Context.NotificationService);
+                Notification found;
+                lock (manager.Posted)
                 {
-                    services[type] = service = (Service)Activator.CreateInstance(type);
-                    service.OnCreate();
+                    var posted = manager.Posted.FirstOrDefault(p => p.Key.ToString() == name);
+                    found = posted.Value ?? services.Values.FirstOrDefault(s => s.GetType().Name == name)?.ForegroundNotification
+                        ?? throw new DeviceException("no notification " + name);
+                    if (posted.Value != null && found.AutoCancel)
+                        manager.Posted.Remove(posted.Key);
                 }
-                service.OnStartCommand(intent, 0, ++startId);
+                foreach (var intent in found.ContentIntent?.Intents ?? new Intent[0])
+                    Launch(intent, null, -1);
             });
         }
 

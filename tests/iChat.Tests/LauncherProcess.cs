@@ -56,6 +56,22 @@ namespace iChat.Tests
             }
         }
 
+        public LauncherProcess SignUp(AppHost host, string email, string name)
+        {
+            Expect("== AuthActivity");
+            foreach (var command in new[] { "tap #btRegister", "type #etEmail " + email, "type #etName " + name, "type #etPassword secret1", "tap #btRegister" })
+                Send(command);
+            Expect("#etCode");
+            Send("type #etCode " + host.Server.LastCode);
+            Send("tap #btConfirm");
+            Expect("== CertificateGeneratorActivity");
+            Send("swipe #rlTouchArea 400");
+            Expect("Ключи созданы", 60000);
+            Send("tap #cvNextKeygen");
+            Expect("== MainActivity");
+            return this;
+        }
+
         public void Dispose()
         {
             process.StandardInput.WriteLine("quit");
