@@ -92,13 +92,20 @@ namespace iChat
             public const int abc_list_recycler_view = 0x7f090000;
             public const int action_copy = 0x7f090001;
             public const int action_delete = 0x7f090002;
+            public const int action_forward = 0x7f090160;
+            public const int action_rename = 0x7f090161;
+            public const int action_reply = 0x7f090162;
             public const int action_search = 0x7f090003;
+            public const int action_settings = 0x7f09006a;
             public const int btAccept = 0x7f090004;
             public const int btAdd = 0x7f090005;
+            public const int btAttach = 0x7f090163;
+            public const int btCancelReply = 0x7f090164;
             public const int btClear = 0x7f090006;
             public const int btConfirm = 0x7f090007;
             public const int btDecline = 0x7f090008;
             public const int btDialNumber = 0x7f090009;
+            public const int btFind = 0x7f0900d0;
             public const int btDynamic = 0x7f09000a;
             public const int btEndCall = 0x7f09000b;
             public const int btEndCall2 = 0x7f09000c;
@@ -117,6 +124,7 @@ namespace iChat
             public const int etCode = 0x7f090019;
             public const int etEmail = 0x7f09001a;
             public const int etIChatId = 0x7f09001b;
+            public const int etGroup = 0x7f0900d1;
             public const int etMessage = 0x7f09001c;
             public const int etName = 0x7f09001d;
             public const int etPassword = 0x7f09001e;
@@ -143,8 +151,10 @@ namespace iChat
             public const int llKeygenInfo = 0x7f090033;
             public const int llKeygenSuccess = 0x7f090034;
             public const int llMessageInfoContainer = 0x7f090035;
+            public const int llFound = 0x7f0900d2;
             public const int llRegister = 0x7f090036;
             public const int llRootView = 0x7f090037;
+            public const int llReply = 0x7f090165;
             public const int llSystemMessage = 0x7f090038;
             public const int lock_container = 0x7f090039;
             public const int main_grid = 0x7f09003a;
@@ -179,6 +189,7 @@ namespace iChat
             public const int tvError = 0x7f090057;
             public const int tvFileName = 0x7f090058;
             public const int tvFileSize = 0x7f090059;
+            public const int tvFoundName = 0x7f0900d3;
             public const int tvInput = 0x7f09005a;
             public const int tvInputNumber = 0x7f09005b;
             public const int tvKeygenError = 0x7f09005c;
@@ -192,6 +203,7 @@ namespace iChat
             public const int tvSenderName = 0x7f090064;
             public const int tvSubtitle = 0x7f090065;
             public const int tvSystemMessage = 0x7f090066;
+            public const int tvReplyText = 0x7f090166;
             public const int tvTime = 0x7f090067;
             public const int tvTitle = 0x7f090068;
             public const int viewPager = 0x7f090069;
@@ -233,6 +245,7 @@ namespace iChat
         {
             public const int call_cab_menu = 0x7f0c0000;
             public const int chat_cab_menu = 0x7f0c0001;
+            public const int chat_menu = 0x7f0c0010;
             public const int main_menu = 0x7f0c0002;
         }
 

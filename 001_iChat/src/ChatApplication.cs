@@ -1341,20 +1341,16 @@ namespace iChat
 					}
 					var grid = Storage.GetGroupId(cEntry.Group);
 					if (grid == null)
-					{
 						grid = Storage.AddGroup(cEntry.Group);
-						if (Initialized)
-						{
-							var newGroup = __groups[cEntry.Group] = new ContactGroup() { Id = grid.Value, Name = cEntry.Group, IsExpanded = true };
-							// A new group's list is filled off the UI thread here, so the
-							// UI-thread check is relaxed until the loop ends and turned back on at
-							// 1308.
-							newGroup.Contacts.OnlyInUiThread = false;
-						}
+					if (Initialized && !__groups.ContainsKey(cEntry.Group))
+					{
+						var newGroup = __groups[cEntry.Group] = new ContactGroup() { Id = grid.Value, Name = cEntry.Group, IsExpanded = true };
+						// A group's list is filled off the UI thread here, so the UI-thread
+						// check is relaxed until the loop ends and turned back on after it.
+						newGroup.Contacts.OnlyInUiThread = false;
 					}
 					Storage.AssignContactToGroup(grid.Value, cEntry.Id);
-					// This lookup only finds groups created during this call; a contact whose
-					// group already existed in storage is assigned in storage only.
+					// Every group of the list has its ContactGroup by now, new to storage or not.
 					if (Initialized&&ccnt != null)
 						__groups[cEntry.Group].Contacts.Add(ccnt);
 				}

@@ -152,6 +152,12 @@ public static class Storage
 
 	public static long SetErrorMessage(long localId) => UpdateLocalMessageStatus(localId, DeliveryStatus.Error);
 
+	public static void DeleteMessages(IEnumerable<long> localIds) => Db(c => c.RunInTransaction(() =>
+	{
+		foreach (var id in localIds)
+			c.Delete<StorageMessage>(id);
+	}));
+
 	/// <summary>True when the message was still unread here.</summary>
 	public static bool MakeMessageRead(long serverId) => Db(c => c.Execute("DELETE FROM StorageUnread WHERE ServerId = ?", serverId) > 0);
 

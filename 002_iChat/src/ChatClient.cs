@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -212,10 +213,11 @@ namespace iChat
 
         /// <summary>
         /// Sends the requests and a Bye on a short connection; the server answers them in order
-        /// and closes, and every answer is handled as on the long connection.
+        /// and closes, and every answer is handled as on the long connection and returned.
         /// </summary>
-        public static async Task DoRequests(params Message[] requests)
+        public static async Task<List<Message>> DoRequests(params Message[] requests)
         {
+            var answers = new List<Message>();
             using (var client = await Connect().ConfigureAwait(false))
             {
                 foreach (var request in requests)
@@ -227,8 +229,10 @@ namespace iChat
                 while ((message = client.Receive()) != null)
                 {
                     Handle(message, client);
+                    answers.Add(message);
                 }
             }
+            return answers;
         }
 
         public static Task UpdateDeliveryStatus(long[] ids, DeliveryStatus status)
@@ -287,10 +291,73 @@ namespace iChat
             return (await Request(new Message { AuthDevice = request }).ConfigureAwait(false)).UserInfo;
         }
 
+        public static async Task<OtherUserInfo> RequestUserInfoAsync(string iChatId)
+        {
+            return (await Request(new Message { RequestUserInfo = new RequestUserInfo { IChatId = iChatId } }).ConfigureAwait(false)).OtherUserInfo;
+        }
+
         public static async Task<AddUserResponse> AddUserAsync(string iChatId, string name, string group)
         {
             var request = new AddUserRequest { IChatId = iChatId, Name = name, Group = group };
             return (await Request(new Message { AddUserRequest = request }).ConfigureAwait(false)).AddUserResponse;
+        }
+
+        /// <summary>
+        /// The answer echoes the new name, and is handled as on the long connection.
+        /// </summary>
+        public static async Task<RenameResult> RenameContactAsync(long chatId, string newName)
+        {
+            var answers = await DoRequests(new Message { RenameContact = new RenameContact { ChatId = chatId, NewName = newName } }).ConfigureAwait(false);
+            var renamed = answers.FirstOrDefault(m => m.RenameContact != null)?.RenameContact;
+            return new RenameResult { Success = renamed != null, NewName = renamed?.NewName, ErrorMsg = renamed == null ? "Не удалось переименовать контакт" : null };
+        }
+
+        /// <summary>
+        /// Accepts (into the group, under the name) or declines the contact's request.
+        /// </summary>
+        public static async Task<bool> AuthContactAsync(long chatId, bool auth, string name, string group)
+        {
+            var request = new AuthContactRequest { ChatId = chatId, Auth = auth, Name = name ?? "", Group = group ?? "" };
+            return (await Request(new Message { AuthContactRequest = request }).ConfigureAwait(false)).AuthContactResponse?.Success == true;
+        }
+
+        public static async Task<ForwardFileResponse> ForwardFileAsync(ForwardFileRequest request)
+        {
+            return (await Request(new Message { ForwardFileRequest = request }).ConfigureAwait(false)).ForwardFileResponse;
+        }
+
+        /// <summary>
+        /// StartFileUploadRequest is answered with the chunk size; each SendFileChunk is confirmed
+        /// with ConfirmFileChunk, and FinishFileTransfer with FileUploadFinished, which carries the
+        /// message's server id. Null when the progress callback stops the transfer.
+        /// </summary>
+        public static async Task<FileUploadFinished> UploadFileAsync(Stream input, string name, long size, byte[] preview, long chatId, long localId, Func<long, long, bool> progress)
+        {
+            using (var client = await Connect().ConfigureAwait(false))
+            {
+                var request = new StartFileUploadRequest { ChatId = chatId, LocalId = localId, FileName = name, FileSize = size, Preview = Google.Protobuf.ByteString.CopyFrom(preview ?? new byte[0]), MaxChunkSize = ChunkSize };
+                client.Send(new Message { StartFileUploadRequest = request });
+                var start = Next(client).StartFileUploadResponse;
+                if (start == null || !start.Success)
+                {
+                    throw new TransferException(start?.Message ?? "Ошибка отправки файла");
+                }
+                var buffer = new byte[start.ChunkSize];
+                long done = 0;
+                int read;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    client.Send(new Message { SendFileChunk = new SendFileChunk { Id = start.Id, Data = Google.Protobuf.ByteString.CopyFrom(buffer, 0, read) } });
+                    Next(client);
+                    done += read;
+                    if (!progress(done, size))
+                    {
+                        return null;
+                    }
+                }
+                client.Send(new Message { FinishFileTransfer = new FinishFileTransfer { Id = start.Id } });
+                return Next(client).FileUploadFinished;
+            }
         }
 
         /// <summary>

@@ -37,6 +37,7 @@ namespace Android.Content
         public virtual PackageManager PackageManager { get; } = new PackageManager();
         public virtual Context ApplicationContext => Android.App.Application.Context;
         public virtual Looper MainLooper => Looper.MainLooper;
+        public ContentResolver ContentResolver { get; } = new ContentResolver();
 
         public string GetString(int resId) => Resources.GetString(resId);
 
@@ -144,6 +145,7 @@ namespace Android.Content
     {
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionMain = "android.intent.action.MAIN";
+        public const string ActionGetContent = "android.intent.action.GET_CONTENT";
 
         public Intent()
         {
@@ -205,6 +207,12 @@ namespace Android.Content
         NewTask = 0x10000000,
         SingleTop = 0x20000000,
         NoHistory = 0x40000000
+    }
+
+    // Opens the files that the device's picker hands out as file:// uris.
+    public class ContentResolver : Java.Lang.Object
+    {
+        public System.IO.Stream OpenInputStream(Android.Net.Uri uri) => System.IO.File.OpenRead(new System.Uri(uri.ToString()).LocalPath);
     }
 
     public class ClipData : Java.Lang.Object
@@ -349,6 +357,13 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
+    public class ColorStateList : Java.Lang.Object
+    {
+        public int DefaultColor { get; private set; }
+
+        public static ColorStateList ValueOf(Android.Graphics.Color color) => new ColorStateList { DefaultColor = color.ToArgb() };
+    }
+
     public class Resources : Java.Lang.Object
     {
         public static Resources System { get; set; } = new Resources();

@@ -58,6 +58,7 @@ namespace Android
             Directory.CreateDirectory(DataDir);
             // Environment.SpecialFolder.Personal is the app's data folder, as on Android.
             System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", DataDir);
+            Android.OS.Environment.ExternalStorageDirectory = Path.Combine(DataDir, "sdcard");
             var appDir = Path.GetDirectoryName(app.Location);
             ResourceTable.Load(app, Path.Combine(appDir, "Resources"));
             var manifest = XDocument.Load(Path.Combine(appDir, "Properties", "AndroidManifest.xml")).Root;
@@ -164,6 +165,8 @@ namespace Android
             if (type == null)
             {
                 External.Add(intent);
+                if (requestCode >= 0)
+                    picker = (intent, from, requestCode);
                 return;
             }
             ActivityManager.CurrentImportance = Importance.Foreground;
@@ -477,6 +480,32 @@ namespace Android
             });
         }
 
+        (Intent intent, Activity from, int code) picker;
+
+        /// <summary>
+        /// Answers the open picker (an intent with no component that waits for a result) with the file at the path.
+        /// </summary>
+        public void Pick(string path)
+        {
+            Run(() =>
+            {
+                var (intent, from, code) = picker;
+                if (intent == null || !File.Exists(path))
+                    throw new DeviceException(intent == null ? "no picker is open" : "no file " + path);
+                picker = default;
+                External.Remove(intent);
+                from.DeliverResult(code, Result.Ok, new Intent().SetData(Android.Net.Uri.FromFile(new Java.IO.File(path))));
+            });
+        }
+
+        /// <summary>
+        /// Scrolls a list by the given number of rows, up when negative.
+        /// </summary>
+        public void Scroll(string selector, int rows)
+        {
+            Run(() => (Find(selector) as Android.Support.V7.Widget.RecyclerView ?? throw new DeviceException(selector + " is no list")).Scroll(rows));
+        }
+
         public void Back()
         {
             Run(() =>
@@ -524,6 +553,29 @@ namespace Android
                 if (found.Value.text == null)
                     throw new DeviceException("no button " + button);
                 alert.Click(found.Key);
+            });
+        }
+
+        /// <summary>
+        /// The home button: the app's top activity is paused and stopped; Open brings it back, as the app's icon does.
+        /// </summary>
+        public void Home()
+        {
+            Run(() =>
+            {
+                if (Top?.Stage == "Resume")
+                    Top.Perform("Pause");
+                if (Top?.Stage == "Pause")
+                    Top.Perform("Stop");
+            });
+        }
+
+        public void Open()
+        {
+            Run(() =>
+            {
+                if (Top != null)
+                    Show(Top);
             });
         }
 

@@ -161,6 +161,8 @@ namespace Android.Net
 
         public static Uri FromFile(Java.IO.File file) => new Uri("file://" + file.AbsolutePath);
 
+        public string LastPathSegment => text.Substring(text.LastIndexOf('/') + 1);
+
         public override string ToString() => text;
     }
 

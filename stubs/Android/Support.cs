@@ -430,7 +430,7 @@ namespace Android.Support.V7.Widget
         }
     }
 
-    // Every position counts as on screen.
+    // The rows its RecyclerView shows count as on screen.
     public class LinearLayoutManager : RecyclerView.LayoutManager
     {
         public LinearLayoutManager(Context context)
@@ -441,17 +441,18 @@ namespace Android.Support.V7.Widget
 
         public int FindFirstVisibleItemPosition()
         {
-            return ItemCount > 0 ? 0 : RecyclerView.NoPosition;
+            return ItemCount > 0 ? Recycler.First : RecyclerView.NoPosition;
         }
 
         public int FindLastVisibleItemPosition()
         {
-            return ItemCount - 1;
+            return System.Math.Min(ItemCount, Recycler.First + RecyclerView.Rows) - 1;
         }
     }
 
-    // Lays out every position of its adapter: SetAdapter and each Notify* bind all positions again,
-    // keeping a position's holder when its view type stays and recycling the rest.
+    // Lays out the Rows positions a screen shows, from First: SetAdapter and each Notify* bind them again,
+    // keeping a row's holder when its view type stays and recycling the rest. A list stacked from the end
+    // keeps its distance from the end, so rows added above the shown ones leave them in place.
     public class RecyclerView : ViewGroup
     {
         public const int NoPosition = -1;
@@ -504,10 +505,11 @@ namespace Android.Support.V7.Widget
             public void NotifyItemChanged(int position) => Changed();
             public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed();
 
+            // As on Android, a change is laid out on a later turn of the main thread, once the adapter is settled.
             void Changed()
             {
                 foreach (var view in Views.ToArray())
-                    view.Relayout();
+                    view.RelayoutLater();
             }
         }
 
@@ -561,8 +563,22 @@ namespace Android.Support.V7.Widget
             return adapter;
         }
 
+        public const int Rows = 10;
+        int fromEnd;
+
+        public int First { get; private set; }
+
         public void ScrollToPosition(int position)
         {
+            Scroll(position < First ? position - First : position >= First + Rows ? position - Rows + 1 - First : 0);
+        }
+
+        // Moves the shown rows by the given number of rows, up when negative, as a finger scrolling the list.
+        public void Scroll(int rows)
+        {
+            First += rows;
+            fromEnd = (adapter?.ItemCount ?? 0) - Rows - First;
+            Relayout();
         }
 
         public ViewHolder FindViewHolderForAdapterPosition(int position)
@@ -575,6 +591,23 @@ namespace Android.Support.V7.Widget
             holder.AdapterPosition = NoPosition;
             adapter.OnViewRecycled(holder);
             pool.Add(holder);
+        }
+
+        bool pending;
+
+        void RelayoutLater()
+        {
+            if (inLayout)
+                again = true;
+            else if (!pending)
+            {
+                pending = true;
+                new Android.OS.Handler(Android.OS.Looper.MainLooper).Post(() =>
+                {
+                    pending = false;
+                    Relayout();
+                });
+            }
         }
 
         // A bind that notifies again (directly or through a list event) starts the pass over.
@@ -592,10 +625,15 @@ namespace Android.Support.V7.Widget
                 do
                 {
                     again = false;
-                    int count = adapter?.ItemCount ?? 0;
+                    int all = adapter?.ItemCount ?? 0;
+                    if ((layout as LinearLayoutManager)?.StackFromEnd == true)
+                        First = all - Rows - fromEnd;
+                    First = System.Math.Max(0, System.Math.Min(First, all - Rows));
+                    fromEnd = System.Math.Max(0, all - Rows - First);
+                    int count = System.Math.Min(Rows, all - First);
                     var types = new int[count];
                     for (int i = 0; i < count; i++)
-                        types[i] = adapter.GetItemViewType(i);
+                        types[i] = adapter.GetItemViewType(First + i);
                     var next = new ViewHolder[count];
                     for (int i = 0; i < holders.Count; i++)
                     {
@@ -615,10 +653,10 @@ namespace Android.Support.V7.Widget
                             holder.ItemViewType = types[i];
                         }
                         pool.Remove(holder);
-                        holder.AdapterPosition = i;
+                        holder.AdapterPosition = First + i;
                         holders.Add(holder);
                         AddView(holder.ItemView);
-                        adapter.OnBindViewHolder(holder, i);
+                        adapter.OnBindViewHolder(holder, First + i);
                     }
                     for (int i = holders.Count; i < count; i++)
                     {

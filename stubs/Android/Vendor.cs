@@ -18,11 +18,27 @@ namespace Firebase.Iid
     {
         public static FirebaseInstanceId Instance { get; } = new FirebaseInstanceId();
 
-        public string Token { get; set; } = Guid.NewGuid().ToString("N");
+        static string TokenFile => System.IO.Path.Combine(Android.Device.Current.DataDir, "firebase_token");
+
+        /// <summary>
+        /// The device's token, kept in its data folder; made when first asked for, which the app hears through OnTokenRefresh.
+        /// </summary>
+        public string Token
+        {
+            get
+            {
+                if (System.IO.File.Exists(TokenFile))
+                    return System.IO.File.ReadAllText(TokenFile);
+                var token = Guid.NewGuid().ToString("N");
+                System.IO.File.WriteAllText(TokenFile, token);
+                Android.Device.Current.RunService(typeof(FirebaseInstanceIdService), s => ((FirebaseInstanceIdService)s).OnTokenRefresh());
+                return token;
+            }
+        }
 
         public void DeleteInstanceId()
         {
-            Token = Guid.NewGuid().ToString("N");
+            System.IO.File.Delete(TokenFile);
         }
     }
 
@@ -190,6 +206,7 @@ namespace Org.Linphone.Core
         public string Remote { get; }
         public Reason Reason { get; set; }
         public bool Ended { get; set; }
+        public CallState State { get; set; }
 
         public void Accept() => core.Change(this, CallState.Connected, CallState.StreamsRunning);
 
@@ -197,9 +214,9 @@ namespace Org.Linphone.Core
     }
 
     /// <summary>
-    /// A core with no network and no media: the account registers at once, and the far end of a
-    /// call does what the device tells it (RemoteAnswer, RemoteBusy, RemoteHangup, RemoteIncoming).
-    /// Listeners hear of state changes on the next Iterate.
+    /// A core with no network and no media: the account registers at once, an outgoing call rings,
+    /// and the far end does what the device tells it (Command). Listeners hear of state changes on
+    /// the next Iterate.
     /// </summary>
     public class Core : Java.Lang.Object
     {
@@ -210,6 +227,11 @@ namespace Org.Linphone.Core
 
         public static Core Current { get; internal set; }
 
+        /// <summary>
+        /// While false the SIP server cannot be reached: the account is not registered and calls do not ring.
+        /// </summary>
+        public static bool Reachable { get; set; } = true;
+
         StandInCall current;
 
         public ICall CurrentCall => current;
@@ -218,9 +240,20 @@ namespace Org.Linphone.Core
         public bool IsMicMuted { get; private set; }
         public bool SpeakerEnabled { get; private set; }
         public string SentDtmf { get; private set; } = "";
+        public bool IsRegistered => Reachable && DefaultProxyConfig?.RegisterEnabled == true;
 
-        public void AddListener(CoreListenerStub listener) => listeners.Add(listener);
-        public void RemoveListener(CoreListenerStub listener) => listeners.Remove(listener);
+        public void AddListener(CoreListenerStub listener)
+        {
+            lock (events)
+                listeners.Add(listener);
+        }
+
+        public void RemoveListener(CoreListenerStub listener)
+        {
+            lock (events)
+                listeners.Remove(listener);
+        }
+
         public void AddAuthInfo(AuthInfo info) => authInfos.Add(info);
         public void ClearAllAuthInfo() => authInfos.Clear();
         public ProxyConfig CreateProxyConfig() => new ProxyConfig();
@@ -242,8 +275,10 @@ namespace Org.Linphone.Core
 
         public ICall Invite(string url)
         {
-            var call = current = new StandInCall(this, url);
-            Change(call, CallState.OutgoingInit, CallState.OutgoingRinging);
+            var call = Begin(url);
+            Change(call, CallState.OutgoingInit);
+            if (NetworkReachable && IsRegistered)
+                Change(call, CallState.OutgoingRinging);
             return call;
         }
 
@@ -251,8 +286,16 @@ namespace Org.Linphone.Core
 
         public void RemoteIncoming(string from)
         {
-            var call = current = new StandInCall(this, from);
-            Change(call, CallState.IncomingReceived);
+            if (!IsRegistered)
+                return;
+            Change(Begin(from), CallState.IncomingReceived);
+        }
+
+        StandInCall Begin(string remote)
+        {
+            SentDtmf = "";
+            IsMicMuted = false;
+            return current = new StandInCall(this, remote);
         }
 
         public void RemoteAnswer()
@@ -278,7 +321,7 @@ namespace Org.Linphone.Core
                 if (call.Ended)
                     return;
                 foreach (var state in states)
-                    events.Enqueue((call, state));
+                    events.Enqueue((call, call.State = state));
                 if (states[states.Length - 1] == CallState.Released)
                     call.Ended = true;
             }
@@ -289,17 +332,45 @@ namespace Org.Linphone.Core
             while (true)
             {
                 (StandInCall call, CallState state) e;
+                CoreListenerStub[] targets;
                 lock (events)
                 {
                     if (events.Count == 0)
                         return;
                     e = events.Dequeue();
+                    targets = listeners.ToArray();
                 }
                 if (e.state == CallState.Released && current == e.call)
                     current = null;
-                foreach (var listener in listeners.ToArray())
+                foreach (var listener in targets)
                     listener.OnCallStateChanged(this, e.call, e.state, e.state.ToString());
             }
+        }
+
+        /// <summary>
+        /// The device's sip command, the far end's part: answer, busy, hangup, incoming FROM, offline, online.
+        /// Answers with the core's state.
+        /// </summary>
+        public static string Command(string line)
+        {
+            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var core = Current;
+            switch (words.Length == 0 ? "" : words[0])
+            {
+                case "": break;
+                case "answer": core?.RemoteAnswer(); break;
+                case "busy": core?.RemoteBusy(); break;
+                case "hangup": core?.RemoteHangup(); break;
+                case "incoming" when words.Length == 2: core?.RemoteIncoming(words[1]); break;
+                case "offline": Reachable = false; break;
+                case "online": Reachable = true; break;
+                default: return "sip answer|busy|hangup|incoming FROM|offline|online";
+            }
+            if (core == null)
+                return "sip: no core";
+            var call = core.current;
+            return $"sip: {(core.IsRegistered ? "registered" : "not registered")}, call {(call == null ? "none" : call.Remote + " " + call.State)}, " +
+                $"mic {(core.IsMicMuted ? "muted" : "on")}, speaker {(core.SpeakerEnabled ? "on" : "off")}, dtmf \"{core.SentDtmf}\"";
         }
     }
 }

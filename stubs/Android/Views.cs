@@ -130,6 +130,7 @@ namespace Android.Views
         public bool Clickable { get; set; }
         public bool LongClickable { get; set; }
         public Drawable Background { get; set; }
+        public Android.Content.Res.ColorStateList BackgroundTintList { get; set; }
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
         public IViewParent Parent { get; internal set; }
         public int Width { get; set; }

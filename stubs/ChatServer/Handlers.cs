@@ -75,6 +75,7 @@ public partial class Server
         switch (msg.BodyCase)
         {
             case Message.BodyOneofCase.Hello:
+                conn.Live = true;
                 conn.Send(new Message { UserInfo = Info(me) });
                 conn.Send(new Message { SipData = new SipData { Login = "s" + me.Id, Password = me.SipPassword, Server = "localhost", Port = 5060 } });
                 if (string.IsNullOrEmpty(me.Devices.First(d => d.Thumbprint == conn.Thumbprint).PushToken))
@@ -146,8 +147,18 @@ public partial class Server
                 conn.Send(new Message { ForwardFileResponse = Forward(conn, me, msg.ForwardFileRequest) });
                 break;
             case Message.BodyOneofCase.ConfirmCall:
-                if (calls.TryGetValue(msg.ConfirmCall.Channel, out var confirmed))
+                if (calls.TryGetValue(msg.ConfirmCall.Channel, out var confirmed) && !confirmed.Confirmed)
+                {
                     confirmed.Confirmed = true;
+                    Print($"Звонок {confirmed.Channel} подтвержден");
+                }
+                break;
+            case Message.BodyOneofCase.CancelCall:
+                if (calls.TryGetValue(msg.CancelCall.Channel, out var declined) && declined.To == me)
+                {
+                    calls.Remove(declined.Channel);
+                    Print($"Звонок {declined.Channel} отклонен");
+                }
                 break;
             case Message.BodyOneofCase.RequestCallInfo:
                 foreach (var call in calls.Values.Where(c => c.To == me && !c.Confirmed))

@@ -15,6 +15,7 @@ public class Connection
     public SslStream Stream;
     public string Thumbprint;
     public User User;
+    public bool Live;
 
     public void Send(Message msg)
     {
@@ -170,11 +171,11 @@ public partial class Server
 
     bool IsOnline(User user) => connections.Any(c => c.User == user);
 
-    // Sends to every live connection of the user; false when none is open.
+    // Sends to every live connection (one that said Hello) of the user; false when none is open.
     bool SendTo(User user, Message msg)
     {
         var sent = false;
-        foreach (var conn in connections.Where(c => c.User == user).ToArray())
+        foreach (var conn in connections.Where(c => c.User == user && c.Live).ToArray())
         {
             try
             {

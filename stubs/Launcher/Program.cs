@@ -31,16 +31,24 @@ while ((line = Console.ReadLine()) != null)
         switch (parts[0])
         {
             case "screen": break;
+            case "tap" when parts.Length > 2 && parts[1] == "notification": device.TapNotification(parts[2]); break;
             case "tap": device.Tap(rest); break;
+            case "push": device.Push(parts.Skip(1).Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "")); break;
+            case "job": device.RunJobs(); break;
             case "longtap": device.LongTap(rest); break;
             case "type": device.Type(parts[1], line.Substring(line.IndexOf(parts[1]) + parts[1].Length).Trim()); break;
             case "back": device.Back(); break;
+            case "home": device.Home(); break;
+            case "open": device.Open(); break;
             case "menu": device.Menu(rest.Trim('"')); break;
             case "dialog": device.DialogButton(rest.Trim('"')); break;
             case "swipe": device.Swipe(parts[1], int.Parse(parts[2])); break;
             case "wait": Thread.Sleep(int.Parse(parts[1])); break;
+            case "pick": device.Pick(rest.Trim('"')); break;
+            case "scroll": device.Scroll(parts[1], int.Parse(parts[2])); break;
+            case "sip": Console.WriteLine(Org.Linphone.Core.Core.Command(rest)); break;
             case "quit": device.Quit(); return;
-            default: Console.WriteLine("commands: screen, tap, longtap, type, back, menu, dialog, swipe, wait, quit"); continue;
+            default: Console.WriteLine("commands: screen, tap, longtap, type, back, home, open, menu, dialog, swipe, wait, quit"); continue;
         }
         Thread.Sleep(300);
         Console.Write(device.Screen());

@@ -74,8 +74,8 @@ namespace iChat.Activities
         };
 
         /// <summary>
-        /// Once set, every later ExecuteAsAppLock call shows the lock again until an unlock clears
-        /// it.
+        /// Once set, every later ExecuteAsAppLock call shows the lock again until an unlock or a
+        /// confirmed exit clears it.
         /// </summary>
         static bool inAppLock = false;
 
@@ -159,6 +159,7 @@ namespace iChat.Activities
             // run it twice.
             var local = OnExitAction;
             OnExitAction = null;
+            inAppLock = false;
 
             if (local != null)
             {

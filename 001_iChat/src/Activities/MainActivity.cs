@@ -10,6 +10,7 @@ using Android.Views;
 using PagerAdapter = iChat.Adapters.PagerAdapter;
 using iChat.Fragments;
 using iChat._UI.Main.Search;
+using iChat.App.UI.Settings;
 
 namespace iChat.Activities
 {
@@ -71,6 +72,7 @@ namespace iChat.Activities
         void UpdateFab()
         {
             fab.SetImageResource(CurrentFragment.IconRes);
+            fab.BackgroundTintList = Android.Content.Res.ColorStateList.ValueOf(Resources.GetColor(CurrentFragment.Color));
         }
 
         public override bool OnCreateOptionsMenu(IMenu menu)
@@ -87,6 +89,11 @@ namespace iChat.Activities
                 intent.PutExtra("SearchAction", CurrentFragment.SearchAction);
                 intent.PutExtra("ExpandSearch", true);
                 StartActivity(intent);
+                return true;
+            }
+            if (item.ItemId == Resource.Id.action_settings)
+            {
+                StartActivity(new Intent(this, typeof(SettingsActivity)));
                 return true;
             }
             return base.OnOptionsItemSelected(item);

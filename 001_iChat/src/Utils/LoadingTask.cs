@@ -38,6 +38,7 @@ namespace iChat.Utils
 		public static LoadingTask StartTask(Func<Action<float>, Action<long, long>, Action<string>, CancellationToken, Task> work, long id, bool isUploading = false)
 		{
 			var task = tasks[id] = new LoadingTask(id, isUploading);
+			ShowService();
 			Task.Run(async () =>
 			{
 				try
@@ -54,6 +55,16 @@ namespace iChat.Utils
 
 		public void Cancel() => cancel.Cancel();
 
+		// LoadingService shows the data transfer notification while any transfer runs.
+		static void ShowService()
+		{
+			var intent = new Android.Content.Intent(ChatApplication.CurrentApp, typeof(iChat._UI.LoadingService));
+			if (tasks.IsEmpty)
+				ChatApplication.CurrentApp.StopService(intent);
+			else
+				ChatApplication.CurrentApp.StartService(intent);
+		}
+
 		void Progress(float value)
 		{
 			ProgressValue = value;
@@ -63,12 +74,14 @@ namespace iChat.Utils
 		void Done(long id, long size)
 		{
 			tasks.TryRemove(Id, out _);
+			ShowService();
 			UIThreadDispatcher.Dispatch(() => OnDone?.Invoke(id, IsUploading, size));
 		}
 
 		void Error(string message)
 		{
 			tasks.TryRemove(Id, out _);
+			ShowService();
 			UIThreadDispatcher.Dispatch(() => OnError?.Invoke(IsUploading, message));
 		}
 	}

@@ -5,10 +5,12 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
+using Android.Runtime;
 using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using iChat.Activities;
+using iChat.Adapters;
 using iChat.Specifics.Adapters;
 using iChat.ViewHolders;
 using iChat.ViewModels;
@@ -18,33 +20,49 @@ using Phoera.Binding.Object;
 namespace iChat._UI.Main.Search
 {
     /// <summary>
-    /// Finds contacts by name. What a tap does depends on the SearchAction extra
-    /// (SearchActionType): the call modes call the contact, the others open its chat.
+    /// Filters the list that the SearchAction extra (SearchActionType) names: contacts (a tap opens
+    /// the chat, or calls in CallsFromContactList), recent chats or the call history.
     /// </summary>
     [Activity(Label = "Поиск", Theme = "@style/MainTheme.Default", ScreenOrientation = ScreenOrientation.Portrait)]
-    public class SearchActivity : AppLockableActivity
+    public class SearchActivity : AppLockableActivity, IPermissionRequestOwner
     {
         string action;
-        EditText etSearch;
-        SearchAdapter adapter;
+        string filter;
+        Action<string> performFilter;
+        Action release;
+        PermissionRequestOwner permissionOwner;
 
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.activity_search);
+            permissionOwner = new PermissionRequestOwner(this);
             action = Intent.GetStringExtra("SearchAction") ?? SearchActionType.ContactsDefault;
-            etSearch = FindViewById<EditText>(Resource.Id.etSearch);
+            var etSearch = FindViewById<EditText>(Resource.Id.etSearch);
             var rvResults = FindViewById<RecyclerView>(Resource.Id.rvResults);
             var btDialNumber = FindViewById(Resource.Id.btDialNumber);
 
-            adapter = new SearchAdapter(ContactClick);
             rvResults.SetLayoutManager(new LinearLayoutManager(this));
-            rvResults.SetAdapter(adapter);
-            etSearch.TextChanged += (s, e) => adapter.Filter(etSearch.Text);
+            switch (action)
+            {
+                case SearchActionType.ChatsDefault:
+                    var chats = new RecentRecyclerAdapter(null, ContactClick);
+                    Use(rvResults, chats, chats.PerformFilter);
+                    break;
+                case SearchActionType.CallsDefault:
+                    var calls = new CallSearchAdapter();
+                    Use(rvResults, calls, calls.PerformFilter);
+                    break;
+                default:
+                    var contacts = new ContactTreeRecyclerAdapter(ContactClick);
+                    Use(rvResults, contacts, contacts.PerformFilter);
+                    break;
+            }
+            etSearch.TextChanged += (s, e) => Filter(etSearch.Text);
             if (Intent.GetBooleanExtra("ExpandSearch", false))
                 etSearch.RequestFocus();
 
-            btDialNumber.Visibility = IsCallMode && ChatApplication.CanMakeExtCalls ? ViewStates.Visible : ViewStates.Gone;
+            btDialNumber.Visibility = action == SearchActionType.CallsFromContactList && ChatApplication.CanMakeExtCalls ? ViewStates.Visible : ViewStates.Gone;
             btDialNumber.Click += (s, e) =>
             {
                 StartActivity(new Intent(this, typeof(InputNumberActivity)));
@@ -52,12 +70,35 @@ namespace iChat._UI.Main.Search
             };
         }
 
-        bool IsCallMode => action == SearchActionType.CallsDefault || action == SearchActionType.CallsFromContactList;
+        void Use<T>(RecyclerView view, AutoBindableAdapter<T> adapter, Action<string> filter) where T : class
+        {
+            view.SetAdapter(adapter);
+            performFilter = filter;
+            release = adapter.OnPause;
+        }
+
+        /// <summary>
+        /// The adapters narrow or widen their last result, so a text that neither extends nor
+        /// shortens the last one starts again from the whole list.
+        /// </summary>
+        void Filter(string text)
+        {
+            text = string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+            if (text != null && filter != null && !text.StartsWith(filter, StringComparison.CurrentCultureIgnoreCase)
+                && !filter.StartsWith(text, StringComparison.CurrentCultureIgnoreCase))
+                performFilter(null);
+            performFilter(text);
+            filter = text;
+        }
 
         void ContactClick(BindableObject model)
         {
             var contact = (Contact)model;
-            if (IsCallMode)
+            if (action == SearchActionType.Forward)
+            {
+                SetResult(Result.Ok, new Intent().SetType(contact.Id.ToString()));
+            }
+            else if (action == SearchActionType.CallsFromContactList)
             {
                 CallActivity.StartCall(this, contact.Id);
             }
@@ -66,31 +107,51 @@ namespace iChat._UI.Main.Search
                 var intent = new Intent(this, typeof(ChatActivity));
                 intent.SetType(contact.Id.ToString());
                 StartActivity(intent);
+                contact.UnreadAmount = 0;
             }
             Finish();
         }
 
-        class SearchAdapter : AutoBindableAdapter<Contact>
+        protected override void OnDestroy()
         {
-            List<Contact> items;
+            release?.Invoke();
+            base.OnDestroy();
+        }
 
-            public SearchAdapter(Action<BindableObject> onClick) : base(null, VHF.ById<Contact>((v, a) => new ContactViewHolder(v, onClick), Resource.Layout.contact_big))
+        public void RequestPermission(int requestCode, OnRequestPermissionsResult callback, params string[] permissions)
+        {
+            permissionOwner.RequestPermission(requestCode, callback, permissions);
+        }
+
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
+        {
+            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            permissionOwner.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+        }
+
+        /// <summary>
+        /// Call history rows whose contact name or number holds the text; with no adapter behind
+        /// them the rows only call.
+        /// </summary>
+        class CallSearchAdapter : AutoBindableAdapter<ViewModels.Call>
+        {
+            List<ViewModels.Call> items;
+
+            public CallSearchAdapter() : base(null, VHF.ById<ViewModels.Call>((v, a) => new CallViewHolder(v, null), Resource.Layout.fragment_call_list_cell))
             {
-                Filter("");
+                PerformFilter(null);
             }
 
-            public void Filter(string text)
+            public void PerformFilter(string text)
             {
-                items = ChatApplication.Contacts.Values
-                    .Where(c => c.Name.IndexOf(text ?? "", StringComparison.OrdinalIgnoreCase) >= 0)
-                    .OrderBy(c => c.Name)
-                    .ToList();
+                items = ChatApplication.Calls.Where(c => text == null
+                    || (c.Internal ? ChatApplication.GetContactName(c.Id) : c.Number)?.IndexOf(text, StringComparison.CurrentCultureIgnoreCase) >= 0).ToList();
                 NotifyDataSetChanged();
             }
 
             public override int ItemCount => items.Count;
 
-            protected override Contact GetItem(int position) => items[position];
+            protected override ViewModels.Call GetItem(int position) => items[position];
 
             public override void OnPause()
             {

@@ -1,0 +1,127 @@
+namespace iChat.Tests
+{
+    [Collection("app")]
+    public class CallTests
+    {
+        static AppHost SignedIn(bool externalCalls)
+        {
+            var host = new AppHost();
+            host.Server.ExternalCalls = externalCalls;
+            host.SignUp("anna@example.com", "Анна");
+            host.Device.Tap("\"ЗВОНКИ\"");
+            host.Expect("[ic_add_call]");
+            return host;
+        }
+
+        // The launcher's sip command on the stand-in Linphone core of the app's own load context.
+        static string Sip(AppHost host, string command) =>
+            (string)((object)host.Device).GetType().Assembly.GetType("Org.Linphone.Core.Core").GetMethod("Command").Invoke(null, new object[] { command });
+
+        static void Dial(AppHost host, string number)
+        {
+            host.Device.Tap("#fab");
+            host.Device.Tap("#btDialNumber");
+            host.Expect("== InputNumberActivity");
+            host.Device.Type("#tvInputNumber", number);
+            host.Device.Tap("#cv_call");
+            host.Expect("\"Соединение...\"");
+        }
+
+        [Fact]
+        public void DialedNumberIsAnsweredAndLoggedAsOutgoing()
+        {
+            using (var host = SignedIn(true))
+            {
+                Dial(host, "+7 900 123");
+                Assert.Contains("sip:+7900123@localhost OutgoingRinging", Sip(host, ""));
+                Sip(host, "answer");
+                host.Expect("#tvTime \"00:0");
+                host.Device.Tap("#btMic");
+                host.Device.Tap("#btDynamic");
+                host.Device.Tap("#btNumpad");
+                host.Device.Tap("\"5\"");
+                host.Device.Tap("\"#\"");
+                host.Expect("[mic_muted]");
+                host.Expect("[ic_action_volume_up]");
+                Assert.Contains("mic muted, speaker on, dtmf \"5#\"", Sip(host, ""));
+                host.Device.Tap("#btEndCall2");
+                host.Expect("== InputNumberActivity");
+                host.Device.Back();
+                host.Expect("\"Исходящий | ");
+                host.Expect("\"+7 900 123\"");
+            }
+        }
+
+        [Fact]
+        public void BusyEndsTheCallAndTheHistoryCallsAgainAfterConfirming()
+        {
+            using (var host = SignedIn(true))
+            {
+                Dial(host, "555");
+                Sip(host, "busy");
+                host.Expect("\"Занято\"");
+                host.Expect("== InputNumberActivity", 6000);
+                host.Device.Back();
+                host.Device.Tap("\"555\"");
+                host.Expect("[dialog] Начать аудиовызов");
+                host.Device.DialogButton("Вызов");
+                host.Expect("== CallActivity");
+                Sip(host, "hangup");
+                host.Expect("\"Вызов завершен\"");
+                host.Expect("== MainActivity", 6000);
+            }
+        }
+
+        [Fact]
+        public void IncomingCallIsAcceptedAndLoggedAsIncoming()
+        {
+            using (var host = SignedIn(false))
+            {
+                host.Server.Call("+79001112233", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Expect("\"+79001112233\"");
+                host.Device.Tap("#btAccept");
+                host.Expect("\"Соединение...\"");
+                Sip(host, "incoming +79001112233");
+                host.Expect("#tvTime \"00:0");
+                host.Device.Tap("#btEndCall");
+                host.Expect("\"Входящий | ");
+            }
+        }
+
+        [Fact]
+        public void CancelFromTheServerClosesTheRingingAndTheAcceptedCall()
+        {
+            using (var host = SignedIn(false))
+            {
+                var channel = host.Server.Call("+79001112233", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Server.Cancel(channel);
+                host.Expect("== MainActivity");
+                channel = host.Server.Call("+79004445566", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Device.Tap("#btAccept");
+                host.Expect("== CallActivity");
+                host.Server.Cancel(channel);
+                host.Expect("== MainActivity");
+            }
+        }
+
+        [Fact]
+        public void DeclinedNumberIsMissedAndNotCalledBackWithoutExternalCalls()
+        {
+            using (var host = SignedIn(false))
+            {
+                host.Server.Call("+79007778899", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Device.Tap("#btDecline");
+                host.Expect("\"Пропущенный | ");
+                host.Device.Tap("\"+79007778899\"");
+                host.Expect("[toast] Вы не можете совершать внешние звонки");
+                host.Device.Tap("#fab");
+                host.Expect("== SearchActivity");
+                Assert.DoesNotContain("#btDialNumber", (string)host.Device.Screen());
+            }
+        }
+    }
+}
