@@ -450,8 +450,8 @@ namespace Android.Support.V7.Widget
         }
     }
 
-    // Lays out the Rows positions a screen shows, from First: SetAdapter and each Notify* bind them again,
-    // keeping a row's holder when its view type stays and recycling the rest. A list stacked from the end
+    // Lays out the Rows positions a screen shows, from First: SetAdapter and each Notify* (laid out on a
+    // later turn of the main thread) recycle the shown holders and bind them again from the pool. A list stacked from the end
     // keeps its distance from the end, so rows added above the shown ones leave them in place.
     public class RecyclerView : ViewGroup
     {
@@ -634,19 +634,14 @@ namespace Android.Support.V7.Widget
                     var types = new int[count];
                     for (int i = 0; i < count; i++)
                         types[i] = adapter.GetItemViewType(First + i);
-                    var next = new ViewHolder[count];
-                    for (int i = 0; i < holders.Count; i++)
-                    {
-                        if (i < count && holders[i].ItemViewType == types[i])
-                            next[i] = holders[i];
-                        else
-                            Recycle(holders[i]);
-                    }
+                    // Each shown holder goes back to the pool before it is bound again, as Android may do with any row.
+                    foreach (var shown in holders)
+                        Recycle(shown);
                     holders.Clear();
                     RemoveAllViews();
                     for (int i = 0; i < count && !again; i++)
                     {
-                        var holder = next[i] ?? pool.Find(h => h.ItemViewType == types[i]);
+                        var holder = pool.Find(h => h.ItemViewType == types[i]);
                         if (holder == null)
                         {
                             holder = adapter.OnCreateViewHolder(this, types[i]);
@@ -657,11 +652,6 @@ namespace Android.Support.V7.Widget
                         holders.Add(holder);
                         AddView(holder.ItemView);
                         adapter.OnBindViewHolder(holder, First + i);
-                    }
-                    for (int i = holders.Count; i < count; i++)
-                    {
-                        if (next[i] != null)
-                            Recycle(next[i]);
                     }
                 }
                 while (again && ++passes < 20);

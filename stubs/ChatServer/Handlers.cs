@@ -78,6 +78,7 @@ public partial class Server
                 conn.Live = true;
                 conn.Send(new Message { UserInfo = Info(me) });
                 conn.Send(new Message { SipData = new SipData { Login = "s" + me.Id, Password = me.SipPassword, Server = "localhost", Port = 5060 } });
+                Print($"{me.Email} в сети");
                 if (string.IsNullOrEmpty(me.Devices.First(d => d.Thumbprint == conn.Thumbprint).PushToken))
                     conn.Send(new Message { RequestPushData = new RequestPushData() });
                 break;

@@ -51,7 +51,7 @@ namespace iChat.Tests
 
         sealed class AppContext : AssemblyLoadContext
         {
-            static readonly string[] Own = { "iChat", "Android", "Phoera.Binding" };
+            static readonly string[] Own = { "iChat", "Android", "Phoera.Binding", "SQLite-net" };
 
             protected override Assembly Load(AssemblyName name)
             {

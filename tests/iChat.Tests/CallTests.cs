@@ -7,7 +7,10 @@ namespace iChat.Tests
         {
             var host = new AppHost();
             host.Server.ExternalCalls = externalCalls;
+            using var online = new ManualResetEventSlim();
+            host.Server.Printed += line => { if (line == "anna@example.com в сети") online.Set(); };
             host.SignUp("anna@example.com", "Анна");
+            Assert.True(online.Wait(15000), "the app did not connect");
             host.Device.Tap("\"ЗВОНКИ\"");
             host.Expect("[ic_add_call]");
             return host;
@@ -62,6 +65,7 @@ namespace iChat.Tests
                 host.Expect("\"Занято\"");
                 host.Expect("== InputNumberActivity", 6000);
                 host.Device.Back();
+                host.Expect("\"555\"");
                 host.Device.Tap("\"555\"");
                 host.Expect("[dialog] Начать аудиовызов");
                 host.Device.DialogButton("Вызов");

@@ -56,6 +56,8 @@ namespace iChat.Tests
                 host.Device.Back();
             host.Expect("== (нет окна)");
             Thread.Sleep(500);
+            lock (users.Pushes)
+                users.Pushes.Clear();
         }
 
         // The body of the push the server printed for Анна's device token.
@@ -109,6 +111,21 @@ namespace iChat.Tests
             host.Device.TapNotification("2");
             host.Expect("== MainActivity");
             host.Expect("#tv_call_list_status \"Пропущенный");
+        }
+
+        [Fact]
+        public void ConnectivityChangeConnectsAgainSoMessagesArriveLive()
+        {
+            Away();
+            host.Device.SendBroadcast((dynamic)Activator.CreateInstance(((object)host.Device).GetType().Assembly.GetType("Android.Content.Intent"), "android.net.conn.CONNECTIVITY_CHANGE"));
+            Thread.Sleep(1000);
+            users.B.Send("type #etMessage Снова в сети");
+            users.B.Send("tap #btSend");
+            host.Expect("[notification 1] myChat: Новое сообщение");
+            lock (users.Pushes)
+                Assert.DoesNotContain(users.Pushes, l => l.StartsWith("push 1 "));
+            host.Device.TapNotification("1");
+            host.Expect("Снова в сети");
         }
 
         [Fact]
