@@ -2234,8 +2234,9 @@ namespace iChat
 								// check on the next connect.
 								ChatClient.DoRequests(new Message[] { new Message() { ChatMessage = msg } }).Wait();
 							}
-							catch
+							catch (Exception dbg)
 							{
+								System.IO.File.AppendAllText("/tmp/hG/err.log", dbg + "\n");
 								try
 								{
 									Thread.Sleep(1000);

@@ -324,10 +324,8 @@ namespace Javax.Net.Ssl
         {
             host = address.HostName;
             tcp = new TcpClient();
-            using (var cancel = new CancellationTokenSource(timeout))
-            {
-                tcp.ConnectAsync(host, address.Port, cancel.Token).AsTask().GetAwaiter().GetResult();
-            }
+            // A blocking connect: waiting on an async one from many threads at once starves the thread pool.
+            tcp.Connect(host, address.Port);
             tcp.ReceiveTimeout = SoTimeout;
         }
 

@@ -171,6 +171,13 @@ public partial class Server
 
     bool IsOnline(User user) => connections.Any(c => c.User == user);
 
+    // Whether a user named as on the console has a connection open, for tests.
+    public bool IsOnline(string key)
+    {
+        lock (state)
+            return IsOnline(state.Find(key));
+    }
+
     // Sends to every live connection (one that said Hello) of the user; false when none is open.
     bool SendTo(User user, Message msg)
     {

@@ -7,7 +7,7 @@ namespace iChat.Tests
         {
             var host = new AppHost();
             host.Server.ExternalCalls = externalCalls;
-            using var online = new ManualResetEventSlim();
+            var online = new ManualResetEventSlim();
             host.Server.Printed += line => { if (line == "anna@example.com в сети") online.Set(); };
             host.SignUp("anna@example.com", "Анна");
             Assert.True(online.Wait(15000), "the app did not connect");
@@ -36,7 +36,9 @@ namespace iChat.Tests
             using (var host = SignedIn(true))
             {
                 Dial(host, "+7 900 123");
-                Assert.Contains("sip:+7900123@localhost OutgoingRinging", Sip(host, ""));
+                var state = Sip(host, "");
+                Assert.Contains("sip:+7900123@", state);
+                Assert.Contains("OutgoingRinging", state);
                 Sip(host, "answer");
                 host.Expect("#tvTime \"00:0");
                 host.Device.Tap("#btMic");

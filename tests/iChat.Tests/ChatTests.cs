@@ -21,7 +21,6 @@ namespace iChat.Tests
             Host.Device.Tap("#btAccept");
             Assert.True(SpinWait.SpinUntil(() => !((string)Host.Device.Screen()).Contains("#btAccept"), 15000));
             Host.Device.Back();
-            B.Send("tap \"ЧАТЫ\"");
         }
 
         public void Dispose()
@@ -41,6 +40,8 @@ namespace iChat.Tests
         {
             host = pair.Host;
             b = pair.B;
+            for (int i = 0; i < 5 && !((string)host.Device.Screen()).Contains("== MainActivity"); i++)
+                host.Device.Back();
         }
 
         public static string Id(AppHost host) => Regex.Match((string)host.Device.Screen(), @"iChat ID: (\d+)").Groups[1].Value;
@@ -59,6 +60,12 @@ namespace iChat.Tests
             host.Device.Tap("\"КОНТАКТЫ\"");
             host.Device.Tap("\"Борис\"");
             host.Expect("== ChatActivity");
+        }
+
+        void BOpensChat()
+        {
+            b.Send("tap \"КОНТАКТЫ\"");
+            b.Send("tap \"Анна\"");
         }
 
         void Send(string text)
@@ -82,7 +89,7 @@ namespace iChat.Tests
             OpenChat();
             Send("Привет, Борис");
             ExpectRow("Привет, Борис", "chat_delivered");
-            b.Send("tap \"Анна\"");
+            BOpensChat();
             b.Expect("Привет, Борис");
             ExpectRow("Привет, Борис", "chat_received");
             b.Send("type #etMessage Привет, Анна");
@@ -131,7 +138,7 @@ namespace iChat.Tests
             host.Device.Tap("#btAttach");
             host.Device.Pick(photo);
             ExpectRow("[bitmap 4x3]", "chat_delivered");
-            b.Send("tap \"Анна\"");
+            BOpensChat();
             b.Expect("#ivPhoto");
             b.Send("tap #ivPhoto");
             var loaded = Path.Combine(host.Root, "b", "sdcard", "Download", "iChat", "photo.png");
@@ -151,7 +158,7 @@ namespace iChat.Tests
             ExpectRow("пока сервер лежит", "chat_sending");
             host.Server.Start(host.Server.Port, Path.Combine(host.Root, "server"));
             ExpectRow("пока сервер лежит", "chat_sended");
-            b.Send("tap \"Анна\"");
+            BOpensChat();
             b.Expect("пока сервер лежит");
             ExpectRow("пока сервер лежит", "chat_received");
             b.Send("back");

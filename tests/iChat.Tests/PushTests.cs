@@ -55,9 +55,19 @@ namespace iChat.Tests
             for (int i = 0; i < 5 && !((string)host.Device.Screen()).Contains("(нет окна)"); i++)
                 host.Device.Back();
             host.Expect("== (нет окна)");
-            Thread.Sleep(500);
+            Online(false);
             lock (users.Pushes)
                 users.Pushes.Clear();
+        }
+
+        void Online(bool online)
+        {
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (host.Server.IsOnline("anna@example.com") != online)
+            {
+                Assert.True(DateTime.UtcNow < until, online ? "no connection" : "the connection stays");
+                Thread.Sleep(100);
+            }
         }
 
         // The body of the push the server printed for Анна's device token.
@@ -118,7 +128,7 @@ namespace iChat.Tests
         {
             Away();
             host.Device.SendBroadcast((dynamic)Activator.CreateInstance(((object)host.Device).GetType().Assembly.GetType("Android.Content.Intent"), "android.net.conn.CONNECTIVITY_CHANGE"));
-            Thread.Sleep(1000);
+            Online(true);
             users.B.Send("type #etMessage Снова в сети");
             users.B.Send("tap #btSend");
             host.Expect("[notification 1] myChat: Новое сообщение");
