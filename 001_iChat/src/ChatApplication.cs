@@ -1526,17 +1526,19 @@ namespace iChat
 			}
 		}
 
+		static ChatClient requested;
 		public static void DoInitialRequests(bool force = false)
 		{
 			lock (initLocker)
 			{
-				// Without force, requests are skipped when a connection already exists, since one
-				// was sent when that connection was opened.
-				if (!force && HaveConnection)
+				// Without force, requests are skipped when they were already sent on the current
+				// connection; one opened by another caller of Connection has had none yet.
+				if (!force && HaveConnection && requested == connection)
 					return;
 				var client = Connection;
 				if (client != null)
 				{
+					requested = client;
 					client.QueueMessage(MessageBuilder.ContactRequest(LastContactListTime));
 					// DoOnlineCheck is throttled by OnlineCheckPeriod, so dispatching it on every
 					// call sends at most one request per 3 minutes.
@@ -2234,9 +2236,8 @@ namespace iChat
 								// check on the next connect.
 								ChatClient.DoRequests(new Message[] { new Message() { ChatMessage = msg } }).Wait();
 							}
-							catch (Exception dbg)
+							catch
 							{
-								System.IO.File.AppendAllText("/tmp/hG/err.log", dbg + "\n");
 								try
 								{
 									Thread.Sleep(1000);
