@@ -264,11 +264,7 @@ namespace Android
                 stack.Add(activity);
                 Remove(activity);
                 if (stack.Count == 0)
-                {
-                    // Nothing of the app is visible any more: it is in the background.
-                    ActivityManager.CurrentImportance = Importance.Background;
-                    Application.OnTrimMemory(TrimMemory.UiHidden);
-                }
+                    Background();
             });
         }
 
@@ -559,6 +555,15 @@ namespace Android
         /// <summary>
         /// The home button: the app's top activity is paused and stopped; Open brings it back, as the app's icon does.
         /// </summary>
+        /// <summary>
+        /// Nothing of the app is visible any more: it is in the background.
+        /// </summary>
+        void Background()
+        {
+            ActivityManager.CurrentImportance = Importance.Background;
+            Application.OnTrimMemory(TrimMemory.UiHidden);
+        }
+
         public void Home()
         {
             Run(() =>
@@ -567,6 +572,7 @@ namespace Android
                     Top.Perform("Pause");
                 if (Top?.Stage == "Pause")
                     Top.Perform("Stop");
+                Background();
             });
         }
 
@@ -574,6 +580,7 @@ namespace Android
         {
             Run(() =>
             {
+                ActivityManager.CurrentImportance = Importance.Foreground;
                 if (Top != null)
                     Show(Top);
             });

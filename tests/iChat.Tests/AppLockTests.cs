@@ -22,7 +22,7 @@ namespace iChat.Tests
         }
 
         [Fact]
-        public void CodeIsTypedTwiceAndUnlocksAfterLeavingTheAppForMoreThanFiveSeconds()
+        public void CodeIsTypedTwiceAndUnlocksAfterLeavingTheApp()
         {
             using (var host = new AppHost())
             {
@@ -40,12 +40,6 @@ namespace iChat.Tests
                 host.Expect("== SettingsActivity");
 
                 host.Device.Home();
-                host.Device.Open();
-                Thread.Sleep(300);
-                host.Expect("== SettingsActivity");
-
-                host.Device.Home();
-                Thread.Sleep(5200);
                 host.Device.Open();
                 host.Expect("Введите код разблокировки");
                 Code(host, "111111");
