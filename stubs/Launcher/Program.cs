@@ -48,7 +48,7 @@ while ((line = Console.ReadLine()) != null)
             case "scroll": device.Scroll(parts[1], int.Parse(parts[2])); break;
             case "sip": Console.WriteLine(Org.Linphone.Core.Core.Command(rest)); break;
             case "quit": device.Quit(); return;
-            default: Console.WriteLine("commands: screen, tap, longtap, type, back, home, open, menu, dialog, swipe, wait, quit"); continue;
+            default: Console.WriteLine("commands: screen, tap, longtap, type, back, home, open, menu, dialog, swipe, scroll, pick, push, job, sip, wait, quit"); continue;
         }
         Thread.Sleep(300);
         Console.Write(device.Screen());
