@@ -44,9 +44,9 @@ namespace iChat.Tests
                 host.Device.Back();
         }
 
-        public static string Id(AppHost host) => Regex.Match((string)host.Device.Screen(), @"iChat ID: (\d+)").Groups[1].Value;
+        internal static string Id(AppHost host) => Regex.Match((string)host.Device.Screen(), @"iChat ID: (\d+)").Groups[1].Value;
 
-        public static void Add(LauncherProcess user, string id)
+        internal static void Add(LauncherProcess user, string id)
         {
             foreach (var command in new[] { "tap \"КОНТАКТЫ\"", "tap #fab", "type #etIChatId " + id, "tap #btFind" })
                 user.Send(command);
@@ -96,6 +96,7 @@ namespace iChat.Tests
             b.Send("tap #btSend");
             host.Expect("Привет, Анна");
             b.Send("back");
+            b.Expect("== MainActivity");
             host.Device.Back();
         }
 
@@ -146,6 +147,7 @@ namespace iChat.Tests
             b.Send("tap #ivPhoto");
             b.Expect("[intent] android.intent.action.VIEW image/png");
             b.Send("back");
+            b.Expect("== MainActivity");
             host.Device.Back();
         }
 
@@ -156,12 +158,14 @@ namespace iChat.Tests
             host.Server.Stop();
             Send("пока сервер лежит");
             ExpectRow("пока сервер лежит", "chat_sending");
+            Thread.Sleep(2500);
             host.Server.Start(host.Server.Port, Path.Combine(host.Root, "server"));
             ExpectRow("пока сервер лежит", "chat_sended");
             BOpensChat();
             b.Expect("пока сервер лежит");
             ExpectRow("пока сервер лежит", "chat_received");
             b.Send("back");
+            b.Expect("== MainActivity");
             host.Device.Back();
         }
 
