@@ -275,9 +275,9 @@ namespace iChat
             return (await Request(new Message { RegisterUser = request }).ConfigureAwait(false)).AuthRegResponse;
         }
 
-        public static async Task<AuthRegResponse> ConfirmEmailAsync(string email, string code, string authToken = "")
+        public static async Task<AuthRegResponse> ConfirmEmailAsync(string email, string code)
         {
-            var request = new ConfirmEmail { Email = email, Code = code, AuthToken = authToken, Device = Device, ClientType = Type };
+            var request = new ConfirmEmail { Email = email, Code = code, Device = Device, ClientType = Type };
             return (await Request(new Message { ConfirmEmail = request }).ConfigureAwait(false)).AuthRegResponse;
         }
 

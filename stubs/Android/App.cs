@@ -22,11 +22,6 @@ namespace Android.App
             void OnActivityStopped(Activity activity);
         }
 
-        public Application()
-        {
-            Context = this;
-        }
-
         public Application(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
             Context = this;
@@ -61,19 +56,11 @@ namespace Android.App
 
     public enum TrimMemory
     {
-        Complete = 80,
-        Moderate = 60,
-        Background = 40,
-        UiHidden = 20,
-        RunningCritical = 15,
-        RunningLow = 10,
-        RunningModerate = 5
+        UiHidden = 20
     }
 
     public enum Result
     {
-        Canceled = 0,
-        FirstUser = 1,
         Ok = -1
     }
 
@@ -92,7 +79,6 @@ namespace Android.App
         public MenuInflater MenuInflater => menuInflater ?? (menuInflater = new MenuInflater(this));
         public LayoutInflater LayoutInflater => LayoutInflater.From(this);
         public Application Application => Application.Context as Application;
-        public string Title { get; set; }
         public bool IsFinishing { get; private set; }
         public Result ResultCode { get; private set; }
         public Intent ResultData { get; private set; }
@@ -163,11 +149,6 @@ namespace Android.App
         public virtual void SetContentView(int layoutResId)
         {
             contentView = LayoutInflater.From(this).Inflate(layoutResId, null);
-        }
-
-        public virtual void SetContentView(View view)
-        {
-            contentView = view;
         }
 
         public T FindViewById<T>(int id) where T : View
@@ -254,11 +235,6 @@ namespace Android.App
             OnActivityResult(requestCode, resultCode, data);
         }
 
-        public void SetResult([GeneratedEnum] Result resultCode)
-        {
-            ResultCode = resultCode;
-        }
-
         public void SetResult([GeneratedEnum] Result resultCode, Intent data)
         {
             ResultCode = resultCode;
@@ -295,9 +271,7 @@ namespace Android.App
 
     public enum StartCommandResult
     {
-        NotSticky = 2,
-        Sticky = 1,
-        RedeliverIntent = 3
+        NotSticky = 2
     }
 
     [Flags]
@@ -335,28 +309,11 @@ namespace Android.App
         {
             ForegroundNotification = null;
         }
-
-        public void StopSelf()
-        {
-            Device.Current.StopService(GetType());
-        }
-    }
-
-    public abstract class IntentService : Service
-    {
-        protected abstract void OnHandleIntent(Intent intent);
-
-        public override IBinder OnBind(Intent intent)
-        {
-            return null;
-        }
     }
 
     public class Notification : Java.Lang.Object
     {
         public const string CategoryProgress = "progress";
-        public const string CategoryCall = "call";
-        public const string CategoryMessage = "msg";
 
         public Notification(string channelId, string title, string text, int smallIcon, PendingIntent contentIntent, bool autoCancel, bool ongoing)
         {
@@ -382,28 +339,20 @@ namespace Android.App
     public enum NotificationDefaults
     {
         Sound = 1,
-        Vibrate = 2,
-        Lights = 4,
-        All = -1
+        Vibrate = 2
     }
 
     public enum NotificationImportance
     {
-        None = 0,
         Min = 1,
         Low = 2,
-        Default = 3,
         High = 4,
         Max = 5
     }
 
     public enum NotificationPriority
     {
-        Min = -2,
-        Low = -1,
-        Default = 0,
-        High = 1,
-        Max = 2
+        Min = -2
     }
 
     public class NotificationChannel : Java.Lang.Object
@@ -449,20 +398,11 @@ namespace Android.App
             lock (Posted)
                 Posted.Remove(id);
         }
-
-        public void CancelAll()
-        {
-            lock (Posted)
-                Posted.Clear();
-        }
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
-        OneShot = 0x40000000,
-        NoCreate = 0x20000000,
-        CancelCurrent = 0x10000000,
         UpdateCurrent = 0x8000000
     }
 
@@ -513,10 +453,7 @@ namespace Android.App
     public enum Importance
     {
         Foreground = 100,
-        Visible = 200,
-        Service = 300,
-        Background = 400,
-        Gone = 1000
+        Background = 400
     }
 
     public class ActivityManager : Java.Lang.Object
@@ -609,10 +546,6 @@ namespace Android.App
                 Context = context;
             }
 
-            public Builder(Context context, int themeResId) : this(context)
-            {
-            }
-
             public Context Context { get; }
             public string Title { get; private set; }
             public string Message { get; private set; }
@@ -634,12 +567,6 @@ namespace Android.App
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
                 Buttons[(int)DialogButtonType.Negative] = (text, handler);
-                return this;
-            }
-
-            public Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler)
-            {
-                Buttons[(int)DialogButtonType.Neutral] = (text, handler);
                 return this;
             }
 
@@ -671,12 +598,9 @@ namespace Android.App
         public bool MainLauncher { get; set; }
         public LaunchMode LaunchMode { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
-        public ConfigChanges ConfigurationChanges { get; set; }
         public SoftInput WindowSoftInputMode { get; set; }
         public string TaskAffinity { get; set; }
         public Type ParentActivity { get; set; }
-        public bool NoHistory { get; set; }
-        public bool Exported { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -684,14 +608,6 @@ namespace Android.App
     {
         public string Label { get; set; }
         public string Permission { get; set; }
-        public bool Exported { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BroadcastReceiverAttribute : Attribute
-    {
-        public bool Enabled { get; set; }
-        public bool Exported { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -703,7 +619,6 @@ namespace Android.App
         }
 
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
     }
 }
 
@@ -711,9 +626,7 @@ namespace Android.App.Job
 {
     public enum NetworkType
     {
-        None = 0,
-        Any = 1,
-        Unmetered = 2
+        Any = 1
     }
 
     public class JobParameters : Java.Lang.Object

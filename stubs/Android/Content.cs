@@ -15,10 +15,7 @@ namespace Android.Content
         public const string PowerService = "power";
         public const string KeyguardService = "keyguard";
         public const string JobSchedulerService = "jobscheduler";
-        public const string ActivityService = "activity";
         public const string ConnectivityService = "connectivity";
-        public const string TelephonyService = "phone";
-        public const string InputMethodService = "input_method";
         public const string ClipboardService = "clipboard";
         public const string LayoutInflaterService = "layout_inflater";
 
@@ -35,7 +32,6 @@ namespace Android.Content
         public virtual Resources Resources => Resources.System;
         public virtual string PackageName => PackageManager.Manifest.PackageName;
         public virtual PackageManager PackageManager { get; } = new PackageManager();
-        public virtual Context ApplicationContext => Android.App.Application.Context;
         public virtual Looper MainLooper => Looper.MainLooper;
         public ContentResolver ContentResolver { get; } = new ContentResolver();
 
@@ -85,11 +81,6 @@ namespace Android.Content
             return Device.Current.StopService(service.Component);
         }
 
-        public virtual void SendBroadcast(Intent intent)
-        {
-            Device.Current.SendBroadcast(intent);
-        }
-
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
         {
             Device.Current.RegisterReceiver(receiver, filter);
@@ -99,11 +90,6 @@ namespace Android.Content
         public virtual void UnregisterReceiver(BroadcastReceiver receiver)
         {
             Device.Current.UnregisterReceiver(receiver);
-        }
-
-        public virtual Permission CheckSelfPermission(string permission)
-        {
-            return Permission.Granted;
         }
     }
 
@@ -138,7 +124,6 @@ namespace Android.Content
         }
 
         public Type Type { get; }
-        public string ClassName => Type.FullName;
     }
 
     public class Intent : Java.Lang.Object
@@ -185,14 +170,10 @@ namespace Android.Content
         public Intent PutExtra(string name, int value) { Extras.Put(name, value); return this; }
         public Intent PutExtra(string name, long value) { Extras.Put(name, value); return this; }
         public Intent PutExtra(string name, bool value) { Extras.Put(name, value); return this; }
-        public Intent PutExtra(string name, byte[] value) { Extras.Put(name, value); return this; }
-        public Intent PutExtras(Bundle extras) { Extras.PutAll(extras); return this; }
-        public bool HasExtra(string name) => Extras.ContainsKey(name);
         public string GetStringExtra(string name) => Extras.GetString(name);
         public int GetIntExtra(string name, int defaultValue) => Extras.GetInt(name, defaultValue);
         public long GetLongExtra(string name, long defaultValue) => Extras.GetLong(name, defaultValue);
         public bool GetBooleanExtra(string name, bool defaultValue) => Extras.GetBoolean(name, defaultValue);
-        public byte[] GetByteArrayExtra(string name) => Extras.Get<byte[]>(name, null);
     }
 
     [Flags]
@@ -200,13 +181,11 @@ namespace Android.Content
     {
         GrantReadUriPermission = 0x1,
         GrantWriteUriPermission = 0x2,
-        NoAnimation = 0x10000,
         ReorderToFront = 0x20000,
         ClearTask = 0x8000,
         ClearTop = 0x4000000,
         NewTask = 0x10000000,
-        SingleTop = 0x20000000,
-        NoHistory = 0x40000000
+        SingleTop = 0x20000000
     }
 
     // Opens the files that the device's picker hands out as file:// uris.
@@ -262,19 +241,11 @@ namespace Android.Content
     public enum DialogButtonType
     {
         Negative = -2,
-        Neutral = -3,
         Positive = -1
     }
 
     public interface IDialogInterface : Java.Lang.IJavaObject
     {
-        void Cancel();
-        void Dismiss();
-    }
-
-    public enum FileCreationMode
-    {
-        Private = 0
     }
 
     public interface ISharedPreferences : Java.Lang.IJavaObject
@@ -294,9 +265,7 @@ namespace Android.Content
         ISharedPreferencesEditor PutLong(string key, long value);
         ISharedPreferencesEditor PutBoolean(string key, bool value);
         ISharedPreferencesEditor Remove(string key);
-        ISharedPreferencesEditor Clear();
         bool Commit();
-        void Apply();
     }
 }
 
@@ -304,14 +273,11 @@ namespace Android.Content.PM
 {
     public enum Permission
     {
-        Denied = -1,
         Granted = 0
     }
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1
     }
 
@@ -321,14 +287,6 @@ namespace Android.Content.PM
         SingleTop = 1,
         SingleTask = 2,
         SingleInstance = 3
-    }
-
-    [Flags]
-    public enum ConfigChanges
-    {
-        Orientation = 0x80,
-        KeyboardHidden = 0x20,
-        ScreenSize = 0x400
     }
 
     [Flags]

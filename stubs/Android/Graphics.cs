@@ -14,16 +14,7 @@ namespace Android.Graphics
             this.argb = argb;
         }
 
-        public Color(int r, int g, int b) : this(unchecked((int)0xFF000000) | (r << 16) | (g << 8) | b)
-        {
-        }
-
         public static Color Green => new Color(unchecked((int)0xFF00FF00));
-
-        public byte A => (byte)(argb >> 24);
-        public byte R => (byte)(argb >> 16);
-        public byte G => (byte)(argb >> 8);
-        public byte B => (byte)argb;
 
         public int ToArgb()
         {
@@ -63,9 +54,7 @@ namespace Android.Graphics
     public enum TypefaceStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldItalic = 3
+        Bold = 1
     }
 
     public class Typeface : Java.Lang.Object
@@ -88,7 +77,6 @@ namespace Android.Graphics
         public sealed class CompressFormat
         {
             public static readonly CompressFormat Jpeg = new CompressFormat();
-            public static readonly CompressFormat Png = new CompressFormat();
         }
 
         public Bitmap(int width, int height, byte[] data)

@@ -14,7 +14,6 @@ namespace Java.Lang
 {
     public interface IJavaObject : IDisposable
     {
-        IntPtr Handle { get; }
     }
 
     public class Object : IJavaObject
@@ -38,11 +37,6 @@ namespace Java.Lang
         protected virtual void Dispose(bool disposing)
         {
         }
-
-        public static implicit operator Object(string value)
-        {
-            return value == null ? null : new String(value);
-        }
     }
 
     public interface ICharSequence : IJavaObject
@@ -61,26 +55,6 @@ namespace Java.Lang
         public override string ToString()
         {
             return value;
-        }
-    }
-
-    public interface IRunnable : IJavaObject
-    {
-        void Run();
-    }
-
-    public class Runnable : Object, IRunnable
-    {
-        readonly Action action;
-
-        public Runnable(Action action)
-        {
-            this.action = action;
-        }
-
-        public virtual void Run()
-        {
-            action();
         }
     }
 
@@ -119,8 +93,6 @@ namespace Java.IO
         }
 
         public string AbsolutePath { get; }
-        public string Path => AbsolutePath;
-        public string Name => System.IO.Path.GetFileName(AbsolutePath);
     }
 
     public sealed class FileDescriptor : Java.Lang.Object
@@ -132,7 +104,6 @@ namespace Java.Util
 {
     public sealed class Locale : Java.Lang.Object
     {
-        public static Locale Default { get; } = new Locale();
     }
 }
 
@@ -140,9 +111,6 @@ namespace Java.Util.Concurrent
 {
     public enum TimeUnit
     {
-        Milliseconds,
-        Seconds,
-        Minutes
     }
 }
 

@@ -172,8 +172,6 @@ namespace Java.Security.Cert
         }
 
         public IPublicKey PublicKey => new RsaKey(Cert.GetRSAPublicKey(), false);
-
-        public byte[] GetEncoded() => Cert.RawData;
     }
 
     public class X509Certificate : Certificate

@@ -15,7 +15,6 @@ namespace Android
             public const string RecordAudio = "android.permission.RECORD_AUDIO";
             public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
             public const string ReadExternalStorage = "android.permission.READ_EXTERNAL_STORAGE";
-            public const string Camera = "android.permission.CAMERA";
         }
     }
 }
@@ -82,12 +81,10 @@ namespace Android.Preferences
 
         public ISharedPreferencesEditor Edit() => new Editor(this);
 
-        void Save(Dictionary<string, object> changes, bool clear)
+        void Save(Dictionary<string, object> changes)
         {
             lock (values)
             {
-                if (clear)
-                    values.Clear();
                 foreach (var change in changes)
                 {
                     if (change.Value == null)
@@ -110,7 +107,6 @@ namespace Android.Preferences
         {
             readonly SharedPreferences owner;
             readonly Dictionary<string, object> changes = new Dictionary<string, object>();
-            bool clear;
 
             public Editor(SharedPreferences owner)
             {
@@ -129,19 +125,11 @@ namespace Android.Preferences
             public ISharedPreferencesEditor PutBoolean(string key, bool value) => Put(key, value);
             public ISharedPreferencesEditor Remove(string key) => Put(key, null);
 
-            public ISharedPreferencesEditor Clear()
-            {
-                clear = true;
-                return this;
-            }
-
             public bool Commit()
             {
-                owner.Save(changes, clear);
+                owner.Save(changes);
                 return true;
             }
-
-            public void Apply() => Commit();
         }
     }
 }
@@ -185,9 +173,7 @@ namespace Android.Security.Keystore
     public enum KeyStorePurpose
     {
         Encrypt = 1,
-        Decrypt = 2,
-        Sign = 4,
-        Verify = 8
+        Decrypt = 2
     }
 
     public static class KeyProperties
@@ -221,8 +207,6 @@ namespace Android.Hardware.Fingerprints
 {
     public class FingerprintManager : Java.Lang.Object
     {
-        public bool IsHardwareDetected => false;
-        public bool HasEnrolledFingerprints => false;
     }
 }
 
@@ -231,40 +215,28 @@ namespace Android.Media
     public enum Stream
     {
         VoiceCall = 0,
-        [Obsolete] Voicecall = 0,
-        System = 1,
-        Ring = 2,
-        Music = 3,
-        Alarm = 4,
-        Notification = 5
+        [Obsolete] Voicecall = 0
     }
 
     public enum Mode
     {
         Normal = 0,
-        Ringtone = 1,
-        InCall = 2,
-        InCommunication = 3
+        InCall = 2
     }
 
     public enum RingerMode
     {
         Silent = 0,
-        Vibrate = 1,
         Normal = 2
     }
 
     public enum AudioFocus
     {
-        Gain = 1,
-        GainTransient = 2,
-        Loss = -1,
-        LossTransient = -2
+        GainTransient = 2
     }
 
     public enum AudioFocusRequest
     {
-        Failed = 0,
         Granted = 1
     }
 
@@ -288,8 +260,6 @@ namespace Android.Media
 
     public class MediaPlayer : Java.Lang.Object
     {
-        public event EventHandler Completion;
-
         public bool Looping { get; set; }
         public bool IsPlaying { get; private set; }
 
@@ -321,16 +291,13 @@ namespace Android.Media
 
     public enum RingtoneType
     {
-        Ringtone = 1,
-        Notification = 2,
-        Alarm = 4
+        Notification = 2
     }
 
     public class Ringtone : Java.Lang.Object
     {
         public bool IsPlaying { get; private set; }
         public void Play() => IsPlaying = true;
-        public void Stop() => IsPlaying = false;
     }
 
     public static class RingtoneManager
@@ -391,7 +358,6 @@ namespace Android.Media.Audiofx
 {
     public class AcousticEchoCanceler : Java.Lang.Object
     {
-        public static bool IsAvailable => false;
     }
 }
 

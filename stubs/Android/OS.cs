@@ -13,30 +13,10 @@ namespace Android.OS
         {
         }
 
-        public ICollection<string> KeySet() => values.Keys;
-
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-
-        public object Get(string key) => values.TryGetValue(key, out var value) ? value : null;
-
         public T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out var value) && value is T t ? t : defaultValue;
 
         public void Put(string key, object value) => values[key] = value;
-
-        public void PutAll(Bundle other)
-        {
-            foreach (var pair in other.values)
-                values[pair.Key] = pair.Value;
-        }
-
-        public void Remove(string key) => values.Remove(key);
-
-        public void PutString(string key, string value) => Put(key, value);
-        public void PutInt(string key, int value) => Put(key, value);
-        public void PutLong(string key, long value) => Put(key, value);
-        public void PutBoolean(string key, bool value) => Put(key, value);
         public string GetString(string key) => Get<string>(key, null);
-        public string GetString(string key, string defaultValue) => Get(key, defaultValue);
         public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
         public long GetLong(string key, long defaultValue = 0) => Get(key, defaultValue);
         public bool GetBoolean(string key, bool defaultValue = false) => Get(key, defaultValue);
@@ -60,24 +40,6 @@ namespace Android.OS
                 queue.Add((DateTime.UtcNow.AddMilliseconds(delayMillis), seq++, action));
                 queue.Sort((a, b) => a.at != b.at ? a.at.CompareTo(b.at) : a.seq.CompareTo(b.seq));
                 Monitor.PulseAll(queue);
-            }
-        }
-
-        internal void Remove(Action action)
-        {
-            lock (queue)
-                queue.RemoveAll(x => x.action == action);
-        }
-
-        public Action TakeDue()
-        {
-            lock (queue)
-            {
-                if (queue.Count == 0 || queue[0].at > DateTime.UtcNow)
-                    return null;
-                var action = queue[0].action;
-                queue.RemoveAt(0);
-                return action;
             }
         }
 
@@ -105,25 +67,11 @@ namespace Android.OS
                 }
             }
         }
-
-        public DateTime? NextTime
-        {
-            get
-            {
-                lock (queue)
-                    return queue.Count == 0 ? (DateTime?)null : queue[0].at;
-            }
-        }
     }
 
     public class Handler : Java.Lang.Object
     {
         readonly Looper looper;
-
-        public Handler()
-        {
-            looper = Looper.MainLooper;
-        }
 
         public Handler(Looper looper)
         {
@@ -136,31 +84,17 @@ namespace Android.OS
             return true;
         }
 
-        public bool Post(Java.Lang.IRunnable runnable)
-        {
-            looper.Enqueue(runnable.Run, 0);
-            return true;
-        }
-
         public bool PostDelayed(Action action, long delayMillis)
         {
             looper.Enqueue(action, delayMillis);
             return true;
         }
-
-        public void RemoveCallbacks(Action action)
-        {
-            looper.Remove(action);
-        }
     }
 
     public enum BuildVersionCodes
     {
-        Lollipop = 21,
         M = 23,
-        N = 24,
         O = 26,
-        P = 28,
         Q = 29
     }
 
@@ -168,12 +102,10 @@ namespace Android.OS
     {
         public static string Brand { get; set; } = "standin";
         public static string Manufacturer { get; set; } = "standin";
-        public static string Model { get; set; } = "standin";
 
         public static class VERSION
         {
             public static BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.Q;
-            public static string Release { get; set; } = "10";
         }
     }
 
@@ -195,7 +127,6 @@ namespace Android.OS
     [Flags]
     public enum WakeLockFlags
     {
-        Partial = 1,
         Full = 26,
         ProximityScreenOff = 32
     }

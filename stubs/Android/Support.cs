@@ -101,8 +101,6 @@ namespace Android.Support.V4.App
 
     public class NotificationCompat : Java.Lang.Object
     {
-        public const int PriorityMin = -2;
-        public const int PriorityDefault = 0;
         public const int PriorityMax = 2;
 
         public class Builder : Java.Lang.Object
@@ -467,7 +465,6 @@ namespace Android.Support.V7.Widget
 
             public Android.Views.View ItemView { get; }
             public int AdapterPosition { get; internal set; } = NoPosition;
-            public int LayoutPosition => AdapterPosition;
             public int ItemViewType { get; internal set; }
         }
 
@@ -502,8 +499,6 @@ namespace Android.Support.V7.Widget
             public void NotifyItemRemoved(int position) => Changed();
             public void NotifyItemRangeRemoved(int positionStart, int itemCount) => Changed();
             public void NotifyItemMoved(int fromPosition, int toPosition) => Changed();
-            public void NotifyItemChanged(int position) => Changed();
-            public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed();
 
             // As on Android, a change is laid out on a later turn of the main thread, once the adapter is settled.
             void Changed()
@@ -537,11 +532,6 @@ namespace Android.Support.V7.Widget
             layout.Recycler = this;
         }
 
-        public LayoutManager GetLayoutManager()
-        {
-            return layout;
-        }
-
         public void SetAdapter(Adapter adapter)
         {
             if (this.adapter != null)
@@ -556,11 +546,6 @@ namespace Android.Support.V7.Widget
             this.adapter = adapter;
             adapter?.Views.Add(this);
             Relayout();
-        }
-
-        public Adapter GetAdapter()
-        {
-            return adapter;
         }
 
         public const int Rows = 10;

@@ -233,8 +233,6 @@ namespace Org.Linphone.Core
         public static bool Reachable { get; set; } = true;
 
         StandInCall current;
-
-        public ICall CurrentCall => current;
         public ProxyConfig DefaultProxyConfig { get; set; }
         public bool NetworkReachable { get; set; } = true;
         public bool IsMicMuted { get; private set; }

@@ -34,26 +34,15 @@ namespace Android.Views
     [Flags]
     public enum GravityFlags
     {
-        NoGravity = 0,
-        CenterHorizontal = 1,
         Left = 3,
-        Right = 5,
-        CenterVertical = 16,
-        Center = 17,
-        Top = 48,
-        Bottom = 80,
-        Start = 8388611,
-        End = 8388613
+        Right = 5
     }
 
     [Flags]
     public enum SoftInput
     {
-        StateUnspecified = 0,
         StateHidden = 2,
-        StateAlwaysHidden = 3,
-        AdjustResize = 16,
-        AdjustPan = 32
+        AdjustResize = 16
     }
 
     [Flags]
@@ -69,8 +58,7 @@ namespace Android.Views
     {
         Down = 0,
         Up = 1,
-        Move = 2,
-        Cancel = 3
+        Move = 2
     }
 
     public enum Keycode
@@ -408,12 +396,6 @@ namespace Android.Views
                 children.Insert(index, child);
         }
 
-        public void RemoveView(View child)
-        {
-            if (children.Remove(child))
-                child.Parent = null;
-        }
-
         public void RemoveAllViews()
         {
             foreach (var child in children)
@@ -647,11 +629,6 @@ namespace Android.Views
         {
             return x;
         }
-
-        public float GetY()
-        {
-            return y;
-        }
     }
 
     public class KeyEvent : Java.Lang.Object
@@ -666,7 +643,6 @@ namespace Android.Views
 
     public interface IMenu
     {
-        IMenuItem FindItem(int id);
     }
 
     public class MenuItem : Java.Lang.Object, IMenuItem

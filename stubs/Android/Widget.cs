@@ -160,8 +160,6 @@ namespace Android.Widget
         public sealed class ScaleType
         {
             public static readonly ScaleType Center = new ScaleType();
-            public static readonly ScaleType CenterCrop = new ScaleType();
-            public static readonly ScaleType FitCenter = new ScaleType();
         }
 
         public ImageView(Context context) : base(context)

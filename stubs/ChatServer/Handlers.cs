@@ -94,7 +94,7 @@ public partial class Server
                 conn.Send(new Message { ChatMessages = fresh });
                 break;
             case Message.BodyOneofCase.RequestLastOnline:
-                conn.Send(new Message { LastOnlineData = LastOnline(me, msg.RequestLastOnline) });
+                conn.Send(new Message { LastOnlineData = LastOnline(me) });
                 break;
             case Message.BodyOneofCase.RequestUserInfo:
                 conn.Send(new Message { OtherUserInfo = UserLookup(me, msg.RequestUserInfo.IChatId) });
@@ -281,11 +281,10 @@ public partial class Server
             Push(user, 5);
     }
 
-    LastOnlineData LastOnline(User me, RequestLastOnline r)
+    LastOnlineData LastOnline(User me)
     {
         var data = new LastOnlineData();
-        var ids = r.ChatIds.Count > 0 ? r.ChatIds.ToList() : me.Contacts.Keys.ToList();
-        foreach (var user in ids.Select(state.ById).Where(u => u != null))
+        foreach (var user in me.Contacts.Keys.Select(state.ById).Where(u => u != null))
         {
             var time = IsOnline(user) ? State.Now() : user.LastOnline;
             if (time != 0)
@@ -435,11 +434,6 @@ public partial class Server
             conn.Send(new Message { SetErrorToMessage = new SetErrorToMessage { ClientId = c.Id } });
             return;
         }
-        if (c.Type == ChatMessageType.Typing)
-        {
-            SendTo(state.ById(c.ChatId), new Message { ChatMessage = new ChatMessage(c) { ChatId = me.Id, SenderId = me.Id } });
-            return;
-        }
         // A message sent again after a reconnect keeps the server id it got the first time.
         var m = state.Messages.FirstOrDefault(x => x.From == me.Id && x.Device == conn.Thumbprint && x.LocalId == c.Id);
         var isNew = m == null;
@@ -494,7 +488,7 @@ public partial class Server
         var id = nextTransferId++;
         uploads[id] = new Upload { Request = r, File = file, Stream = File.Create(Path.Combine(state.FilesDir, file.Id.ToString())) };
         var chunk = r.MaxChunkSize > 0 ? Math.Min(r.MaxChunkSize, ChunkSize) : ChunkSize;
-        conn.Send(new Message { StartFileUploadResponse = new StartFileUploadResponse { Id = id, Success = true, Offset = 0, ChunkSize = chunk } });
+        conn.Send(new Message { StartFileUploadResponse = new StartFileUploadResponse { Id = id, Success = true, ChunkSize = chunk } });
     }
 
     void FinishUpload(Connection conn, User me, long id)
@@ -527,7 +521,7 @@ public partial class Server
         return new ForwardFileResponse { Success = true, ServerId = m.Id, FileId = file.Id, Timestamp = m.Timestamp };
     }
 
-    // Sent on the connection's own thread, outside the lock: the response, the chunks from the asked offset, then the finish.
+    // Sent on the connection's own thread, outside the lock: the response, the chunks, then the finish.
     void Download(Connection conn, StartFileDownloadRequest r)
     {
         StoredFile file;
@@ -546,7 +540,6 @@ public partial class Server
         var chunk = r.MaxChunkSize > 0 ? Math.Min(r.MaxChunkSize, ChunkSize) : ChunkSize;
         conn.Send(new Message { StartFileDownloadResponse = new StartFileDownloadResponse { Id = id, Success = true, ChunkSize = chunk } });
         using var stream = File.OpenRead(path);
-        stream.Position = Math.Min(r.Offset, stream.Length);
         var buffer = new byte[chunk];
         int read;
         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)

@@ -12,10 +12,6 @@ namespace iChat.Utils.CustomViews
 	{
 		float progress;
 
-		public CircleProgressBar(Context context) : base(context)
-		{
-		}
-
 		public CircleProgressBar(Context context, IAttributeSet attrs) : base(context, attrs)
 		{
 		}
