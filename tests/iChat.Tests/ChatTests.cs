@@ -101,6 +101,25 @@ namespace iChat.Tests
         }
 
         [Fact]
+        public void ChatsTabShowsTheUnreadCountAndATapOpensTheChat()
+        {
+            host.Device.Tap("\"ЧАТЫ\"");
+            BOpensChat();
+            b.Send("type #etMessage Ты дома?");
+            b.Send("tap #btSend");
+            host.Expect("#textMessageCount \"1\"");
+            host.Expect("#tvMessageTime \"" + DateTime.Now.ToString("HH:"));
+            host.Device.Tap("#textName@1");
+            host.Expect("== ChatActivity");
+            host.Expect("Ты дома?");
+            b.Send("back");
+            b.Expect("== MainActivity");
+            host.Device.Back();
+            host.Expect("== MainActivity");
+            Assert.DoesNotContain("#textMessageCount \"1\"", (string)host.Device.Screen());
+        }
+
+        [Fact]
         public void HistoryPagesBackAndAQuoteJumpsToItsMessage()
         {
             OpenChat();
