@@ -65,7 +65,12 @@ namespace iChat.Activities
                 CallActivity.AcceptCall(this, chatId);
             else
                 CallActivity.AcceptCall(this, number);
-            Finish();
+            // The ringing screen closes once the call screen has taken the call.
+            OnCallAccepted = () =>
+            {
+                OnCallAccepted = null;
+                Finish();
+            };
         }
 
         void Decline()
