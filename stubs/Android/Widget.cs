@@ -290,7 +290,7 @@ namespace Android.Widget
             Duration = duration;
         }
 
-        // The last toast shown; the device prints it on the screen dump and may clear it.
+        // The toast on the screen; the device prints it on the screen dump.
         public static Toast Last { get; set; }
 
         public string Text { get; }
@@ -301,9 +301,15 @@ namespace Android.Widget
             return new Toast(text, duration);
         }
 
+        // Shown for as long as on Android: 2 s, or 3.5 s for a long toast.
         public void Show()
         {
             Last = this;
+            new Android.OS.Handler(Android.OS.Looper.MainLooper).PostDelayed(() =>
+            {
+                if (Last == this)
+                    Last = null;
+            }, Duration == ToastLength.Long ? 3500 : 2000);
         }
 
         public override string ToString()

@@ -129,7 +129,7 @@ namespace iChat.Tests
             host.Device.Back();
             OpenChat();
             host.Expect("стр.25");
-            Assert.DoesNotContain("стр.15", (string)host.Device.Screen());
+            Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("стр.15"), 5000));
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 host.Device.Scroll("#rvMessages", -10);
