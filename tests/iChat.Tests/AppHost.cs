@@ -79,6 +79,14 @@ namespace iChat.Tests
             Expect("#etCode");
             Device.Type("#etCode", Server.LastCode);
             Device.Tap("#btConfirm");
+            MakeKey();
+        }
+
+        /// <summary>
+        /// Seeds the key generator with touch moves until the key is made, then goes on to the main tabs.
+        /// </summary>
+        public void MakeKey()
+        {
             Expect("== CertificateGeneratorActivity");
             Device.Swipe("#rlTouchArea", 400);
             Expect("Ключи созданы", 60000);

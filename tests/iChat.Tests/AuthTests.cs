@@ -58,10 +58,7 @@ namespace iChat.Tests
                 host.Device.Type("#etEmail", "boris@example.com");
                 host.Device.Type("#etPassword", "secret1");
                 host.Device.Tap("#btSignIn");
-                host.Expect("== CertificateGeneratorActivity");
-                host.Device.Swipe("#rlTouchArea", 400);
-                host.Expect("Ключи созданы", 60000);
-                host.Device.Tap("#cvNextKeygen");
+                host.MakeKey();
                 host.Expect("\"Борис\"");
             }
         }
