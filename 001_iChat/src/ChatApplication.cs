@@ -659,7 +659,9 @@ namespace iChat
 					}
 					if (call == null && inc == null)
 					{
+						SipConnection.CurrentChannel = null;
 						SipConnection.NullableConnection?.EndCall(true);
+						StopService(new Intent(this, typeof(IncomingCallService)));
 					}
 				}
 			});
@@ -1882,10 +1884,10 @@ namespace iChat
 							// so the server keeps it.
 							SendConfirmCall ();
 						} else {
-							// A failed connect goes through the same path as a disconnect; a retry
-							// is also scheduled when storage still holds unsent messages.
+							// A failed connect goes through the same path as a disconnect; when that
+							// schedules no retry, one is scheduled if storage still holds unsent messages.
 							ChatClient_Disconnected ();
-							if (needReconnect || Storage.GetUnsentMessagesCount () > 0) {
+							if (!needReconnect && Storage.GetUnsentMessagesCount () > 0) {
 								new Thread (() => {
 									Thread.Sleep (5000);
 									if (connection != null)
@@ -2110,19 +2112,19 @@ namespace iChat
 				{
 					if(status!=DeliveryStatus.Read)
 					{
-						inc = true;
-						if (chatId != 0 && senderId != 0)
-						{
-							Storage.AddUnreadMessage(chatId,serverId);
-						}
 						// A message that arrives in the open chat, when that chat accepts it,
-						// becomes Read at once; otherwise it becomes Delivered and raises a
-						// notification or a missed-call entry.
+						// becomes Read at once; otherwise it becomes Delivered, is counted as
+						// unread and raises a notification or a missed-call entry.
 						if (chatId != 0 && senderId != 0 && chat?.ChatId == chatId && chat.NewMessageRecieved())
 						{
 							status = DeliveryStatus.Read;
                         }
 						else {
+							inc = true;
+							if (chatId != 0 && senderId != 0)
+							{
+								Storage.AddUnreadMessage(chatId,serverId);
+							}
 							if (type==ChatMessageType.MissedCall)
 							{ 
 								AddCallEntry(chatId, CallType.Missed, date, textData);

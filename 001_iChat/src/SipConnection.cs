@@ -103,7 +103,8 @@ namespace iChat
 					break;
 				case CallState.Error:
 				case CallState.End:
-					if (activity == null)
+					// A call the screen has ended itself is not reported back to it.
+					if (activity == null || activity.CallEnded)
 						break;
 					if (call.Reason == Reason.Busy)
 						activity.Busy();

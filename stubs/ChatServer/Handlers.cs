@@ -102,9 +102,6 @@ public partial class Server
             case Message.BodyOneofCase.AddUserRequest:
                 AddUser(conn, me, msg.AddUserRequest);
                 break;
-            case Message.BodyOneofCase.DeleteUserRequest:
-                DeleteUser(me, msg.DeleteUserRequest.Id);
-                break;
             case Message.BodyOneofCase.AuthContactRequest:
                 AuthContact(conn, me, msg.AuthContactRequest);
                 break;
@@ -336,18 +333,6 @@ public partial class Server
         Changed(other, !mutual);
     }
 
-    void DeleteUser(User me, long id)
-    {
-        me.Contacts.Remove(id);
-        Changed(me);
-        var other = state.ById(id);
-        if (other != null && other.Contacts.TryGetValue(me.Id, out var theirs))
-        {
-            theirs.Auth = UserAuth.Removed;
-            Changed(other);
-        }
-    }
-
     void AuthContact(Connection conn, User me, AuthContactRequest r)
     {
         var other = state.ById(r.ChatId);
@@ -378,7 +363,7 @@ public partial class Server
     }
 
     static bool MayWrite(User me, long chatId) =>
-        me.Contacts.TryGetValue(chatId, out var entry) && entry.Auth is not (UserAuth.Refused or UserAuth.Removed);
+        me.Contacts.TryGetValue(chatId, out var entry) && entry.Auth != UserAuth.Refused;
 
     ChatMessage ToWire(StoredMessage m) => new ChatMessage
     {
@@ -576,7 +561,8 @@ public partial class Server
         }
     }
 
-    // Console "cancel CHANNEL": the callee's app closes the call; a call it never confirmed becomes a missed call in the chat.
+    // Console "cancel CHANNEL": the caller gives up before the call was taken; the callee's app closes the call, and a
+    // call from a user becomes a missed call in the chat.
     public void Cancel(string channel)
     {
         lock (state)
@@ -587,11 +573,13 @@ public partial class Server
                 return;
             }
             SendTo(call.To, new Message { CancelCall = new CancelCall { Channel = call.Channel, Guid = call.Guid } });
-            if (!call.Confirmed && call.From != null)
+            if (call.From != null)
             {
                 var m = new StoredMessage { Id = state.NextMessageId++, From = call.From.Id, To = call.To.Id, Type = ChatMessageType.MissedCall, Text = "", TextData = "", Timestamp = State.Now(), Status = DeliveryStatus.Sent };
                 state.Messages.Add(m);
-                Deliver(m);
+                // The missed call is pushed also to a connected app, which may be in the background.
+                SendTo(call.To, new Message { ChatMessage = ToWire(m) });
+                Push(call.To, 0, m.From, true);
                 state.Save();
             }
             Print($"Звонок {channel} отменен");

@@ -113,6 +113,76 @@ namespace iChat.Tests
             }
         }
 
+        // Leaves the app with the home key and waits until it has closed its connection.
+        static void Home(AppHost host, string email)
+        {
+            host.Device.Home();
+            Assert.True(SpinWait.SpinUntil(() => !host.Server.IsOnline(email), 15000), "the connection stays");
+        }
+
+        // The push the server prints for a call to an app without a connection.
+        static void CallPush(AppHost host) => host.Device.Push(new Dictionary<string, string> { ["Data"] = "{\"MsgType\":1}" });
+
+        [Fact]
+        public void CancelledCallsLeaveNothingBehindAndTheNextCallRingsAndStaysUp()
+        {
+            using (var host = SignedIn(false))
+            {
+                var channel = host.Server.Call("+79001112233", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Device.Tap("#btAccept");
+                host.Expect("\"Соединение...\"");
+                var accepted = DateTime.UtcNow;
+                host.Server.Cancel(channel);
+                host.Expect("== MainActivity");
+                Home(host, "anna@example.com");
+                channel = host.Server.Call("+79004445566", "anna@example.com");
+                CallPush(host);
+                host.Expect("[foreground IncomingCallService]");
+                host.Server.Cancel(channel);
+                Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("IncomingCallService"), 10000), "the ringing notification stays");
+                host.Device.Open();
+                host.Server.Call("+79007778899", "anna@example.com");
+                CallPush(host);
+                host.Expect("== IncomingCallActivity");
+                host.Device.Tap("#btAccept");
+                host.Expect("\"Соединение...\"");
+                Sip(host, "incoming +79007778899");
+                host.Expect("#tvTime \"00:0");
+                Thread.Sleep(accepted.AddSeconds(17) - DateTime.UtcNow);
+                host.Expect("#tvTime \"00:");
+                Assert.DoesNotContain("Вызов завершен", (string)host.Device.Screen());
+            }
+        }
+
+        [Fact]
+        public void ACallFromAUserCancelledInTheBackgroundBecomesAMissedCall()
+        {
+            using (var host = new AppHost())
+            {
+                host.SignUp("boris@example.com", "Борис");
+                host.Device.Quit();
+                host.Device = host.StartApp(Path.Combine(host.Root, "anna"), Path.Combine(host.Root, "server", "ca.pem"));
+                host.SignUp("anna@example.com", "Анна");
+                Home(host, "anna@example.com");
+                var missed = new TaskCompletionSource<string>();
+                host.Server.Printed += line =>
+                {
+                    if (line.Contains("\"IsMissedCall\":true"))
+                        missed.TrySetResult(line.Substring(line.IndexOf("Data=") + 5));
+                };
+                var channel = host.Server.Call("boris@example.com", "anna@example.com");
+                CallPush(host);
+                host.Expect("[foreground IncomingCallService]");
+                host.Server.Cancel(channel);
+                Assert.True(missed.Task.Wait(10000), "no missed-call push");
+                host.Device.Push(new Dictionary<string, string> { ["Data"] = missed.Task.Result });
+                host.Expect("[notification 2] myChat: Пропущенный звонок");
+                host.Device.TapNotification("2");
+                host.Expect("\"Пропущенный | ");
+            }
+        }
+
         [Fact]
         public void DeclinedNumberIsMissedAndNotCalledBackWithoutExternalCalls()
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 namespace iChat.Tests
@@ -105,10 +106,12 @@ namespace iChat.Tests
         {
             host.Device.Tap("\"ЧАТЫ\"");
             BOpensChat();
+            var hour = DateTime.Now.ToString("HH:");
             b.Send("type #etMessage Ты дома?");
             b.Send("tap #btSend");
             host.Expect("#textMessageCount \"1\"");
-            host.Expect("#tvMessageTime \"" + DateTime.Now.ToString("HH:"));
+            var screen = (string)host.Device.Screen();
+            Assert.True(screen.Contains("#tvMessageTime \"" + hour) || screen.Contains("#tvMessageTime \"" + DateTime.Now.ToString("HH:")), screen);
             host.Device.Tap("#textName@1");
             host.Expect("== ChatActivity");
             host.Expect("Ты дома?");
@@ -117,6 +120,25 @@ namespace iChat.Tests
             host.Device.Back();
             host.Expect("== MainActivity");
             Assert.DoesNotContain("#textMessageCount \"1\"", (string)host.Device.Screen());
+        }
+
+        [Fact]
+        public void TextsReadInTheOpenChatLeaveNoUnreadCount()
+        {
+            OpenChat();
+            BOpensChat();
+            foreach (var text in new[] { "Раз", "Два" })
+            {
+                b.Send("type #etMessage " + text);
+                b.Send("tap #btSend");
+            }
+            host.Expect("Два");
+            host.Device.Back();
+            host.Device.Tap("\"ЧАТЫ\"");
+            host.Expect("\"Борис\"");
+            Assert.DoesNotContain("#textMessageCount", (string)host.Device.Screen());
+            b.Send("back");
+            b.Expect("== MainActivity");
         }
 
         [Fact]
@@ -171,13 +193,15 @@ namespace iChat.Tests
         }
 
         [Fact]
-        public void AMessageWrittenWhileTheServerIsDownIsSentWhenItReturns()
+        public void AMessageWrittenWhileTheServerIsDownIsSentWhenItReturnsAndRetriesDoNotPileUp()
         {
             OpenChat();
             host.Server.Stop();
+            var threads = Process.GetCurrentProcess().Threads.Count;
             Send("пока сервер лежит");
             ExpectRow("пока сервер лежит", "chat_sending");
-            Thread.Sleep(2500);
+            Thread.Sleep(30000);
+            Assert.InRange(Process.GetCurrentProcess().Threads.Count, 0, threads + 15);
             host.Server.Start(host.Server.Port, Path.Combine(host.Root, "server"));
             ExpectRow("пока сервер лежит", "chat_sended");
             BOpensChat();

@@ -166,7 +166,7 @@ namespace iChat.Activities
 
         public  bool  Outgoing { get; set; }
 
-        bool CallEnded { get; set; }
+        public bool CallEnded { get; set; }
         private string inputNumber = "";
         bool needTimer = true;
         BindableHolder<TimeSpan> callTime = new BindableHolder<TimeSpan>();
@@ -369,8 +369,8 @@ namespace iChat.Activities
         void CheckOutgoingConnected()
         {
             // Ringing never began within the timeout. The message is stored in SpecialText so
-            // EndCall, and later OnDestroy, show it.
-            if (!startedRinging)
+            // EndCall, and later OnDestroy, show it. A screen already closed does nothing.
+            if (!startedRinging && !IsFinishing)
             {
                 tvTime.Text = SpecialText = "Не удалось соединиться с сервером.";
                 EndCall();
@@ -388,8 +388,8 @@ namespace iChat.Activities
         void CheckIncomingConnected()
         {
             // An incoming call that StartTimer has not started within the timeout is treated as
-            // failed.
-            if(!started)
+            // failed, unless its screen was already closed.
+            if(!started && !IsFinishing)
             {
                 tvTime.Text = SpecialText = "Не удалось соединиться с сервером.";
                 EndCall();

@@ -46,10 +46,8 @@ namespace iChat.ViewHolders
         /// </summary>
         private BindableHolder<CallViewHolder.DateState> dateStateHolder = new BindableHolder<CallViewHolder.DateState>();
 
-        private Call modelToCall;
-
         /// <summary>
-        /// Handed to PermissionRequestOwner and compared again in OnRequestPermissionsResult.
+        /// Handed to PermissionRequestOwner and compared again in the permission callback.
         /// </summary>
         private const int REQUEST_PERM_AUDIO = 0;
 
@@ -256,22 +254,25 @@ namespace iChat.ViewHolders
             dateSub?.DisposeAndNull(ref dateSub);
         }
 
-        /// <summary>
-        /// Internal contacts need auth ToMe, and external numbers need CanMakeExtCalls. The model
-        /// is kept in modelToCall so the dialog or the permission callback can start the call
-        /// later.
-        /// </summary>
         private void CallClick()
         {
-            if (currentModel.Internal)
+            // Prefers the fragment's activity and falls back to the view's context; one of them
+            // must implement IPermissionRequestOwner.
+            CallClick(ItemView.Context, currentModel, _adapter?.fragment?.Activity as IPermissionRequestOwner ?? ItemView.Context as IPermissionRequestOwner);
+        }
+
+        /// <summary>
+        /// Internal contacts need auth ToMe, and external numbers need CanMakeExtCalls. The dialog
+        /// or the permission callback starts the call with the model later. The contact search
+        /// calls through here as well.
+        /// </summary>
+        internal static void CallClick(Context context, Call modelToCall, IPermissionRequestOwner permissions)
+        {
+            if (modelToCall.Internal)
             {
-                if (ChatApplication.GetContactAuth(currentModel.Id) == UserAuth.ToMe)
+                if (ChatApplication.GetContactAuth(modelToCall.Id) != UserAuth.ToMe)
                 {
-                    modelToCall = currentModel;
-                }
-                else
-                {
-                    Android.Widget.Toast.MakeText(ItemView.Context, "Данный пользователь не добавлен в ваш контакт лист", ToastLength.Short).Show();
+                    Android.Widget.Toast.MakeText(context, "Данный пользователь не добавлен в ваш контакт лист", ToastLength.Short).Show();
                     return;
                 }
             }
@@ -279,53 +280,43 @@ namespace iChat.ViewHolders
             {
                 if (!ChatApplication.CanMakeExtCalls)
                 {
-                    Android.Widget.Toast.MakeText(ItemView.Context, "Вы не можете совершать внешние звонки", ToastLength.Long).Show();
+                    Android.Widget.Toast.MakeText(context, "Вы не можете совершать внешние звонки", ToastLength.Long).Show();
                     return;
                 }
-                modelToCall = currentModel;
             }
-            // Prefers the fragment's activity and falls back to the view's context; one of them
-            // must implement IPermissionRequestOwner.
-            IPermissionRequestOwner permissions = _adapter?.fragment?.Activity as IPermissionRequestOwner ?? ItemView.Context as IPermissionRequestOwner;
-            if (ContextCompat.CheckSelfPermission(ItemView.Context, Android.Manifest.Permission.RecordAudio) != Permission.Granted)
+            void YesHandler(object sender, Android.Content.DialogClickEventArgs e)
+            {
+                if (modelToCall.Internal)
+                {
+                    CallActivity.StartCall(context, modelToCall.Id);
+                }
+                else
+                {
+                    CallActivity.StartCall(context, modelToCall.Number);
+                }
+            }
+            if (ContextCompat.CheckSelfPermission(context, Android.Manifest.Permission.RecordAudio) != Permission.Granted)
             {
                 // No dialog is shown here. If the user grants the permission, the call starts
-                // directly in YesHandler without a confirmation.
-                permissions.RequestPermission(REQUEST_PERM_AUDIO, OnRequestPermissionsResult, Android.Manifest.Permission.RecordAudio);
+                // directly in YesHandler without a confirmation. Only the first result is
+                // checked, because a single permission is requested.
+                permissions.RequestPermission(REQUEST_PERM_AUDIO, (requestCode, perms, grantResults) =>
+                {
+                    if (grantResults.Length > 0 && grantResults[0] == Permission.Granted && requestCode == REQUEST_PERM_AUDIO)
+                        YesHandler(null, null);
+                }, Android.Manifest.Permission.RecordAudio);
                 return;
             }
 
-            var builder = new Android.App.AlertDialog.Builder(new ContextThemeWrapper(ItemView.Context, Resource.Style.AlertDialogTheme));
+            var builder = new Android.App.AlertDialog.Builder(new ContextThemeWrapper(context, Resource.Style.AlertDialogTheme));
             builder.SetPositiveButton("Вызов", YesHandler)
                 .SetNegativeButton("Отмена", (s, ee) => { })
                 .SetMessage("Начать аудиовызов");
             var alert = builder.Create();
             alert.Show();
             // Buttons exist only after Show, so their colours are set afterwards.
-            alert.GetButton((int)DialogButtonType.Negative).SetTextColor(ItemView.Context.Resources.GetColor(Resource.Color.textColorSecondary));
-            alert.GetButton((int)DialogButtonType.Positive).SetTextColor(ItemView.Context.Resources.GetColor(Resource.Color.textColorSecondary));
-        }
-
-        public void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
-        {
-            // Only the first result is checked, because a single permission is requested.
-            if (grantResults.Length > 0 && grantResults[0] == Permission.Granted && requestCode == REQUEST_PERM_AUDIO)
-            {
-                YesHandler(null, null);
-            }
-        }
-
-        private void YesHandler(object sender, Android.Content.DialogClickEventArgs e)
-        {
-            if (modelToCall.Internal)
-            {
-                CallActivity.StartCall(ItemView.Context, modelToCall.Id);
-            }
-            else
-            {
-                CallActivity.StartCall(ItemView.Context, modelToCall.Number);
-            }
-            modelToCall = null;
+            alert.GetButton((int)DialogButtonType.Negative).SetTextColor(context.Resources.GetColor(Resource.Color.textColorSecondary));
+            alert.GetButton((int)DialogButtonType.Positive).SetTextColor(context.Resources.GetColor(Resource.Color.textColorSecondary));
         }
     }
 }
