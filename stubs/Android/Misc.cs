@@ -93,7 +93,9 @@ namespace Android.Preferences
                         values[change.Key] = change.Value;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllLines(path, values.Select(x => Line(x.Key, x.Value)));
+                var temporary = path + "." + Guid.NewGuid().ToString("N");
+                File.WriteAllLines(temporary, values.Select(x => Line(x.Key, x.Value)));
+                File.Move(temporary, path, true);
             }
         }
 

@@ -35,6 +35,7 @@ while ((line = Console.ReadLine()) != null)
             case "tap": device.Tap(rest); break;
             case "push": device.Push(parts.Skip(1).Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "")); break;
             case "job": device.RunJobs(); break;
+            case "network": device.SendBroadcast(new Android.Content.Intent("android.net.conn.CONNECTIVITY_CHANGE")); break;
             case "longtap": device.LongTap(rest); break;
             case "type": device.Type(parts[1], line.Substring(line.IndexOf(parts[1]) + parts[1].Length).Trim()); break;
             case "back": device.Back(); break;
@@ -48,7 +49,7 @@ while ((line = Console.ReadLine()) != null)
             case "scroll": device.Scroll(parts[1], int.Parse(parts[2])); break;
             case "sip": Console.WriteLine(Org.Linphone.Core.Core.Command(rest)); break;
             case "quit": device.Quit(); return;
-            default: Console.WriteLine("commands: screen, tap, longtap, type, back, home, open, menu, dialog, swipe, scroll, pick, push, job, sip, wait, quit"); continue;
+            default: Console.WriteLine("commands: screen, tap, longtap, type, back, home, open, menu, dialog, swipe, scroll, pick, push, job, network, sip, wait, quit"); continue;
         }
         Thread.Sleep(300);
         Console.Write(device.Screen());

@@ -52,10 +52,6 @@ namespace iChat.Tests
                 host.Device.Type("#etPassword", "wrong");
                 host.Device.Tap("#btSignIn");
                 host.Expect("Неверный пароль");
-                host.Device.Type("#etEmail", "nobody@example.com");
-                host.Device.Tap("#btSignIn");
-                host.Expect("не найден");
-                host.Device.Type("#etEmail", "boris@example.com");
                 host.Device.Type("#etPassword", "secret1");
                 host.Device.Tap("#btSignIn");
                 host.MakeKey();

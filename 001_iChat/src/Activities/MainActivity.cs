@@ -35,6 +35,9 @@ namespace iChat.Activities
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            // Every way onto the main tabs passes here, so the periodic job is scheduled after
+            // a start, a registration and a sign-in alike.
+            ChatApplication.StartCheckTimer();
             SetContentView(Resource.Layout.activity_main);
             permissionOwner = new PermissionRequestOwner(this);
             toolbar = FindViewById<Android.Support.V7.Widget.Toolbar>(Resource.Id.toolbar);

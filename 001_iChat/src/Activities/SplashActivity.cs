@@ -36,7 +36,6 @@ namespace iChat.Activities
                 Finish();
                 return;
             }
-            ChatApplication.StartCheckTimer();
             AppLockActivity.ExecuteAsAppLock(this, a =>
             {
                 var main = new Intent(a, typeof(MainActivity));
