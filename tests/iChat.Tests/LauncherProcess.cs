@@ -30,6 +30,15 @@ namespace iChat.Tests
             process.BeginOutputReadLine();
         }
 
+        public string Output
+        {
+            get
+            {
+                lock (output)
+                    return output.ToString();
+            }
+        }
+
         public void Send(string command)
         {
             lock (output)

@@ -141,27 +141,19 @@ namespace iChat.Tests
         [Fact]
         public void ThePeriodicJobFetchesMessagesRightAfterRegistration()
         {
-            var anna = host.Device;
-            host.Device = host.StartApp(Path.Combine(host.Root, "gleb"), Path.Combine(host.Root, "server", "ca.pem"));
-            try
+            using (var gleb = new LauncherProcess(host, "gleb").SignUp(host, "gleb@example.com", "Глеб"))
             {
-                host.SignUp("gleb@example.com", "Глеб");
-                users.B.Send("back");
-                ChatTests.Add(users.B, ChatTests.Id(host));
-                users.B.Send("tap \"Глеб\"");
-                users.B.Expect("#etMessage");
-                host.Device.Home();
+                var id = Regex.Match(gleb.Output, @"iChat ID: (\d+)").Groups[1].Value;
+                gleb.Send("home");
                 Assert.True(SpinWait.SpinUntil(() => !host.Server.IsOnline("gleb@example.com"), 15000), "the connection stays");
+                users.B.Send("back");
+                ChatTests.Add(users.B, id);
+                users.B.Send("tap \"Глеб\"");
                 users.B.Send("type #etMessage Глеб, привет");
                 users.B.Send("tap #btSend");
                 users.B.Expect("[chat_sended]");
-                host.Device.RunJobs();
+                gleb.Send("job");
                 users.B.Expect("[chat_delivered]");
-            }
-            finally
-            {
-                host.Device.Quit();
-                host.Device = anna;
                 users.B.Send("back");
                 users.B.Send("tap \"Анна\"");
                 users.B.Expect("#etMessage");
