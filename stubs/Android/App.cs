@@ -277,8 +277,6 @@ namespace Android.App
     [Flags]
     public enum StartCommandFlags
     {
-        Redelivery = 1,
-        Retry = 2
     }
 
     public abstract class Service : ContextWrapper

@@ -292,7 +292,6 @@ namespace Android.Content.PM
     [Flags]
     public enum PackageInfoFlags
     {
-        Activities = 1
     }
 
     public class PackageInfo : Java.Lang.Object

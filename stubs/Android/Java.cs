@@ -1,6 +1,5 @@
 // Stand-in for Mono.Android's Java.Lang, Java.IO, Java.Util, Java.Util.Concurrent, Java.Text, Java.Interop and Javax.Crypto.
 using System;
-using System.Collections.Generic;
 
 namespace Java.Interop
 {

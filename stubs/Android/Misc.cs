@@ -374,8 +374,6 @@ namespace Android.Bluetooth
 {
     public enum ProfileType
     {
-        Headset = 1,
-        A2dp = 2
     }
 
     public interface IBluetoothProfile : Java.Lang.IJavaObject

@@ -9,7 +9,6 @@ using Android.Content;
 using Android.Graphics;
 using Android.Graphics.Drawables;
 using Android.Util;
-using Android.Views.Animations;
 
 namespace Android
 {
@@ -63,7 +62,6 @@ namespace Android.Views
 
     public enum Keycode
     {
-        Back = 4
     }
 
     public class View : Java.Lang.Object

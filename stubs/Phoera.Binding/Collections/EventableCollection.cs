@@ -118,12 +118,6 @@ namespace Phoera.Binding.Collections
 
         public void Insert(int index, T item) => Change(() => DoInsertRange(index, new List<T> { item }, false));
 
-        public void AddRange(IEnumerable<T> items)
-        {
-            var list = items.ToList();
-            Change(() => DoInsertRange(Items.Count, list, true));
-        }
-
         public void InsertRange(int index, IEnumerable<T> items)
         {
             var list = items.ToList();
