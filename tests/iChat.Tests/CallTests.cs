@@ -95,24 +95,6 @@ namespace iChat.Tests
             }
         }
 
-        [Fact]
-        public void CancelFromTheServerClosesTheRingingAndTheAcceptedCall()
-        {
-            using (var host = SignedIn(false))
-            {
-                var channel = host.Server.Call("+79001112233", "anna@example.com");
-                host.Expect("== IncomingCallActivity");
-                host.Server.Cancel(channel);
-                host.Expect("== MainActivity");
-                channel = host.Server.Call("+79004445566", "anna@example.com");
-                host.Expect("== IncomingCallActivity");
-                host.Device.Tap("#btAccept");
-                host.Expect("== CallActivity");
-                host.Server.Cancel(channel);
-                host.Expect("== MainActivity");
-            }
-        }
-
         // Leaves the app with the home key and waits until it has closed its connection.
         static void Home(AppHost host, string email)
         {
@@ -124,11 +106,15 @@ namespace iChat.Tests
         static void CallPush(AppHost host) => host.Device.Push(new Dictionary<string, string> { ["Data"] = "{\"MsgType\":1}" });
 
         [Fact]
-        public void CancelledCallsLeaveNothingBehindAndTheNextCallRingsAndStaysUp()
+        public void CancelsCloseTheRingingAndTheAcceptedCallLeaveNothingBehindAndTheNextCallStaysUp()
         {
             using (var host = SignedIn(false))
             {
                 var channel = host.Server.Call("+79001112233", "anna@example.com");
+                host.Expect("== IncomingCallActivity");
+                host.Server.Cancel(channel);
+                host.Expect("== MainActivity");
+                channel = host.Server.Call("+79001112233", "anna@example.com");
                 host.Expect("== IncomingCallActivity");
                 host.Device.Tap("#btAccept");
                 host.Expect("\"Соединение...\"");
