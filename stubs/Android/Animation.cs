@@ -5,13 +5,10 @@ namespace Android.Animation
 {
     public class Animator : Java.Lang.Object
     {
-        public long Duration { get; private set; }
-
         public event EventHandler AnimationEnd;
 
         public Animator SetDuration(long duration)
         {
-            Duration = duration;
             return this;
         }
 
@@ -28,9 +25,6 @@ namespace Android.Text
     {
         public TextChangedEventArgs(string text)
         {
-            Text = text;
         }
-
-        public string Text { get; }
     }
 }

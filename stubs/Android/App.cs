@@ -315,22 +315,16 @@ namespace Android.App
 
         public Notification(string channelId, string title, string text, int smallIcon, PendingIntent contentIntent, bool autoCancel, bool ongoing)
         {
-            ChannelId = channelId;
             Title = title;
             Text = text;
-            SmallIcon = smallIcon;
             ContentIntent = contentIntent;
             AutoCancel = autoCancel;
-            Ongoing = ongoing;
         }
 
-        public string ChannelId { get; }
         public string Title { get; }
         public string Text { get; }
-        public int SmallIcon { get; }
         public PendingIntent ContentIntent { get; }
         public bool AutoCancel { get; }
-        public bool Ongoing { get; }
     }
 
     [Flags]
@@ -357,14 +351,7 @@ namespace Android.App
     {
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
-            Id = id;
-            Name = name;
-            Importance = importance;
         }
-
-        public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
 
         public void SetShowBadge(bool showBadge)
         {
@@ -480,11 +467,8 @@ namespace Android.App
 
         public static List<Dialog> Showing { get; } = new List<Dialog>();
 
-        public bool IsShowing { get; private set; }
-
         public virtual void Show()
         {
-            IsShowing = true;
             lock (Showing)
                 Showing.Add(this);
         }
@@ -496,7 +480,6 @@ namespace Android.App
 
         public virtual void Dismiss()
         {
-            IsShowing = false;
             lock (Showing)
                 Showing.Remove(this);
             DismissEvent?.Invoke(this, EventArgs.Empty);
@@ -548,13 +531,12 @@ namespace Android.App
             public string Title { get; private set; }
             public string Message { get; private set; }
             public View View { get; private set; }
-            public bool Cancelable { get; private set; } = true;
             public Dictionary<int, (string text, EventHandler<DialogClickEventArgs> handler)> Buttons { get; } = new Dictionary<int, (string, EventHandler<DialogClickEventArgs>)>();
 
             public Builder SetTitle(string title) { Title = title; return this; }
             public Builder SetMessage(string message) { Message = message; return this; }
             public Builder SetView(View view) { View = view; return this; }
-            public Builder SetCancelable(bool cancelable) { Cancelable = cancelable; return this; }
+            public Builder SetCancelable(bool cancelable) { return this; }
 
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler)
             {
@@ -613,10 +595,7 @@ namespace Android.App
     {
         public IntentFilterAttribute(string[] actions)
         {
-            Actions = actions;
         }
-
-        public string[] Actions { get; }
     }
 }
 
@@ -631,10 +610,7 @@ namespace Android.App.Job
     {
         public JobParameters(int jobId)
         {
-            JobId = jobId;
         }
-
-        public int JobId { get; }
     }
 
     public abstract class JobService : Service
@@ -657,7 +633,6 @@ namespace Android.App.Job
     {
         public int Id { get; private set; }
         public Type Service { get; private set; }
-        public long IntervalMillis { get; private set; }
 
         public class Builder : Java.Lang.Object
         {
@@ -673,7 +648,6 @@ namespace Android.App.Job
 
             public Builder SetPeriodic(long intervalMillis)
             {
-                info.IntervalMillis = intervalMillis;
                 return this;
             }
 

@@ -101,14 +101,11 @@ namespace Android.Content
 
         public ContextWrapper(Context baseContext)
         {
-            BaseContext = baseContext;
         }
 
         public ContextWrapper(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
-
-        public Context BaseContext { get; }
     }
 
     public class ComponentName : Java.Lang.Object
@@ -198,12 +195,7 @@ namespace Android.Content
     {
         ClipData(string label, string text)
         {
-            Label = label;
-            Text = text;
         }
-
-        public string Label { get; }
-        public string Text { get; }
 
         public static ClipData NewPlainText(string label, string text) => new ClipData(label, text);
     }
@@ -232,10 +224,7 @@ namespace Android.Content
     {
         public DialogClickEventArgs(int which)
         {
-            Which = which;
         }
-
-        public int Which { get; }
     }
 
     public enum DialogButtonType
@@ -298,7 +287,6 @@ namespace Android.Content.PM
     {
         public string PackageName { get; set; }
         public int VersionCode { get; set; }
-        public string VersionName { get; set; }
     }
 
     public class PackageManager : Java.Lang.Object
@@ -316,9 +304,7 @@ namespace Android.Content.Res
 {
     public class ColorStateList : Java.Lang.Object
     {
-        public int DefaultColor { get; private set; }
-
-        public static ColorStateList ValueOf(Android.Graphics.Color color) => new ColorStateList { DefaultColor = color.ToArgb() };
+        public static ColorStateList ValueOf(Android.Graphics.Color color) => new ColorStateList();
     }
 
     public class Resources : Java.Lang.Object

@@ -46,7 +46,6 @@ namespace Android
         public Dictionary<string, string> Settings { get; }
         public Application Application { get; private set; }
         public List<Intent> External { get; } = new List<Intent>();
-        public List<Exception> Errors { get; } = new List<Exception>();
         public Activity Top => stack.LastOrDefault();
 
         /// <summary>
@@ -66,8 +65,7 @@ namespace Android
             PackageManager.Manifest = new PackageInfo
             {
                 PackageName = (string)manifest.Attribute("package"),
-                VersionCode = (int)manifest.Attribute(android + "versionCode"),
-                VersionName = (string)manifest.Attribute(android + "versionName")
+                VersionCode = (int)manifest.Attribute(android + "versionCode")
             };
             foreach (var setting in Settings)
                 ResourceTable.Overlay[setting.Key] = setting.Value;
@@ -107,8 +105,6 @@ namespace Android
                 }
                 catch (Exception e)
                 {
-                    lock (Errors)
-                        Errors.Add(e);
                     Console.Error.WriteLine("error: " + e);
                 }
             }

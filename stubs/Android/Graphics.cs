@@ -176,10 +176,7 @@ namespace Android.Graphics.Drawables
     {
         public ColorDrawable(Color color) : base(0)
         {
-            Color = color;
         }
-
-        public Color Color { get; }
     }
 
     public class BitmapDrawable : Drawable

@@ -23,10 +23,7 @@ namespace Java.Lang
 
         public Object(IntPtr handle, Android.Runtime.JniHandleOwnership transfer)
         {
-            Handle = handle;
         }
-
-        public IntPtr Handle { get; }
 
         public void Dispose()
         {

@@ -263,7 +263,6 @@ namespace Android.Media
     public class MediaPlayer : Java.Lang.Object
     {
         public bool Looping { get; set; }
-        public bool IsPlaying { get; private set; }
 
         public void SetAudioStreamType(Stream streamtype)
         {
@@ -285,10 +284,10 @@ namespace Android.Media
         {
         }
 
-        public void Start() => IsPlaying = true;
-        public void Pause() => IsPlaying = false;
-        public void Stop() => IsPlaying = false;
-        public void Release() => IsPlaying = false;
+        public void Start() { }
+        public void Pause() { }
+        public void Stop() { }
+        public void Release() { }
     }
 
     public enum RingtoneType
@@ -298,8 +297,7 @@ namespace Android.Media
 
     public class Ringtone : Java.Lang.Object
     {
-        public bool IsPlaying { get; private set; }
-        public void Play() => IsPlaying = true;
+        public void Play() { }
     }
 
     public static class RingtoneManager
@@ -321,16 +319,13 @@ namespace Android.Media
         {
         }
 
-        public Tone? Playing { get; private set; }
-
         public bool StartTone(Tone toneType)
         {
-            Playing = toneType;
             return true;
         }
 
-        public void StopTone() => Playing = null;
-        public void Release() => Playing = null;
+        public void StopTone() { }
+        public void Release() { }
     }
 }
 

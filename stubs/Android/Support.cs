@@ -206,11 +206,8 @@ namespace Android.Support.V4.OS
 {
     public class CancellationSignal : Java.Lang.Object
     {
-        public bool IsCanceled { get; private set; }
-
         public void Cancel()
         {
-            IsCanceled = true;
         }
     }
 }
@@ -224,10 +221,7 @@ namespace Android.Support.V4.Hardware.Fingerprint
         {
             public CryptoObject(Javax.Crypto.Cipher cipher)
             {
-                Cipher = cipher;
             }
-
-            public Javax.Crypto.Cipher Cipher { get; }
         }
 
         public class AuthenticationResult : Java.Lang.Object
@@ -286,10 +280,7 @@ namespace Android.Support.V4.View
         {
             public PageSelectedEventArgs(int position)
             {
-                Position = position;
             }
-
-            public int Position { get; }
         }
 
         PagerAdapter adapter;
@@ -366,11 +357,8 @@ namespace Android.Support.V7.App
             set => toolbar.Subtitle = value;
         }
 
-        public bool DisplayHomeAsUp { get; private set; }
-
         public void SetDisplayHomeAsUpEnabled(bool showHomeAsUp)
         {
-            DisplayHomeAsUp = showHomeAsUp;
         }
 
         public void SetDisplayShowHomeEnabled(bool showHome)
@@ -672,11 +660,8 @@ namespace Android.Support.Design.Widget
         {
         }
 
-        public Android.Support.V4.View.ViewPager ViewPager { get; private set; }
-
         public void SetupWithViewPager(Android.Support.V4.View.ViewPager viewPager)
         {
-            ViewPager = viewPager;
             RemoveAllViews();
             int count = viewPager.Adapter?.Count ?? 0;
             for (int i = 0; i < count; i++)

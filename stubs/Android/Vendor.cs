@@ -133,9 +133,6 @@ namespace Org.Linphone.Core
 
     public class AuthInfo : Java.Lang.Object
     {
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public string Domain { get; set; }
     }
 
     public class ProxyConfig : Java.Lang.Object
@@ -157,7 +154,7 @@ namespace Org.Linphone.Core
 
         public AuthInfo CreateAuthInfo(string username, string userid, string passwd, string ha1, string realm, string domain)
         {
-            return new AuthInfo { Username = username, Password = passwd, Domain = domain };
+            return new AuthInfo();
         }
 
         public Address CreateAddress(string addr) => new Address(addr);

@@ -99,12 +99,7 @@ namespace Android.Views
         {
             public TouchEventArgs(bool handled, MotionEvent e)
             {
-                Handled = handled;
-                Event = e;
             }
-
-            public bool Handled { get; set; }
-            public MotionEvent Event { get; }
         }
 
         IOnTouchListener touchListener;
@@ -121,7 +116,6 @@ namespace Android.Views
         public IViewParent Parent { get; internal set; }
         public int Width { get; set; }
         public int Height { get; set; }
-        public Animations.Animation Animation { get; private set; }
 
         public event EventHandler Click;
         public event EventHandler<LongClickEventArgs> LongClick;
@@ -172,12 +166,10 @@ namespace Android.Views
 
         public void StartAnimation(Animations.Animation animation)
         {
-            Animation = animation;
         }
 
         public void ClearAnimation()
         {
-            Animation = null;
         }
 
         public virtual bool PerformClick()
@@ -352,16 +344,12 @@ namespace Android.Views
             }
 
             public int LeftMargin { get; set; }
-            public int TopMargin { get; set; }
             public int RightMargin { get; set; }
-            public int BottomMargin { get; set; }
 
             public void SetMargins(int left, int top, int right, int bottom)
             {
                 LeftMargin = left;
-                TopMargin = top;
                 RightMargin = right;
-                BottomMargin = bottom;
             }
         }
 
@@ -612,13 +600,11 @@ namespace Android.Views
     public class MotionEvent : Java.Lang.Object
     {
         readonly float x;
-        readonly float y;
 
         public MotionEvent(MotionEventActions action, float x, float y)
         {
             Action = action;
             this.x = x;
-            this.y = y;
         }
 
         public MotionEventActions Action { get; }
@@ -803,10 +789,7 @@ namespace Android.Views.Animations
     {
         public Animation(int resId)
         {
-            ResourceId = resId;
         }
-
-        public int ResourceId { get; }
     }
 
     public static class AnimationUtils

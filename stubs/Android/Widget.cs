@@ -36,9 +36,7 @@ namespace Android.Widget
         }
 
         public string Hint { get; set; }
-        public Color TextColor { get; private set; }
         public float TextSize { get; set; }
-        public TypefaceStyle TypefaceStyle { get; private set; }
         public bool ShowSoftInputOnFocus { get; set; } = true;
 
         protected virtual void OnTextSet()
@@ -65,12 +63,10 @@ namespace Android.Widget
 
         public void SetTextColor(Color color)
         {
-            TextColor = color;
         }
 
         public void SetTypeface(Typeface tf, TypefaceStyle style)
         {
-            TypefaceStyle = style;
         }
     }
 

@@ -7,11 +7,8 @@ namespace Phoera.Binding
 
     public static class ModelDeterminer
     {
-        public static IModelDeterminer Current { get; private set; }
-
         public static void Init(IModelDeterminer determiner)
         {
-            Current = determiner;
         }
     }
 }

@@ -25,15 +25,10 @@ namespace Phoera.Binding.Object
 
         public BindableHolder(object owner = null, string name = null, T value = default, Action<T> onChanged = null, IEqualityComparer<T> comparer = null)
         {
-            Owner = owner;
-            Name = name;
             this.value = value;
             this.onChanged = onChanged;
             this.comparer = comparer ?? EqualityComparer<T>.Default;
         }
-
-        public object Owner { get; }
-        public string Name { get; }
 
         public T Value
         {
