@@ -7,8 +7,11 @@ namespace Phoera.Binding
 
     public static class ModelDeterminer
     {
+        public static IModelDeterminer Current { get; private set; }
+
         public static void Init(IModelDeterminer determiner)
         {
+            Current = determiner;
         }
     }
 }
