@@ -95,9 +95,11 @@ namespace iChat.Tests
             }
         }
 
-        // Leaves the app with the home key and waits until it has closed its connection.
+        // Leaves the app with the home key once it is connected, and waits until it has closed its connection.
         static void Home(AppHost host, string email)
         {
+            Assert.True(SpinWait.SpinUntil(() => host.Server.IsOnline(email), 15000), "no connection");
+            Thread.Sleep(500);
             host.Device.Home();
             Assert.True(SpinWait.SpinUntil(() => !host.Server.IsOnline(email), 15000), "the connection stays");
         }

@@ -144,6 +144,8 @@ namespace iChat.Tests
             using (var gleb = new LauncherProcess(host, "gleb").SignUp(host, "gleb@example.com", "Глеб"))
             {
                 var id = Regex.Match(gleb.Output, @"iChat ID: (\d+)").Groups[1].Value;
+                Assert.True(SpinWait.SpinUntil(() => host.Server.IsOnline("gleb@example.com"), 15000), "no connection");
+                Thread.Sleep(500);
                 gleb.Send("home");
                 Assert.True(SpinWait.SpinUntil(() => !host.Server.IsOnline("gleb@example.com"), 15000), "the connection stays");
                 users.B.Send("back");
