@@ -78,23 +78,6 @@ namespace iChat.Tests
             }
         }
 
-        [Fact]
-        public void IncomingCallIsAcceptedAndLoggedAsIncoming()
-        {
-            using (var host = SignedIn(false))
-            {
-                host.Server.Call("+79001112233", "anna@example.com");
-                host.Expect("== IncomingCallActivity");
-                host.Expect("\"+79001112233\"");
-                host.Device.Tap("#btAccept");
-                host.Expect("\"Соединение...\"");
-                Sip(host, "incoming +79001112233");
-                host.Expect("#tvTime \"00:0");
-                host.Device.Tap("#btEndCall");
-                host.Expect("\"Входящий | ");
-            }
-        }
-
         // Leaves the app with the home key once it is connected, and waits until it has closed its connection.
         static void Home(AppHost host, string email)
         {
@@ -108,7 +91,7 @@ namespace iChat.Tests
         static void CallPush(AppHost host) => host.Device.Push(new Dictionary<string, string> { ["Data"] = "{\"MsgType\":1}" });
 
         [Fact]
-        public void CancelsCloseTheRingingAndTheAcceptedCallLeaveNothingBehindAndTheNextCallStaysUp()
+        public void CancelledCallsLeaveNothingBehindAndTheNextCallIsTakenAndLoggedOnceAsIncoming()
         {
             using (var host = SignedIn(false))
             {
@@ -133,6 +116,7 @@ namespace iChat.Tests
                 host.Server.Call("+79007778899", "anna@example.com");
                 CallPush(host);
                 host.Expect("== IncomingCallActivity");
+                host.Expect("\"+79007778899\"");
                 host.Device.Tap("#btAccept");
                 host.Expect("\"Соединение...\"");
                 Sip(host, "incoming +79007778899");
@@ -140,6 +124,9 @@ namespace iChat.Tests
                 Thread.Sleep(accepted.AddSeconds(17) - DateTime.UtcNow);
                 host.Expect("#tvTime \"00:");
                 Assert.DoesNotContain("Вызов завершен", (string)host.Device.Screen());
+                host.Device.Tap("#btEndCall");
+                host.Expect("\"Входящий | ");
+                Assert.Equal(2, ((string)host.Device.Screen()).Split("\"Входящий | ").Length);
             }
         }
 

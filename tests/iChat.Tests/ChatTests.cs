@@ -151,7 +151,7 @@ namespace iChat.Tests
             host.Device.Back();
             OpenChat();
             host.Expect("стр.25");
-            Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("стр.15"), 5000));
+            Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("стр.15"), 5000), (string)host.Device.Screen());
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 host.Device.Scroll("#rvMessages", -10);
