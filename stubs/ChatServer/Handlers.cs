@@ -13,7 +13,6 @@ public partial class Server
     class CallInfo
     {
         public string Channel;
-        public string Guid;
         public User From;
         public string Number;
         public User To;
@@ -375,14 +374,13 @@ public partial class Server
         CustomBinData = ByteString.CopyFrom(m.BinData ?? []),
         Type = m.Type,
         Timestamp = m.Timestamp,
-        TimestampOrigin = m.TimestampOrigin,
         Status = m.Status,
         DefaultName = state.ById(m.From)?.Name ?? "",
         QuoteData = m.Quote == null ? null : QuoteData.Parser.ParseFrom(m.Quote),
         IsForwarded = m.IsForwarded,
     };
 
-    StoredMessage Store(Connection conn, long to, long localId, ChatMessageType type, string text, string textData, byte[] binData, long origin, QuoteData quote, bool forwarded)
+    StoredMessage Store(Connection conn, long to, long localId, ChatMessageType type, string text, string textData, byte[] binData, QuoteData quote, bool forwarded)
     {
         var m = new StoredMessage
         {
@@ -396,7 +394,6 @@ public partial class Server
             TextData = textData,
             BinData = binData,
             Timestamp = State.Now(),
-            TimestampOrigin = origin,
             Status = DeliveryStatus.Sent,
             Quote = quote?.ToByteArray(),
             IsForwarded = forwarded,
@@ -422,7 +419,7 @@ public partial class Server
         // A message sent again after a reconnect keeps the server id it got the first time.
         var m = state.Messages.FirstOrDefault(x => x.From == me.Id && x.Device == conn.Thumbprint && x.LocalId == c.Id);
         var isNew = m == null;
-        m ??= Store(conn, c.ChatId, c.Id, c.Type, c.Text, c.CustomTextData, c.CustomBinData.ToByteArray(), c.Timestamp, c.QuoteData, c.IsForwarded);
+        m ??= Store(conn, c.ChatId, c.Id, c.Type, c.Text, c.CustomTextData, c.CustomBinData.ToByteArray(), c.QuoteData, c.IsForwarded);
         conn.Send(new Message { AssignServerIdToMessage = new AssignServerIdToMessage { ClientId = c.Id, NewId = m.Id, Timestamp = m.Timestamp } });
         if (isNew)
             Deliver(m);
@@ -493,7 +490,7 @@ public partial class Server
     StoredMessage SendFile(Connection conn, long chatId, long localId, StoredFile file, byte[] preview, bool forwarded)
     {
         var type = preview.Length > 0 ? ChatMessageType.FileWithPreview : ChatMessageType.File;
-        return Store(conn, chatId, localId, type, file.Name, $"{file.Size}:{file.Id}", preview, State.Now(), null, forwarded);
+        return Store(conn, chatId, localId, type, file.Name, $"{file.Size}:{file.Id}", preview, null, forwarded);
     }
 
     ForwardFileResponse Forward(Connection conn, User me, ForwardFileRequest r)
@@ -538,7 +535,6 @@ public partial class Server
         Id = call.From?.Id ?? 0,
         Name = call.From?.Name ?? call.Number,
         Channel = call.Channel,
-        Guid = call.Guid,
     };
 
     // Console "call FROM TO": FROM and TO are a user's id, iChat id or e-mail; a FROM that names no user is an outside number.
@@ -552,7 +548,7 @@ public partial class Server
                 Print($"Пользователь {to} не найден");
                 return null;
             }
-            var call = new CallInfo { Channel = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant(), Guid = Guid.NewGuid().ToString(), From = state.Find(from), Number = from, To = target };
+            var call = new CallInfo { Channel = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant(), From = state.Find(from), Number = from, To = target };
             calls[call.Channel] = call;
             if (!SendTo(target, new Message { StartCall = StartCallOf(call) }))
                 Push(target, 1);
@@ -572,7 +568,7 @@ public partial class Server
                 Print($"Звонок {channel} не найден");
                 return;
             }
-            SendTo(call.To, new Message { CancelCall = new CancelCall { Channel = call.Channel, Guid = call.Guid } });
+            SendTo(call.To, new Message { CancelCall = new CancelCall { Channel = call.Channel } });
             if (call.From != null)
             {
                 var m = new StoredMessage { Id = state.NextMessageId++, From = call.From.Id, To = call.To.Id, Type = ChatMessageType.MissedCall, Text = "", TextData = "", Timestamp = State.Now(), Status = DeliveryStatus.Sent };

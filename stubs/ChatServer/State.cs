@@ -48,7 +48,6 @@ public class StoredMessage
     public byte[] BinData;
     public ChatMessageType Type;
     public long Timestamp;
-    public long TimestampOrigin;
     public DeliveryStatus Status;
     public byte[] Quote;
     public bool IsForwarded;

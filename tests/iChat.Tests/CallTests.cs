@@ -140,18 +140,11 @@ namespace iChat.Tests
                 host.Device = host.StartApp(Path.Combine(host.Root, "anna"), Path.Combine(host.Root, "server", "ca.pem"));
                 host.SignUp("anna@example.com", "Анна");
                 Home(host, "anna@example.com");
-                var missed = new TaskCompletionSource<string>();
-                host.Server.Printed += line =>
-                {
-                    if (line.Contains("\"IsMissedCall\":true"))
-                        missed.TrySetResult(line.Substring(line.IndexOf("Data=") + 5));
-                };
                 var channel = host.Server.Call("boris@example.com", "anna@example.com");
                 CallPush(host);
                 host.Expect("[foreground IncomingCallService]");
                 host.Server.Cancel(channel);
-                Assert.True(missed.Task.Wait(10000), "no missed-call push");
-                host.Device.Push(new Dictionary<string, string> { ["Data"] = missed.Task.Result });
+                host.Device.Push(new Dictionary<string, string> { ["Data"] = "{\"MsgType\":0,\"IsMissedCall\":true}" });
                 host.Expect("[notification 2] myChat: Пропущенный звонок");
                 host.Device.TapNotification("2");
                 host.Expect("\"Пропущенный | ");

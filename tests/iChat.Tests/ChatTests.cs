@@ -145,13 +145,17 @@ namespace iChat.Tests
         public void HistoryPagesBackAndAQuoteJumpsToItsMessage()
         {
             OpenChat();
+            // Each text waits for its server tick, as texts sent at once may reach the server in another order.
             for (int i = 1; i <= 25; i++)
+            {
                 Send($"стр.{i:00}");
+                ExpectRow($"стр.{i:00}", "chat_(sended|delivered)");
+            }
             ExpectRow("стр.25", "chat_delivered");
             host.Device.Back();
             OpenChat();
             host.Expect("стр.25");
-            Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("стр.15"), 5000), (string)host.Device.Screen());
+            Assert.True(SpinWait.SpinUntil(() => !((string)host.Device.Screen()).Contains("стр.15"), 5000));
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 host.Device.Scroll("#rvMessages", -10);

@@ -35,8 +35,7 @@ namespace iChat.Activities
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            // Every way onto the main tabs passes here, so the periodic job is scheduled after
-            // a start, a registration and a sign-in alike.
+            // Every way onto the main tabs passes here, so each schedules the periodic job.
             ChatApplication.StartCheckTimer();
             SetContentView(Resource.Layout.activity_main);
             permissionOwner = new PermissionRequestOwner(this);
