@@ -78,7 +78,7 @@ namespace iChat.Tests
             }
         }
 
-        // Leaves the app with the home key once it is connected, and waits until it has closed its connection.
+        // The home key once the app is connected; waits until it has closed its connection.
         static void Home(AppHost host, string email)
         {
             Assert.True(SpinWait.SpinUntil(() => host.Server.IsOnline(email), 15000), "no connection");
@@ -87,7 +87,6 @@ namespace iChat.Tests
             Assert.True(SpinWait.SpinUntil(() => !host.Server.IsOnline(email), 15000), "the connection stays");
         }
 
-        // The push the server prints for a call to an app without a connection.
         static void CallPush(AppHost host) => host.Device.Push(new Dictionary<string, string> { ["Data"] = "{\"MsgType\":1}" });
 
         [Fact]

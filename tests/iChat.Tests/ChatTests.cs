@@ -145,7 +145,7 @@ namespace iChat.Tests
         public void HistoryPagesBackAndAQuoteJumpsToItsMessage()
         {
             OpenChat();
-            // Each text waits for its server tick, as texts sent at once may reach the server in another order.
+            // Texts sent at once may reach the server in another order.
             for (int i = 1; i <= 25; i++)
             {
                 Send($"стр.{i:00}");

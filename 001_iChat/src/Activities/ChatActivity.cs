@@ -432,9 +432,13 @@ namespace iChat.Activities
                         throw new ChatClient.TransferException(res?.Message ?? "Не удалось переслать файл");
                     (serverId, time, file.FileId) = (res.ServerId, res.Timestamp, res.FileId);
                 }
-                var sent = DeliveryStatus.Sent;
-                ChatApplication.AddMessage(ChatApplication.OwnId, chatId, name, DateTime.FromFileTimeUtc(time), serverId, ref sent, preview, file.ToString(), type, false, localId, false, isForwarded: forwarded != null);
-                done(localId, file.FileSize);
+                // The shown message is changed on the UI thread, where its rows read it.
+                Phoera.Binding.UIThreadDispatcher.Dispatch(() =>
+                {
+                    var sent = DeliveryStatus.Sent;
+                    ChatApplication.AddMessage(ChatApplication.OwnId, chatId, name, DateTime.FromFileTimeUtc(time), serverId, ref sent, preview, file.ToString(), type, false, localId, false, isForwarded: forwarded != null);
+                    done(localId, file.FileSize);
+                });
             }, localId, true);
             task.OnError += (uploading, message) => ChatApplication.UpdateLocalMessageStatus(localId, DeliveryStatus.Error);
         }

@@ -35,7 +35,6 @@ namespace iChat.Activities
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            // Every way onto the main tabs passes here, so each schedules the periodic job.
             ChatApplication.StartCheckTimer();
             SetContentView(Resource.Layout.activity_main);
             permissionOwner = new PermissionRequestOwner(this);
