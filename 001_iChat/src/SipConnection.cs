@@ -103,7 +103,6 @@ namespace iChat
 					break;
 				case CallState.Error:
 				case CallState.End:
-					// A call the screen has ended itself is not reported back to it.
 					if (activity == null || activity.CallEnded)
 						break;
 					if (call.Reason == Reason.Busy)

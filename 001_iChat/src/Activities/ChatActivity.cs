@@ -435,9 +435,16 @@ namespace iChat.Activities
                 // The shown message is changed on the UI thread, where its rows read it.
                 Phoera.Binding.UIThreadDispatcher.Dispatch(() =>
                 {
-                    var sent = DeliveryStatus.Sent;
-                    ChatApplication.AddMessage(ChatApplication.OwnId, chatId, name, DateTime.FromFileTimeUtc(time), serverId, ref sent, preview, file.ToString(), type, false, localId, false, isForwarded: forwarded != null);
-                    done(localId, file.FileSize);
+                    try
+                    {
+                        var sent = DeliveryStatus.Sent;
+                        ChatApplication.AddMessage(ChatApplication.OwnId, chatId, name, DateTime.FromFileTimeUtc(time), serverId, ref sent, preview, file.ToString(), type, false, localId, false, isForwarded: forwarded != null);
+                        done(localId, file.FileSize);
+                    }
+                    catch
+                    {
+                        error("Ошибка передачи файла");
+                    }
                 });
             }, localId, true);
             task.OnError += (uploading, message) => ChatApplication.UpdateLocalMessageStatus(localId, DeliveryStatus.Error);

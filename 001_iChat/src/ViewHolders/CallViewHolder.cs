@@ -263,8 +263,7 @@ namespace iChat.ViewHolders
 
         /// <summary>
         /// Internal contacts need auth ToMe, and external numbers need CanMakeExtCalls. The dialog
-        /// or the permission callback starts the call with the model later. The contact search
-        /// calls through here as well.
+        /// or the permission callback starts the call with the model later.
         /// </summary>
         internal static void CallClick(Context context, Call modelToCall, IPermissionRequestOwner permissions)
         {

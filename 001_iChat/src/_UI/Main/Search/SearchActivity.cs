@@ -100,7 +100,6 @@ namespace iChat._UI.Main.Search
             }
             else if (action == SearchActionType.CallsFromContactList)
             {
-                // The calls tab's rule and confirmation; the search stays under the call.
                 CallViewHolder.CallClick(this, new ViewModels.Call { Id = contact.Id, Internal = true }, this);
                 return;
             }
