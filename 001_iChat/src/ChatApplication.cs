@@ -2224,39 +2224,38 @@ namespace iChat
 				// Counted before the send so a disconnect during the send sees it pending and
 				// reconnects; the count falls when a server id or error arrives.
 				unsendMessages++;
-				if(needMakeRead)
+				var last = LastKnownMessageId;
+				new Thread(()=> 
 				{
-					var last = LastKnownMessageId;
-					new Thread(()=> 
+					try
 					{
 						try
 						{
+							// One retry after 1 second; if that also fails the connection is
+							// dropped, and the message stays in storage for the unsent-message
+							// check on the next connect.
+							ChatClient.DoRequests(new Message[] { new Message() { ChatMessage = msg } }).Wait();
+						}
+						catch
+						{
 							try
 							{
-								// One retry after 1 second; if that also fails the connection is
-								// dropped, and the message stays in storage for the unsent-message
-								// check on the next connect.
+								Thread.Sleep(1000);
 								ChatClient.DoRequests(new Message[] { new Message() { ChatMessage = msg } }).Wait();
 							}
 							catch
 							{
-								try
-								{
-									Thread.Sleep(1000);
-									ChatClient.DoRequests(new Message[] { new Message() { ChatMessage = msg } }).Wait();
-								}
-								catch
-								{
-									ChatClient_Disconnected();
-								}
+								ChatClient_Disconnected();
 							}
+						}
+						// The send above always runs; marking the chat read is the caller's choice.
+						if (needMakeRead)
 							MakeContactRead(chatId);
-						}
-						catch
-						{
-						}
-					}).Start();
-				} 
+					}
+					catch
+					{
+					}
+				}).Start();
 			}
 		}
 

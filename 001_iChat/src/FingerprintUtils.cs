@@ -64,12 +64,14 @@ namespace iChat
 		}
 		/// <summary>
 		/// The public key is rebuilt from its X.509 encoding so that encrypting does not need user
-		/// authentication; only the private key is bound to it.
+		/// authentication; only the private key is bound to it. MGF1 is named as SHA-1, as the
+		/// keystore decrypts with it.
 		/// </summary>
 		private static void InitEncodeCipher(CipherMode mode)
 		{
 			var pubKey = sKeyStore.GetCertificate(KEY_ALIAS).PublicKey;
-			sCipher.Init(mode, KeyFactory.GetInstance(pubKey.Algorithm).GeneratePublic(new X509EncodedKeySpec(pubKey.GetEncoded())));
+			sCipher.Init(mode, KeyFactory.GetInstance(pubKey.Algorithm).GeneratePublic(new X509EncodedKeySpec(pubKey.GetEncoded())),
+				new OAEPParameterSpec("SHA-256", "MGF1", MGF1ParameterSpec.Sha1, PSource.PSpecified.Default));
 		}
 		private static bool InitCipher(CipherMode mode)
 		{

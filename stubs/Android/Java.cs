@@ -140,6 +140,10 @@ namespace Javax.Crypto
         {
         }
 
+        public void Init(CipherMode opmode, Java.Security.IKey key, Java.Security.Spec.IAlgorithmParameterSpec spec)
+        {
+        }
+
         public byte[] DoFinal(byte[] input)
         {
             throw new NotSupportedException();
@@ -151,5 +155,20 @@ namespace Javax.Crypto.Spec
 {
     public class SecretKeySpec : Java.Lang.Object
     {
+    }
+
+    public class PSource : Java.Lang.Object
+    {
+        public sealed class PSpecified : PSource
+        {
+            public static readonly PSpecified Default = new PSpecified();
+        }
+    }
+
+    public class OAEPParameterSpec : Java.Lang.Object, Java.Security.Spec.IAlgorithmParameterSpec
+    {
+        public OAEPParameterSpec(string mdName, string mgfName, Java.Security.Spec.IAlgorithmParameterSpec mgfSpec, PSource pSrc)
+        {
+        }
     }
 }

@@ -125,6 +125,11 @@ namespace Java.Security.Spec
     {
     }
 
+    public class MGF1ParameterSpec : Java.Lang.Object, IAlgorithmParameterSpec
+    {
+        public static readonly MGF1ParameterSpec Sha1 = new MGF1ParameterSpec();
+    }
+
     public abstract class EncodedKeySpec : Java.Lang.Object, IKeySpec
     {
         readonly byte[] encoded;
@@ -245,6 +250,40 @@ namespace Javax.Net.Ssl
         IPrivateKey GetPrivateKey(string alias);
     }
 
+    public interface ISSLSession
+    {
+    }
+
+    public interface IHostnameVerifier
+    {
+        bool Verify(string hostname, ISSLSession session);
+    }
+
+    public class SSLPeerUnverifiedException : Exception
+    {
+        public SSLPeerUnverifiedException(string message) : base(message)
+        {
+        }
+    }
+
+    public class HttpsURLConnection : Java.Lang.Object
+    {
+        public static IHostnameVerifier DefaultHostnameVerifier { get; } = new HostVerifier();
+
+        /// <summary>
+        /// Accepts a host that the peer certificate names, as the platform's default verifier does.
+        /// </summary>
+        sealed class HostVerifier : Java.Lang.Object, IHostnameVerifier
+        {
+            public bool Verify(string hostname, ISSLSession session) => ((SSLSession)session).Peer?.MatchesHostname(hostname) == true;
+        }
+    }
+
+    internal sealed class SSLSession : Java.Lang.Object, ISSLSession
+    {
+        internal X509Certificate2 Peer;
+    }
+
     public interface IX509TrustManager : ITrustManager
     {
         void CheckClientTrusted(X509Certificate[] chain, string authType);
@@ -331,6 +370,8 @@ namespace Javax.Net.Ssl
             ssl = new SslStream(tcp.GetStream(), false, CheckServer, (s, t, local, remote, issuers) => ClientCertificate());
             ssl.AuthenticateAsClient(new SslClientAuthenticationOptions { TargetHost = host, EnabledSslProtocols = protocols });
         }
+
+        public ISSLSession Session => new SSLSession { Peer = ssl?.RemoteCertificate as X509Certificate2 };
 
         public Stream InputStream => ssl;
 

@@ -59,6 +59,14 @@ namespace iChat.Tests
                 SetCode(host, "123456");
                 host.Device.Tap("\"Сменить код блокировки\"");
                 host.Expect("Введите старый код");
+                // The open lock screen is locked itself after leaving the app, and unlocks once.
+                host.Device.Home();
+                host.Device.Open();
+                host.Expect("Введите код разблокировки");
+                Code(host, "123456");
+                host.Expect("== SettingsActivity");
+                host.Device.Tap("\"Сменить код блокировки\"");
+                host.Expect("Введите старый код");
                 Code(host, "654321");
                 host.Expect("[toast] Неверный код");
                 host.Expect("Введите старый код");

@@ -1,4 +1,6 @@
 extern alias server;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 
 namespace iChat.Tests
 {
@@ -56,6 +58,29 @@ namespace iChat.Tests
                 host.Device.Tap("#btSignIn");
                 host.MakeKey();
                 host.Expect("\"Борис\"");
+            }
+        }
+
+        [Fact]
+        public void ACertificateIssuedForAnotherHostIsRefused()
+        {
+            // The server presents a certificate the device trusts, but issued for another host name.
+            var data = Directory.CreateTempSubdirectory("ichat").FullName;
+            using (var key = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=other.example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                using (var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
+                    File.WriteAllText(Path.Combine(data, "ca.pem"), cert.ExportCertificatePem());
+                File.WriteAllText(Path.Combine(data, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+            }
+            using (var host = new AppHost(data))
+            {
+                host.Expect("== AuthActivity");
+                host.Device.Type("#etEmail", "anna@example.com");
+                host.Device.Type("#etPassword", "secret1");
+                host.Device.Tap("#btSignIn");
+                host.Expect("Ошибка сети");
             }
         }
 

@@ -65,6 +65,8 @@ namespace iChat.Tests
                     ExpectGone(host, "#header");
                     host.Device.Type("#etSearch", "вера");
                     ExpectGone(host, "\"Борис\"");
+                    host.Device.Type("#etSearch", "бори");
+                    host.Expect("#textName \"Борис\"");
                     host.Device.Type("#etSearch", "");
                     host.Expect("#header \"Друзья (1)\"");
                     host.Device.Type("#etSearch", "ис");

@@ -47,7 +47,7 @@ namespace iChat.Activities
         #region Static
 
         /// <summary>
-        /// Static handoff slots: ExecuteAsAppLock fills them and OnCreate moves them into the
+        /// Static handoff slots: ExecuteAsAppLock fills them and OnNewIntent moves them into the
         /// instance and nulls them. This means only one pending lock request is carried at a time.
         /// </summary>
         public static Action<Activity> tmp_OnUnlockAction = null;
@@ -102,6 +102,9 @@ namespace iChat.Activities
 
             public override void OnAuthenticationError(int errMsgId, ICharSequence errString)
             {
+                // A scan already dismissed reports its own cancel here, after the pause reset the flag.
+                if (context.finger != this)
+                    return;
                 context.fingerWasCanceled = true;
                 context.DismissFinger();
             }
@@ -151,7 +154,7 @@ namespace iChat.Activities
             Finish();
         }
 
-        private void NoExitHandler(object sender, DialogClickEventArgs e) {}
+        private void NoExitHandler(object sender, DialogClickEventArgs e) => alert = null;
 
         private void YesExitHandler(object sender, DialogClickEventArgs e)
         {
@@ -175,12 +178,6 @@ namespace iChat.Activities
         {
             base.OnCreate(savedInstanceState);
 
-            OnUnlockAction = tmp_OnUnlockAction;
-            tmp_OnUnlockAction = null;
-
-            OnExitAction = tmp_OnExitAction;
-            tmp_OnExitAction = null;
-
             SetContentView(Resource.Layout.activity_pin);
             ChatApplication.lastActivityTime = DateTime.Now;
             description = FindViewById<TextView>(Resource.Id.description);
@@ -188,13 +185,20 @@ namespace iChat.Activities
             container = FindViewById<LinearLayout>(Resource.Id.lock_container);
             InitGrid();
             // The creation intent goes through OnNewIntent so the first launch and a reused single
-            // instance read the mode the same way.
+            // instance read the mode and the handoff slots the same way.
             OnNewIntent(Intent);
         }
 
         protected override void OnNewIntent(Intent intent)
         {
             base.OnNewIntent(intent);
+
+            OnUnlockAction = tmp_OnUnlockAction;
+            tmp_OnUnlockAction = null;
+
+            OnExitAction = tmp_OnExitAction;
+            tmp_OnExitAction = null;
+
             // A missing extra gives 0, which lands in the default branch, the ordinary unlock.
             mode = (AppLockActivityMode)intent.GetIntExtra("AppLockActivityMode", default(int));
 

@@ -55,10 +55,11 @@ namespace iChat.Activities
                 return AudioFocusRequest.Granted;
             }
 
-            // The flag is set even if the system refuses the request, so later calls will report
-            // Granted.
-            inFocus = true;
-            return Audio.Value.RequestAudioFocus(Instance.Value, Stream.VoiceCall, AudioFocus.GainTransient);
+            // The flag is set only when the system grants the request, so a refused one is asked
+            // again next time.
+            var result = Audio.Value.RequestAudioFocus(Instance.Value, Stream.VoiceCall, AudioFocus.GainTransient);
+            inFocus = result == AudioFocusRequest.Granted;
+            return result;
         }
     }
 }

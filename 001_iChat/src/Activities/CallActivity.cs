@@ -529,7 +529,7 @@ namespace iChat.Activities
         BindingSubscription<TimeSpan> callSub;
 
 
-        static ToneGenerator toneGenerator;
+        ToneGenerator toneGenerator;
 
         public void StartTimer()
         {
@@ -697,7 +697,9 @@ namespace iChat.Activities
 
             ChatApplication.CurrentApp.ClearCallNotification();
 
-            CurrentActivity = null;
+            // A new call screen made before this one was destroyed keeps its reference.
+            if (CurrentActivity == this)
+                CurrentActivity = null;
             ChatClient.ActiveWindowsCount--;
 
             if (proxLock != null)

@@ -60,8 +60,12 @@ namespace iChat.Adapters
 
         private void List_ElementRangeRemoved(EventableCollection<ContactGroup> sender, int index, List<ContactGroup> items)
         {
-            // Only when every group is gone are the per-group subscriptions and both flat lists
-            // dropped together.
+            // Each removed group drops its subscription and rows; once every group is gone the
+            // subscriptions and both flat lists are dropped together.
+            foreach (var item in items)
+            {
+                List_ElementRemoved(sender, index, item);
+            }
             if (list.Count == 0)
             {
                 foreach (var s in contactSubsHolders)
@@ -76,7 +80,7 @@ namespace iChat.Adapters
 
         /// <summary>
         /// Shifts a moved group and, if expanded, its contact rows as one block, moving one row per
-        /// pass so the block keeps its order.
+        /// pass so the block keeps its order, in front of the group that now follows it.
         /// </summary>
         private void List_ElementMoved(EventableCollection<ContactGroup> sender, int index, int newPosition)
         {
@@ -88,7 +92,8 @@ namespace iChat.Adapters
             }
 
             int oldPos = fullList.IndexOf(group);
-            int newPos = fullList.IndexOf(list[index]);
+            int next = newPosition + 1 < list.Count ? fullList.IndexOf(list[newPosition + 1]) : fullList.Count;
+            int newPos = oldPos > next ? next : next - 1;
             for (int j = 0; j < count; j++)
             {
                 if (oldPos > newPos)
@@ -100,6 +105,7 @@ namespace iChat.Adapters
                     fullList.Move(oldPos, newPos);
                 }
             }
+            contactSubsHolders.Move(index, newPosition);
         }
 
         public void PerformFilter(string filter)
@@ -142,12 +148,12 @@ namespace iChat.Adapters
             }
             else
             {
-                // Doubles as the set of contacts to add when the filter got shorter.
+                // Doubles as the set of contacts to add when the filter widened.
                 HashSet<Contact> toRemove = new HashSet<Contact>();
-                // A shorter filter can only add matches, so only contacts not yet in the list are
-                // checked; a longer or equal-length one can only drop matches. Example: "an" to
-                // "a" adds, "a" to "an" removes.
-                if (filter.Length < _filter?.Length)
+                // A filter inside the old one can only add matches, so only contacts not yet in
+                // the list are checked; any other drops matches and may add new ones. Example: "an"
+                // to "a" adds, "a" to "an" removes, "an" to "ar" does both.
+                if (_filter.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
                 {
                     foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered))
                     {
@@ -174,6 +180,13 @@ namespace iChat.Adapters
                     {
                         filtered.Remove(c);
                     }
+                    foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered).ToList())
+                    {
+                        if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                        {
+                            filtered.Add(c);
+                        }
+                    }
                 }
             }
             _filter = filter;
@@ -182,9 +195,10 @@ namespace iChat.Adapters
         private void List_ElementRemoved(EventableCollection<ContactGroup> sender, int index, ContactGroup item)
         {
             // Subscriptions are kept at the same index as their group in list, so removal by index
-            // stays aligned.
+            // stays aligned. The group's row goes with the contact rows shown under it.
             contactSubsHolders[index].Dispose();
             contactSubsHolders.RemoveAt(index);
+            fullList.RemoveRange(fullList.IndexOf(item), item.IsExpanded ? item.Contacts.Count + 1 : 1);
         }
 
         /// <summary>
@@ -201,7 +215,13 @@ namespace iChat.Adapters
                     fullList.Insert(fullList.IndexOf(model) + 1 + p, model.Contacts[p]);
                 }
             },
-            null,
+            (s, p, c) =>
+            {
+                if (model.IsExpanded)
+                {
+                    fullList.InsertRange(fullList.IndexOf(model) + 1 + p, model.Contacts.Skip(p).Take(c));
+                }
+            },
             (s, o, n) =>
             {
                 if (model.IsExpanded)

@@ -180,14 +180,19 @@ namespace iChat.Adapters
 		public async Task LoadUpToMessage(long serverId)
 		{
 
-			// Waits for any paging load so both loaders don't append the same older messages.
+			// Waits for any paging load and holds the flag until its own rows are in, so the two
+			// loaders never append the same older messages.
 			while (loading)
 				await Task.Delay(100);
+			loading = true;
 
 			var neededId = await Task.Run(() => Storage.GetTargetMessageId(ChatId, data.MinDate, serverId));
 			// Zero from storage ends the jump without adding anything.
 			if (neededId == 0)
+			{
+				loading = false;
 				return;
+			}
 
 			var msgs = await Task.Run(() => Storage
 										   .GetNextMessagesUpTo(ChatId, data.MinDate, neededId)
@@ -197,6 +202,7 @@ namespace iChat.Adapters
 
 			UIThreadDispatcher.Dispatch(() => { data.Messages.AddRange(msgs); ev.TrySetResult(true);  });
 			await ev.Task;
+			loading = false;
 
 			// Posts 11 empty actions and awaits each, giving the UI queue time to process the
 			// inserted rows before the caller scrolls.

@@ -57,10 +57,10 @@ namespace iChat.Adapters
 					filtered.Clear();
 				HashSet<Contact> toAdd = new HashSet<Contact>();
 			
-				// A shorter filter can only widen the match, so only hidden contacts are
-				// rechecked; otherwise only visible ones are narrowed. This holds only if the new
-				// text is a prefix or extension of the old.
-				if (filter.Length < this._filter?.Length)
+				// A filter inside the old one can only widen the match, so only hidden contacts
+				// are rechecked; otherwise visible ones are narrowed and hidden ones that now
+				// match come back.
+				if (this._filter?.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
 				{
 					foreach (var x in filtered)
 						if (x.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -73,6 +73,8 @@ namespace iChat.Adapters
 					foreach (var x in items)
 						if (x.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0)
 							toAdd.Add(x);
+					foreach (var x in filtered.Where(c => c.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList())
+					{ items.Add(x); filtered.Remove(x); }
 					foreach (var x in toAdd)
 					{ items.Remove(x); filtered.Add(x); }
 				}
@@ -114,7 +116,7 @@ namespace iChat.Adapters
 				(s, p) => { AddItem(ChatApplication.Recent[p]); },
 				(s, p, c) => { for(int i = p;i < p+c;i++)AddItem(ChatApplication.Recent[i]); },
 				null,
-				(s, p, i) => { items.Remove(i); },
+				(s, p, i) => { items.Remove(i); filtered.Remove(i); },
 				null
 				);
 		}

@@ -20,11 +20,7 @@ namespace iChat.Fragments
 
         public override int Color => Resource.Color.tab_third;
 
-        /// <summary>
-        /// A raw resource id is tied to one build's generated Resource table, so it can point
-        /// elsewhere after resources change.
-        /// </summary>
-        public override int IconRes => 2131230895;
+        public override int IconRes => Resource.Drawable.ic_new_chat;
 
         public override string SearchAction => "ContactsDefault";
 

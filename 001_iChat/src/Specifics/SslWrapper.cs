@@ -48,7 +48,8 @@ namespace iChat.Specifics
 
         /// <summary>
         /// The connect timeout is 10 s and each blocking read gives up after 30 s. Only TLSv1.2 is
-        /// enabled, so a server without it fails the handshake.
+        /// enabled, so a server without it fails the handshake. A raw SSLSocket checks only the
+        /// chain, so the certificate must also be issued for the host.
         /// </summary>
         public static SslWrapper GetSocket(string host, int port)
         {
@@ -57,7 +58,13 @@ namespace iChat.Specifics
             socket.SetEnabledProtocols(new[] { "TLSv1.2" });
 
             socket.Connect(new InetSocketAddress(host, port), 10000);
-            return new SslWrapper(socket);
+            var wrapper = new SslWrapper(socket);
+            if (!HttpsURLConnection.DefaultHostnameVerifier.Verify(host, socket.Session))
+            {
+                wrapper.Dispose();
+                throw new SSLPeerUnverifiedException("The server certificate is not issued for " + host);
+            }
+            return wrapper;
         }
 
 

@@ -42,7 +42,7 @@ namespace iChat.ViewHolders
         private BindingSubscription<DateTime> dateSub;
         private BindingSubscription<CallViewHolder.DateState> dateStateSub;
         /// <summary>
-        /// Every value change runs DateSubAction, which rewrites the date label.
+        /// Every value change runs DateSubAction, which rewrites the date label and the status text.
         /// </summary>
         private BindableHolder<CallViewHolder.DateState> dateStateHolder = new BindableHolder<CallViewHolder.DateState>();
 
@@ -140,14 +140,18 @@ namespace iChat.ViewHolders
             {
                 case CallViewHolder.DateState.Today:
                     this.date = this.currentModel.CallDate.ToLocalTime().ToShortTimeString();
-                    return;
+                    break;
                 case CallViewHolder.DateState.Yesterday:
                     this.date = "Вчера";
-                    return;
+                    break;
                 default:
                     this.date = this.currentModel.CallDate.ToLocalTime().ToShortDateString();
-                    return;
+                    break;
             }
+            // A bound row keeps its call kind and takes the new label, e.g. after midnight.
+            int kind = tvStatus.Text?.IndexOf(" | ") ?? -1;
+            if (kind >= 0)
+                tvStatus.Text = tvStatus.Text.Substring(0, kind + 3) + date;
         }
 
         /// <summary>
@@ -219,7 +223,8 @@ namespace iChat.ViewHolders
             }
 
             // Any type other than Incoming or Outgoing is shown as missed, with the name in red.
-            // The status text uses the date label as computed at this point.
+            // The status text uses the date label as computed at this point; DateSubAction
+            // refreshes it later.
             switch (model.CallType)
             {
                 case CallType.Incoming:

@@ -129,6 +129,7 @@ namespace iChat.ViewHolders
 				{
 					dateView.Visibility = ViewStates.Visible;
 					DateSubAction(dateStateHolder.Value);
+                    dateSub?.Dispose();
                     dateSub = ChatApplication.GetLastKnownDateSubscription(d =>
                     {
                         dateStateHolder.Value = GetDateState();
@@ -140,6 +141,7 @@ namespace iChat.ViewHolders
 				{
 					dateView.Visibility = ViewStates.Visible;
                     DateSubAction(dateStateHolder.Value);
+                    dateSub?.Dispose();
                     dateSub = ChatApplication.GetLastKnownDateSubscription(d =>
                     {
                         dateStateHolder.Value = GetDateState();

@@ -153,7 +153,7 @@ namespace iChat.ViewModels
                 {
                     try
                     {
-                        fileData = FileData.FromObject(TextData);
+                        fileData = FileData.FromObject(TextData ?? "");
                     }
                     catch
                     {

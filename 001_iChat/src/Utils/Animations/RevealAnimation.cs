@@ -14,9 +14,12 @@ namespace iChat.Utils.Animations
 			if (centerView != null)
 			{
 				var rev_location = new int[2];
+				var view_location = new int[2];
 				centerView.GetLocationOnScreen(rev_location);
-				cx = rev_location[0] + centerView.Width / 2;
-				cy = rev_location[1] + centerView.Height / 2;
+				// The reveal center is relative to the revealed view.
+				revealView.GetLocationOnScreen(view_location);
+				cx = rev_location[0] - view_location[0] + centerView.Width / 2;
+				cy = rev_location[1] - view_location[1] + centerView.Height / 2;
 			}
 			else
 			{
@@ -46,9 +49,11 @@ namespace iChat.Utils.Animations
 			if (centerView != null)
 			{
 				var rev_location = new int[2];
+				var view_location = new int[2];
 				centerView.GetLocationOnScreen(rev_location);
-				cx = rev_location[0] + centerView.Width / 2;
-				cy = rev_location[1] + centerView.Height / 2;
+				revealView.GetLocationOnScreen(view_location);
+				cx = rev_location[0] - view_location[0] + centerView.Width / 2;
+				cy = rev_location[1] - view_location[1] + centerView.Height / 2;
 			}
 			else
 			{

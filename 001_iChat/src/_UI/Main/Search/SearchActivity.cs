@@ -27,7 +27,6 @@ namespace iChat._UI.Main.Search
     public class SearchActivity : AppLockableActivity, IPermissionRequestOwner
     {
         string action;
-        string filter;
         Action<string> performFilter;
         Action release;
         PermissionRequestOwner permissionOwner;
@@ -77,18 +76,9 @@ namespace iChat._UI.Main.Search
             release = adapter.OnPause;
         }
 
-        /// <summary>
-        /// The adapters narrow or widen their last result, so a text that neither extends nor
-        /// shortens the last one starts again from the whole list.
-        /// </summary>
         void Filter(string text)
         {
-            text = string.IsNullOrWhiteSpace(text) ? null : text.Trim();
-            if (text != null && filter != null && !text.StartsWith(filter, StringComparison.CurrentCultureIgnoreCase)
-                && !filter.StartsWith(text, StringComparison.CurrentCultureIgnoreCase))
-                performFilter(null);
-            performFilter(text);
-            filter = text;
+            performFilter(string.IsNullOrWhiteSpace(text) ? null : text.Trim());
         }
 
         void ContactClick(BindableObject model)
