@@ -148,26 +148,12 @@ namespace iChat.Adapters
             }
             else
             {
-                // Doubles as the set of contacts to add when the filter widened.
+                // Doubles as the set of contacts to add once the non-matches are gone.
                 HashSet<Contact> toRemove = new HashSet<Contact>();
-                // A filter inside the old one can only add matches, so only contacts not yet in
-                // the list are checked; any other drops matches and may add new ones. Example: "an"
-                // to "a" adds, "a" to "an" removes, "an" to "ar" does both.
-                if (_filter.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
-                {
-                    foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered))
-                    {
-                        if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
-                        {
-                            toRemove.Add(c);
-                        }
-                    }
-                    foreach (Contact c in toRemove)
-                    {
-                        filtered.Add(c);
-                    }
-                }
-                else
+                // A filter inside the old one can only add matches; any other first drops the
+                // matches that no longer fit. Then the contacts not yet in the list are checked.
+                // Example: "an" to "a" adds, "a" to "an" removes, "an" to "ar" does both.
+                if (_filter.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) < 0)
                 {
                     foreach (Contact c in filtered)
                     {
@@ -180,13 +166,18 @@ namespace iChat.Adapters
                     {
                         filtered.Remove(c);
                     }
-                    foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered).ToList())
+                    toRemove.Clear();
+                }
+                foreach (Contact c in ChatApplication.Contacts.Values.Except(this.filtered))
+                {
+                    if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
                     {
-                        if (c.Name.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0)
-                        {
-                            filtered.Add(c);
-                        }
+                        toRemove.Add(c);
                     }
+                }
+                foreach (Contact c in toRemove)
+                {
+                    filtered.Add(c);
                 }
             }
             _filter = filter;

@@ -57,27 +57,22 @@ namespace iChat.Adapters
 					filtered.Clear();
 				HashSet<Contact> toAdd = new HashSet<Contact>();
 			
-				// A filter inside the old one can only widen the match, so only hidden contacts
-				// are rechecked; otherwise visible ones are narrowed and hidden ones that now
-				// match come back.
-				if (this._filter?.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
-				{
-					foreach (var x in filtered)
-						if (x.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
-							toAdd.Add(x);
-					foreach (var x in toAdd)
-					{ items.Add(x); filtered.Remove(x); }
-				}
-				else
+				// A filter inside the old one can only widen the match; any other first hides the
+				// visible contacts that no longer match. Then hidden ones that match come back.
+				if (!(this._filter?.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0))
 				{
 					foreach (var x in items)
 						if (x.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0)
 							toAdd.Add(x);
-					foreach (var x in filtered.Where(c => c.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0).ToList())
-					{ items.Add(x); filtered.Remove(x); }
 					foreach (var x in toAdd)
 					{ items.Remove(x); filtered.Add(x); }
+					toAdd.Clear();
 				}
+				foreach (var x in filtered)
+					if (x.Name.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
+						toAdd.Add(x);
+				foreach (var x in toAdd)
+				{ items.Add(x); filtered.Remove(x); }
 			}
 			this._filter = filter;
 		}

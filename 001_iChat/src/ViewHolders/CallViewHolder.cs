@@ -31,6 +31,7 @@ namespace iChat.ViewHolders
         }
 
         private string date = "";
+        private string kind = "";
         private ImageView ivIcon, ivStatusIcon;
         private TextView tvName, tvStatus;
         private CallListAdapter CAdapter;
@@ -148,10 +149,7 @@ namespace iChat.ViewHolders
                     this.date = this.currentModel.CallDate.ToLocalTime().ToShortDateString();
                     break;
             }
-            // A bound row keeps its call kind and takes the new label, e.g. after midnight.
-            int kind = tvStatus.Text?.IndexOf(" | ") ?? -1;
-            if (kind >= 0)
-                tvStatus.Text = tvStatus.Text.Substring(0, kind + 3) + date;
+            tvStatus.Text = kind + date;
         }
 
         /// <summary>
@@ -223,26 +221,27 @@ namespace iChat.ViewHolders
             }
 
             // Any type other than Incoming or Outgoing is shown as missed, with the name in red.
-            // The status text uses the date label as computed at this point; DateSubAction
-            // refreshes it later.
+            // The status text joins the call kind and the date label; DateSubAction refreshes it
+            // when the label changes, e.g. after midnight.
             switch (model.CallType)
             {
                 case CallType.Incoming:
                     ivStatusIcon.SetImageResource(Resource.Drawable.ic_baseline_call_received_18px);
                     tvName.SetTextColor(ItemView.Context.Resources.GetColor(Resource.Color.textColorPrimary));
-                    tvStatus.Text = "Входящий | " + date;
+                    kind = "Входящий | ";
                     break;
                 case CallType.Outgoing:
                     ivStatusIcon.SetImageResource(Resource.Drawable.ic_baseline_call_made_18px);
                     tvName.SetTextColor(ItemView.Context.Resources.GetColor(Resource.Color.textColorPrimary));
-                    tvStatus.Text = "Исходящий | " + date;
+                    kind = "Исходящий | ";
                     break;
                 default:
                     ivStatusIcon.SetImageResource(Resource.Drawable.ic_baseline_call_missed_18px);
                     tvName.SetTextColor(ItemView.Context.Resources.GetColor(Resource.Color.materialRedA200));
-                    tvStatus.Text = "Пропущенный | " + date;
+                    kind = "Пропущенный | ";
                     break;
             }
+            tvStatus.Text = kind + date;
         }
 
         /// <summary>
